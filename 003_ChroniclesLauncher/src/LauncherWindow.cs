@@ -23,7 +23,7 @@ sealed class LauncherWindow : Form
     /// refused (see Check).
     /// </summary>
     readonly System.Threading.CancellationTokenSource cancellation = new System.Threading.CancellationTokenSource();
-    readonly Uri server = new Uri("http://203.0.113.10:8088/");
+    readonly Uri server = new Uri(Environment.GetEnvironmentVariable("CHRONICLES_UPDATE_SERVER") ?? "http://203.0.113.10:8088/");
     public LauncherWindow(bool preview = false)
     {
         Text = "Pokémon Chronicles"; ClientSize = new Size(1000, 680); DoubleBuffered = true;
