@@ -1,4 +1,3 @@
-using LegendaryContent;
 using System.Linq;
 using UnityEngine;
 

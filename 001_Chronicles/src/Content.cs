@@ -12,10 +12,10 @@ namespace Chronicles
         public const double Duration = 30 * 60.0, Cooldown = 60 * 60.0;
         public const float StatsMultiplier = 1.75f, SpeedMultiplier = 1.25f;
         /// <summary>
-        /// Treats stones as a contiguous enum range from Beedrillite to Venusaurite, so any new
+        /// Treats stones as a contiguous enum range from Venusaurite to Beedrillite, so any new
         /// stone has to be declared between those two members or IsStone will reject it.
         /// </summary>
-        public static bool IsStone(ItemKind kind) { return kind >= ItemKind.Beedrillite && kind <= ItemKind.Venusaurite; }
+        public static bool IsStone(ItemKind kind) { return kind >= ItemKind.Venusaurite && kind <= ItemKind.Beedrillite; }
         /// <summary>
         /// Every stone that has no explicit case falls through to species 6, which means both
         /// Charizardite X and Y map there and are told apart only by Form.

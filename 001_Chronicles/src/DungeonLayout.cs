@@ -15,6 +15,7 @@ namespace Chronicles
         public readonly DungeonDefinition definition;
         public readonly HashSet<Vector2Int> cells = new();
         public readonly Rect localBounds;
+        public Rect WorldBounds => new Rect(localBounds.x + definition.Origin.x, localBounds.y + definition.Origin.z, localBounds.width, localBounds.height);
         static readonly Dictionary<int, DungeonLayout> cache = new();
 
         /// <summary>

@@ -1,5 +1,6 @@
 namespace Chronicles
 {
+    public static class EnemyFormStyle { public const int Transformed = 1; }
     public static class EnemyForms
     {
         public static bool TransformingBoss(int species) =>

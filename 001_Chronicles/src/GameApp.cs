@@ -246,7 +246,7 @@ namespace Chronicles
                 bool automaticPortMapping = rules.upnpEnabled || Environment.GetCommandLineArgs().Contains("--upnp");
                 if (automaticPortMapping)
                 {
-                    portMapper = new ServerPortMapper(this);
+                    portMapper = new ServerPortMapper(this, false);
                     portMapper.Start();
                 }
             }

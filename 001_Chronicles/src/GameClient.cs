@@ -28,7 +28,7 @@ namespace Chronicles
         public ulong targetId = ulong.MaxValue;
         public string notice = "";
         public string username = "", password = "";
-        public string address = "server.example", port = "7777";
+        public string address = ServerConnection.DefaultHost, port = "7777";
         public int maxCharacters = 6;
         public string alchemyResult = "";
         float pitch = 24f, distance = 8f;
@@ -60,7 +60,7 @@ namespace Chronicles
             GameApp.Instance.world.Build(false);
             gameObject.AddComponent<WeatherPresentation>();
             // A non-default address from the command line marks the server as manually chosen.
-            address = GameApp.Arg("--address", address); manualServer = address != "server.example"; port = GameApp.Arg("--port", port);
+            address = GameApp.Arg("--address", address); manualServer = address != ServerConnection.DefaultHost; port = GameApp.Arg("--port", port);
         }
 
         public void ResetSession()

@@ -103,7 +103,7 @@ namespace Chronicles {
         void SaveBossSchedule() {
             // Writes to a .tmp file first and then replaces the target, so a crash mid-write
             // leaves the previous schedule intact.
-            var file=System.IO.Path.Combine(app.dataPath,"bosses.json"),temporary=file+".tmp";
+            string file=System.IO.Path.Combine(app.dataPath,"bosses.json"),temporary=file+".tmp";
             System.IO.File.WriteAllText(temporary,JsonUtility.ToJson(new BossSchedule{readyAt=encounters.Select(e=>e.readyAt).ToArray()},true));
             if(System.IO.File.Exists(file))System.IO.File.Replace(temporary,file,null);else System.IO.File.Move(temporary,file);
         }
@@ -1329,7 +1329,7 @@ namespace Chronicles {
 
         void Update() {
             if(app==null||!app.net.IsServer)return;
-            accumulator+=Time.deltaTime;var step=1/R.tickRate;var iterations=0;
+            accumulator+=Time.deltaTime;var step=1f/R.tickRate;var iterations=0;
             // Fixed-step simulation running at most 4 steps per frame. When the loop stops on that
             // cap, iterations ends at 5, and the leftover backlog is dropped so the server does
             // not spiral after a stall.

@@ -485,7 +485,7 @@ namespace Chronicles
                 C.manualServer = true;
                 // Switching to manual replaces the default host with the loopback address, but
                 // only when the field still holds that default. Anything the user typed is kept.
-                if (C.address == "cysatorgamestudio.example") C.address = "127.0.0.1";
+                if (C.address == ServerConnection.DefaultHost) C.address = "127.0.0.1";
             }
             Label(970, 396, 460, 28, C.manualServer ? "IP O DOMINIO" : "SERVIDOR SELECCIONADO",
                 small);
@@ -493,7 +493,7 @@ namespace Chronicles
             if (C.manualServer)
                 C.address = GUI.TextField(new(970, 432, 460, 56), C.address, 253, field);
             else
-                Label(975, 443, 455, 40, "cysatorgamestudio.example", body);
+                Label(975, 443, 455, 40, ServerConnection.DefaultHost, body);
             // Port input is limited to five characters, enough for the highest port 65535.
             C.port = GUI.TextField(new(1450, 432, 180, 56), C.port, 5, field);
             if (Button(970, 524, 660, 64,
@@ -504,7 +504,7 @@ namespace Chronicles
                 // rejected before connecting.
                 if (ushort.TryParse(C.port, out ushort value) && value > 0)
                     A.Connect(C.manualServer
-                        ? C.address : "cysatorgamestudio.example", value);
+                        ? C.address : ServerConnection.DefaultHost, value);
                 else A.status = "Puerto inválido.";
             }
             GUI.enabled = enabled;
@@ -2136,7 +2136,7 @@ namespace Chronicles
                 if (slot.kind >= 0) ItemIcon(new(466, y + 21, 63, 63),
                     new ItemData { kind = (ItemKind)slot.kind });
                 Label(545, y + 7, 600, 29, $"RANURA {index+1} · {AutoName(slot.kind)}", body);
-                string[] names = { "Vacío", "Poción", "Antídoto", "Claridad", "Despertar" };
+                string[] names = { "Vacío", "Claridad", "Antídoto", "Poción", "Despertar" };
                 for (int option = 0; option < 5; option++)
                 {
                     // The button order maps through AutomaticKinds. The names array must follow

@@ -29,6 +29,7 @@ namespace Chronicles
         Gardevoirite,
         Banettite,
         Beedrillite,
-        DoorToTomorrow
+        DoorToTomorrow,
+        Elixir = Potion
     }
 }

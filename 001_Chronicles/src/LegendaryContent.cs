@@ -9,7 +9,7 @@ public static class LegendaryContent {
  static readonly Color Fire=new(1,.3f,.05f),Ice=new(.3f,.85f,1),Water=new(.1f,.55f,1),Electric=new(1,.86f,.15f),Ghost=new(.65f,.2f,1),Moon=new(.8f,.8f,1),Earth=new(.8f,.55f,.25f);
 
  // Concrete moves are the MoveIds from 51 onward, in this order.
- public static readonly Spell[] Spells=new[]{
+ public static readonly Spell[] Spells=new Spell[]{
   new(MoveId.PyroCataclysm,"Piro+++","pyro_plus_plus_plus",2.2f,12,30,16,Fire,2), new(MoveId.IceCataclysm,"Hielo+++","ice_plus_plus_plus",1.8f,13,30,16,Ice,2),
   new(MoveId.AquaCataclysm,"Aqua+++","aqua_plus_plus_plus",1.9f,10,30,16,Water,1.6f), new(MoveId.ElectroCataclysm,"Electro+++","electro_plus_plus_plus",2.1f,13,30,16,Electric,2),
   new(MoveId.HydroPump,"Hidrobomba","hydro_pump",2.3f,9,38,3,Water,1.7f,line:true), new(MoveId.Thunder,"Trueno","thunder",1.8f,7,30,3,Electric,1.2f),

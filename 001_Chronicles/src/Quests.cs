@@ -2,7 +2,6 @@ using System;
 
 namespace Chronicles
 {
-    public enum QuestKind { Defeat, Boss, Level, Fragments }
     [Serializable]
     public sealed class QuestProgress { public string id; public int count; public bool claimed; }
     public sealed class QuestDefinition

@@ -53,7 +53,7 @@ public sealed class RainRenderCheck:MonoBehaviour{
  static float Capture(Camera camera,string folder,string name){
   // The old target and active texture are saved so the camera and later rendering are restored
   // afterwards.
-  var old=camera.targetTexture,active=RenderTexture.active;var target=new RenderTexture(1280,720,24);
+  RenderTexture old=camera.targetTexture,active=RenderTexture.active;var target=new RenderTexture(1280,720,24);
   camera.targetTexture=target;camera.Render();RenderTexture.active=target;
   var image=new Texture2D(1280,720,TextureFormat.RGB24,false);image.ReadPixels(new Rect(0,0,1280,720),0,0);image.Apply();
   float average=image.GetPixels().Average(c=>c.grayscale);

@@ -1,6 +1,7 @@
 using System;using System.Collections;using System.Collections.Generic;using UnityEngine;
 namespace Chronicles{public static class Rules{
 public const float FallSeconds=.5f,EnemyFadeSeconds=1f;
+public const int ArceusId=493;
 public static readonly int[] Starters={1,4,7,280,353,13};
 /// <summary>Catálogo válido de apariciones silvestres y jefes narrativos.</summary>
 public static readonly int[] SpeciesIds={1,2,3,4,5,6,7,8,9,23,24,41,42,92,93,95,94,477,144,383,150,248,169,355,167,356,168,200,429,361,220,221,362,615,473,322,328,323,329,330,374,577,375,578,579,376,304,74,305,75,76,306,280,281,282,493,480,481,482,485,488,486,487,483,484,478,331,332,451,452,343,344,562,563,561,353,354,13,14,15,109,110};

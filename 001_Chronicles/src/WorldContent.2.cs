@@ -95,6 +95,10 @@ namespace Chronicles
         /// </summary>
         public static bool InTunnel(Vector3 point)=>Mathf.Abs(point.x-500)<18&&point.z>=970&&point.z<=1130||Mathf.Abs(point.z-500)<18&&point.x>=970&&point.x<=1130;
         public static bool InOutdoorWorld(Vector3 point)=>Regions.Any(r=>r.bounds.Contains(new Vector2(point.x,point.z)))||InTunnel(point);
+        /// <summary>
+        /// A point outside the outdoor world gives the fallback; only players may stand in the tunnels.
+        /// </summary>
+        public static Vector3 ClampOutdoor(Vector3 point,Vector3 fallback,bool player)=>InOutdoorWorld(point)&&(player||!InTunnel(point))?point:fallback;
 
         static readonly Vector2[] northRoad={P(500,10),P(500,110),P(500,290),P(490,490),P(480,700),P(500,900),P(500,990)};
         static readonly Vector2[] desertRoad={P(10,500),P(110,500),P(310,500),P(500,500),P(710,540),P(830,770)};

@@ -1,0 +1,9 @@
+namespace Chronicles {
+public partial class LootChest {
+ /// <summary>
+ /// Consumables and materials drop in a pouch, accessories (ItemArt.Keys 6 to 13) in a chest. Read
+ /// from the replicated icon key, so clients can tell it too.
+ /// </summary>
+ public bool IsPouch { get { int key = System.Array.IndexOf(ItemArt.Keys, IconKey.Value.ToString()); return !IsGold && key >= 0 && (key < 6 || key > 13); } }
+}
+}
