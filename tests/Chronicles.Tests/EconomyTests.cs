@@ -79,7 +79,9 @@ namespace Chronicles.Tests
             });
             var (spawn, species) = NearestSpawn();
             var toRefuge = (At(0) - spawn); toRefuge.y = 0;
-            Seed("cazador", 30, spawn + toRefuge.normalized * 4, c => c.quests.Add(new QuestProgress { id = "hunt_0_" + species + "_0" }));
+            // Level 60 fells a spawn's enemy in a few blows, even a "Party" one (10 times the health, a chance
+            // that rises with the players near when it appears, PartyContent.Chance).
+            Seed("cazador", 60, spawn + toRefuge.normalized * 4, c => c.quests.Add(new QuestProgress { id = "hunt_0_" + species + "_0" }));
             Seed("automatico", 40, At(0, -28, 0), c =>
             {
                 c.health = 20; c.items.Add(Item(ItemKind.Potion, 3));
@@ -87,6 +89,9 @@ namespace Chronicles.Tests
             });
             Seed("vendedor", 20, At(0, -3, 22), c => c.items.Add(Item(ItemKind.Potion, 3)), 0, "Vendedora");
             Seed("comprador", 20, At(0, 3, 22), null, 1000, "Compradora");
+            // No champions or giants (up to 6 times the health; 28 % of spawns by default): the hunter's
+            // enemy falls within the quest test's time.
+            File.WriteAllText(Path.Combine(Data.Path, "server.json"), "{\"playerLimitVersion\":1,\"championChance\":0,\"giantChance\":0}");
             Server = ServerRun.Start(Data.Path);
         }
 

@@ -98,20 +98,28 @@ namespace Chronicles.Tests
             // Into Karakoram (z ≥ 1050), which needs level 100.
             client.Send("key w 3");
             string guardian = Until(client, 20, s => s.Contains("GUARDIÁN DEL TÚNEL"), "no guardian notice");
+            var refused = DateTime.UtcNow;
             Assert.Contains("Para entrar en Karakoram necesitas nivel 100. Tu nivel actual es 20.", guardian);
             Assert.True(Position(guardian).y <= 1050, "went past the gate: " + Position(guardian));
             client.Send("click Entendido");
             Until(client, 10, s => !s.Contains("GUARDIÁN"), "the notice stays");
             Assert.Equal("VALLE AURORA", Region(client));
+            // The refusal also stays 6 s as the HUD's notice (GameClient.Reply), over a change of character.
+            Until(client, 10, s => !s.Contains("necesitas nivel"), "the refusal's notice stays");
 
-            // A character of level 100 walks through.
+            // A character of level 100 walks through, with the guardian's leave: the server sends a session
+            // at most one guardian message per 8 s (GameServer.NotifyGuardian), so the walk starts after them.
             client.Send("click Personajes");
             Until(client, 20, s => s.Contains("Tus personajes"), "no character list");
             client.Play("Alta");
+            var rest = refused.AddSeconds(8.5) - DateTime.UtcNow;
+            if (rest > TimeSpan.Zero) Thread.Sleep(rest);
             client.Send("key w 3");
-            Until(client, 20, s => s.Contains("\"KARAKORAM\""), "level 100 not let into Karakoram");
-            Assert.True(Position(client.Screen()).y > 1050);
-            Assert.DoesNotContain("necesitas nivel", client.Screen());
+            Until(client, 20, s => s.Contains("Tu nivel es suficiente. Puedes pasar a Karakoram."), "level 100 not let pass");
+            client.Send("click Entendido", "key w 1");
+            string inside = Until(client, 20, s => s.Contains("\"KARAKORAM\"") && !s.Contains("GUARDIÁN"), "level 100 not let into Karakoram");
+            Assert.True(Position(inside).y > 1051, "not into Karakoram: " + Position(inside));
+            Assert.DoesNotContain("necesitas nivel", inside);
         }
 
         // ---- fight and loot ----
