@@ -136,8 +136,8 @@ namespace Chronicles.Tests
             Accounts.Write(data.Path, "cazadora", edit: a =>
             {
                 var c = a.characters[0];
-                // The valley's spawn point nearest the refuge (GameWorld.BuildRegion's grid), 60 m from it.
-                Seed(c, new Vector3(441, 0, 94), WorldContent.Valley, 60);
+                // The valley's spawn point nearest the refuge (GameWorld.BuildRegion's grid, as EconomyServer works it out).
+                Seed(c, EconomyServer.NearestSpawn().place, WorldContent.Valley, 60);
                 c.health = 400; c.gold = 0;
                 c.equippedMoves = new[] { (int)MoveId.Physical, (int)Rules.Special(c.starter), (int)MoveId.Cure, -1 };
             });
