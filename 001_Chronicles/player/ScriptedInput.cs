@@ -4,8 +4,10 @@
 //   click TEXT         clicks the button (or other control) with that text or label, or "#N" from list
 //   type TEXT          types TEXT into the field with focus (else the first field), replacing its text
 //   type FIELD = TEXT  the same into the field with that label or text
-//   key NAME [S]       holds a key (w, a, s, d, e, space, shift, escape, 1, ...) for S seconds (0.1)
+//   key NAME [S]       holds a key (w, a, s, d, e, space, shift, escape, 1, ...) for S seconds (0.1);
+//                      NAME+NAME... holds several (shift+w runs) and releases them together
 //   mouse X Y          moves the mouse; mouseclick X Y clicks there (screen pixels from the top left)
+//   scroll X Y N       turns the mouse wheel N notches over X Y (N > 0 away from the user)
 //   wait S             waits S seconds
 //   quit               ends the program
 // Lines starting with # are skipped. click and type wait up to 10 s (and 60 frames) for their control to be on screen.
@@ -77,16 +79,21 @@ namespace PokemonChronicles
                     int equals = rest.IndexOf(" = ", StringComparison.Ordinal);
                     return equals < 0 ? ScriptedScreen.Type(null, rest) != null : ScriptedScreen.Type(rest.Substring(0, equals).Trim(), rest.Substring(equals + 3)) != null;
                 case "key":
-                    string key = words.Length > 0 ? words[0] : "";
-                    if (!Keyboard.current.Press(key)) { Console.WriteLine("unknown key: " + key + " (keys: " + string.Join(", ", Keyboard.current.KeyNames) + ")"); return true; }
+                    string[] keys = (words.Length > 0 ? words[0] : "").Split('+');
+                    string unknown = Array.Find(keys, k => Keyboard.current.Find(k) == null);
+                    if (unknown != null) { Console.WriteLine("unknown key: " + unknown + " (keys: " + string.Join(", ", Keyboard.current.KeyNames) + ")"); return true; }
+                    foreach (string key in keys) Keyboard.current.Press(key);
                     resume = Time.realtimeSinceStartup + Math.Max(0.05f, Number(1, 0.1f));
-                    release = () => Keyboard.current.Release(key);
+                    release = () => { foreach (string key in keys) Keyboard.current.Release(key); };
                     return true;
                 case "mouse":
                     ScriptedScreen.MoveMouse(Number(0, 0), Number(1, 0));
                     return true;
                 case "mouseclick":
                     ScriptedScreen.ClickAt(Number(0, 0), Number(1, 0));
+                    return true;
+                case "scroll":
+                    ScriptedScreen.ScrollAt(Number(0, 0), Number(1, 0), Number(2, 1));
                     return true;
                 case "wait":
                     resume = Time.realtimeSinceStartup + Number(0, 1);

@@ -71,7 +71,6 @@ namespace Unity.Netcode
         }
     }
 
-    public enum NetworkVariableReadPermission { Everyone }
     public enum NetworkVariableWritePermission { Server }
 
     interface INetworkVariable
@@ -86,14 +85,12 @@ namespace Unity.Netcode
     public class NetworkVariable<T> : INetworkVariable
     {
         T value;
-        readonly NetworkVariableReadPermission readPermission;
         readonly NetworkVariableWritePermission writePermission;
         bool INetworkVariable.Dirty { get; set; }
 
-        public NetworkVariable(T value = default, NetworkVariableReadPermission readPerm = NetworkVariableReadPermission.Everyone,
-            NetworkVariableWritePermission writePerm = NetworkVariableWritePermission.Server)
+        public NetworkVariable(T value = default, NetworkVariableWritePermission writePerm = NetworkVariableWritePermission.Server)
         {
-            this.value = value; readPermission = readPerm; writePermission = writePerm;
+            this.value = value; writePermission = writePerm;
         }
 
         public T Value

@@ -273,16 +273,6 @@ namespace UnityEngine
             return c ?? fallback;
         }
 
-        /// <summary>Clicks a slider named so at the spot for value (clamped to its range). Returns it, or null.</summary>
-        public static DrawnControl SetSlider(string name, float value)
-        {
-            var c = Find(name, "Slider");
-            if (c == null) return null;
-            float t = c.Max == c.Min ? 0 : Mathf.Clamp01((value - c.Min) / (c.Max - c.Min));
-            ClickAt(Mathf.Min(c.Rect.x + t * c.Rect.width, c.Rect.x + c.Rect.width - .01f), c.Center.y);
-            return c;
-        }
-
         static Vector2 ToDevice(float x, float y) => new Vector2(x, Screen.height - y);
     }
 

@@ -1,6 +1,6 @@
 // Stand-in for the Unity Input System (UnityEngine.InputSystem: Keyboard, Mouse and their controls),
 // written from how the game reads them. No device exists: the state is set by scripted input
-// (Keyboard.Press/Release, Mouse.MoveTo/Press/Release/Scroll, ScriptedScreen), which takes effect at
+// (Keyboard.Press/Release, Mouse.Press/Release, ScriptedScreen), which takes effect at
 // the start of the next frame, so "this frame" is the frame the change was applied in.
 using System;
 using System.Collections.Generic;
@@ -39,15 +39,14 @@ namespace UnityEngine.InputSystem.Controls
     public class ButtonControl
     {
         bool down;
-        int downFrame = -1, upFrame = -1;
+        int downFrame = -1;
         public bool isPressed => down;
         public bool wasPressedThisFrame => downFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => upFrame == Time.frameCount;
         internal void Set(bool value)
         {
             if (value == down) return;
             down = value;
-            if (value) downFrame = Time.frameCount; else upFrame = Time.frameCount;
+            if (value) downFrame = Time.frameCount;
         }
     }
 
@@ -148,7 +147,7 @@ namespace UnityEngine.InputSystem
 
     /// <summary>
     /// The mouse; position in screen pixels with the origin at the bottom left, as the Input System has it.
-    /// Scripted: MoveTo, Press/Release (0 left, 1 right), Scroll. Buttons also reach the GUI as clicks.
+    /// Scripted: Press/Release (0 left, 1 right); ScriptedScreen moves it and turns the wheel. Buttons also reach the GUI as clicks.
     /// </summary>
     public sealed class Mouse
     {
@@ -160,11 +159,8 @@ namespace UnityEngine.InputSystem
         public ButtonControl leftButton { get; } = new ButtonControl();
         public ButtonControl rightButton { get; } = new ButtonControl();
 
-        public void MoveTo(Vector2 point) => ScriptedInput.Enqueue(() => ApplyMove(point));
         public void Press(int button) => ScriptedInput.Enqueue(() => ApplyButton(button, true));
         public void Release(int button) => ScriptedInput.Enqueue(() => ApplyButton(button, false));
-        /// <summary>Turns the wheel: notches &gt; 0 away from the user; the device reads 120 per notch.</summary>
-        public void Scroll(float notches) => ScriptedInput.Enqueue(() => ApplyScroll(notches));
 
         internal void ApplyMove(Vector2 point)
         {

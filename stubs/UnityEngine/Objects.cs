@@ -224,11 +224,6 @@ namespace UnityEngine
             foreach (var c in components) if (c is T x) list.Add(x);
             foreach (var child in t.children) child.go.Collect(list, includeInactive);
         }
-        public T GetComponentInParent<T>()
-        {
-            for (var p = t; p != null; p = p.parent) { var x = p.go.GetComponent<T>(); if (x != null) return x; }
-            return default;
-        }
 
         /// <summary>The first active object with this name, in creation order.</summary>
         public static GameObject Find(string name)
@@ -256,14 +251,13 @@ namespace UnityEngine
         public string text => System.Text.Encoding.UTF8.GetString(data);
     }
 
-    public sealed class WaitForSeconds { internal readonly float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
     public sealed class WaitForSecondsRealtime { internal readonly float seconds; public WaitForSecondsRealtime(float time) { seconds = time; } }
     public sealed class WaitForEndOfFrame { }
 
     /// <summary>A running routine: a stack of enumerators (a yielded IEnumerator runs nested) and what it waits for.</summary>
     public sealed class Coroutine
     {
-        internal enum Wait { NextFrame, GameTime, RealTime, EndOfFrame, Routine }
+        internal enum Wait { NextFrame, RealTime, EndOfFrame, Routine }
         internal readonly MonoBehaviour owner;
         readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal bool done;
@@ -277,7 +271,6 @@ namespace UnityEngine
         internal bool Ready(bool endOfFrame) => !done && (endOfFrame ? wait == Wait.EndOfFrame : wait switch
         {
             Wait.NextFrame => Time.frameCount > frame,
-            Wait.GameTime => Time.time >= until,
             Wait.RealTime => Time.realtimeSinceStartup >= until,
             Wait.Routine => inner.done,
             _ => false
@@ -296,7 +289,6 @@ namespace UnityEngine
                 switch (y)
                 {
                     case IEnumerator nested: stack.Push(nested); continue;
-                    case WaitForSeconds w: wait = Wait.GameTime; until = Time.time + w.seconds; return;
                     case WaitForSecondsRealtime w: wait = Wait.RealTime; until = Time.realtimeSinceStartup + w.seconds; return;
                     case WaitForEndOfFrame: wait = Wait.EndOfFrame; return;
                     case Coroutine c when !c.done: wait = Wait.Routine; inner = c; return;

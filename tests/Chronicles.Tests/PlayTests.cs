@@ -1,4 +1,4 @@
-// The world's jobs through the player (issue 10, T2): move and the region gates, fight and loot, dungeons with
+// The world's jobs through the player: move (walk and run) and the region gates, fight and loot, dungeons with
 // the refuge and the return when downed. A real server and client each (Harness.cs); results are read from
 // the client's screen and from the accounts the server saved.
 using System;
@@ -75,7 +75,7 @@ namespace Chronicles.Tests
         /// <summary>
         /// W held walks the character north over the server's ticks (a tick of dt 0 moves nothing); at the
         /// Karakoram tunnel the guardian sends a level-20 character back with its notice, while a level-100
-        /// one passes into Karakoram.
+        /// one passes into Karakoram and runs on with Shift.
         /// </summary>
         [Fact]
         public void Move_WalksOverServerTicks_AndTheGateTurnsBackALowLevel()
@@ -120,6 +120,11 @@ namespace Chronicles.Tests
             string inside = Until(client, 20, s => s.Contains("\"KARAKORAM\"") && !s.Contains("GUARDIÁN"), "level 100 not let into Karakoram");
             Assert.True(Position(inside).y > 1051, "not into Karakoram: " + Position(inside));
             Assert.DoesNotContain("necesitas nivel", inside);
+
+            // Shift held with W runs (runSpeed 7 against walkSpeed 4): clearly more ground than the walk's second.
+            client.Send("key shift+w 1");
+            var ran = Position(client.Screen());
+            Assert.True(ran.y - Position(inside).y > 1.4f * (walked.y - 1040) && Mathf.Abs(ran.x - 500) < .5f, $"W for 1 s: {walked}; Shift+W for 1 s: {Position(inside)} to {ran}");
         }
 
         // ---- fight and loot ----

@@ -1,4 +1,4 @@
-// G20 weather, in-process: the test process hosts the one client it may (GameApp.Instance is one per process),
+// The weather, in-process: the test process hosts the one client it may (GameApp.Instance is one per process),
 // the player's own scene on its frame loop, joined through the UI to a server process; the server's weather
 // reply then reaches GameClient.weather. (Storms start 20+ minutes after the server does, so the presentation
 // of an active storm cannot be seen here without faking the server's data.)

@@ -1,4 +1,5 @@
-// Issue 7's world test, in-process: the dedicated server's world as GameWorld.Build(true) makes it.
+// The dedicated server's world as GameWorld.Build(true) makes it, in-process: a terrain for each region, spawn
+// points in every region and dungeon, and terrain heights that agree with GameWorld.Height.
 using System;
 using System.Linq;
 using System.Reflection;
