@@ -24,7 +24,7 @@ namespace Chronicles
         /// Usernames are lowercased for the file name, so "Ana" and "ana" share one account file.
         /// </summary>
         string FileFor(string username) { return Path.Combine(folder, username.ToLowerInvariant() + ".json"); }
-        public static bool ValidUser(string username) { return username != null && Regex.IsMatch(username, "^[a-zA-Z0-9_]{3,24}$"); }
+        public static bool ValidUser(string username) { return username != null && Regex.IsMatch(username, @"^[a-zA-Z0-9_]{3,24}\z"); }
         static byte[] Hash(string password, byte[] salt, int iterations)
         {
             using (var pbkdf2 = new Rfc2898DeriveBytes(password, salt, iterations, HashAlgorithmName.SHA256))

@@ -385,7 +385,7 @@ namespace Chronicles
                 }
             }
             var renderers = visual.GetComponentsInChildren<Renderer>();
-            var b = new Bounds(transform.position, Vector3.zero);
+            var b = renderers.Length > 0 ? renderers[0].bounds : new Bounds(transform.position, Vector3.zero);
             foreach (var r in renderers) b.Encapsulate(r.bounds);
             if (shownSpecies == 383) b = PokemonModelGeometry.PosedBounds(visual);
             float wanted = EnemyVariants.BodyHeight(State.Value);

@@ -274,7 +274,7 @@ namespace Chronicles {
             a.Face(target.transform.position);
             // Room actors are kept inside the room. Anything 2 m past the boundary is snapped back
             // to the center.
-            if(!BossContent.InRoom(a.transform.position,a.encounterZone,-2)) a.Place(BossContent.Center(a.encounterZone));
+            if(!BossContent.InRoom(a.transform.position,a.encounterZone,2)) a.Place(BossContent.Center(a.encounterZone));
         }
         /// <summary>
         /// Tries moves in round-robin order starting at moveCursor. The cursor moves past a move
@@ -1181,9 +1181,10 @@ namespace Chronicles {
         public void Disconnected(ulong id) {
             if(!sessions.TryGetValue(id,out var s))return;
             CancelTrade(s,"Intercambio cancelado: jugador desconectado.");
-            // The character is saved before despawning so the latest state is kept.
-            if(s.actor!=null){Save(s);if(s.actor.IsSpawned)s.actor.NetworkObject.Despawn();}
-            sessions.Remove(id);
+            // The character is saved before despawning so the latest state is kept; a failed save
+            // still despawns it and removes the session.
+            try{if(s.actor!=null)Save(s);}
+            finally{if(s.actor!=null&&s.actor.IsSpawned)s.actor.NetworkObject.Despawn();sessions.Remove(id);}
         }
 
         public void Command(ulong id,ClientCommand c) {
@@ -1371,7 +1372,7 @@ namespace Chronicles {
                     Damage(a,null,Mathf.Max(1,state.maxHp*.02f),true,DamageKind.Periodic);
                     if(a==null||!a.IsSpawned||a.State.Value.Down)continue;
                 }
-                if(a.castTarget!=0)UpdateRevive(a);
+                if(a.castTarget!=0)try{UpdateRevive(a);}catch(Exception e){Debug.LogException(e);if(a.session!=null)Error(a.session,"No se pudo guardar la operación. Consulta el registro del servidor.");}
                 if(a.returnItem!=null)TickReturn(a);
                 if(a.pendingAt>0&&Now>=a.pendingAt)ResolvePending(a);
                 if(a==null||!a.IsSpawned||a.State.Value.Down)continue;

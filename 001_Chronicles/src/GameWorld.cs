@@ -110,7 +110,8 @@ namespace Chronicles
             // Dedicated servers get no visuals, so this returns null, and callers must still build
             // their colliders before checking for null.
             if (dedicated) return null;
-            var renderer = root.GetComponent<DungeonPrefabRenderer>() ?? root.gameObject.AddComponent<DungeonPrefabRenderer>();
+            var renderer = root.GetComponent<DungeonPrefabRenderer>();
+            if (renderer == null) renderer = root.gameObject.AddComponent<DungeonPrefabRenderer>();
             renderer.region = region;
             return renderer;
         }

@@ -62,8 +62,9 @@ namespace Chronicles
         }
         void LateUpdate() {
             var app = GameApp.Instance; var player = app?.client?.Player;
-            // With no local player, everything is hidden, but the object is kept.
-            if (player == null) { particles.SetParticles(motes, 0); ring.enabled = false; return; }
+            // With no local player, an aura is hidden but kept; a tornado ends, as when the player
+            // leaves its zone.
+            if (player == null) { if (tornado) { Destroy(gameObject); return; } particles.SetParticles(motes, 0); ring.enabled = false; return; }
             bool show; Vector3 center = transform.position; float height = 2.2f, radius = .8f, intensity = 1f;
             if (tornado) {
                 // The tornado ends early if its caster dies, disappears or leaves the zone.

@@ -338,9 +338,9 @@ namespace Chronicles
             foreach (var renderer in root.GetComponentsInChildren<SkinnedMeshRenderer>())
             {
                 var mesh = new Mesh();
-                // Bakes the current animated pose. The vertices are in renderer-local space, so
-                // TransformPoint converts them to world space.
-                renderer.BakeMesh(mesh, true);
+                // Bakes the current animated pose without scale. The vertices are in renderer-local
+                // space, so TransformPoint converts them to world space and applies the scale once.
+                renderer.BakeMesh(mesh, false);
                 foreach (var vertex in mesh.vertices)
                 {
                     var point = renderer.transform.TransformPoint(vertex);

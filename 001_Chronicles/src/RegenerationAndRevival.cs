@@ -18,7 +18,9 @@ public static class Regeneration{
   if(state.Down)return;
   // Recomenzar el primer tick evita que un estado cercano a expirar cause una ráfaga enorme.
   if(state.revitaliaUntil<=now||nextTick<=0)nextTick=now+Interval;
-  state.revitaliaUntil=now+Duration;
+  // Base regeneration heals 5 percent; a stronger running power keeps its percent and its end.
+  state.revitaliaPercent=state.revitaliaUntil>now?Math.Max(state.revitaliaPercent,.05f):.05f;
+  state.revitaliaUntil=Math.Max(state.revitaliaUntil,now+Duration);
  }
  public static float Advance(ref ActorState state,ref double nextTick,double now){
   // Falling clears the effect so it cannot heal after revival.

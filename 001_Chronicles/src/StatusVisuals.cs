@@ -8,7 +8,7 @@ namespace Chronicles
     /// </summary>
     public class StatusVisuals : MonoBehaviour
     {
-        GameActor actor; GameObject ice, sleep, recall; Transform[] frost; LineRenderer iceEdges, returnRing; Material iceMaterial, sleepMaterial;
+        GameActor actor; GameObject ice, sleep, recall; Transform[] frost; LineRenderer iceEdges, returnRing; Material iceMaterial, sleepMaterial; Mesh iceMesh;
         void Start()
         {
             actor = GetComponent<GameActor>();
@@ -17,7 +17,7 @@ namespace Chronicles
             // indices per side give a wall quad plus a roof triangle, so 6·9 = 54.
             Vector3[] vertices = new Vector3[13]; int[] triangles = new int[54];
             for (int i = 0; i < 6; i++) { float angle = i * Mathf.PI / 3; vertices[i] = new Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle)); vertices[i + 6] = new Vector3(Mathf.Cos(angle), .8f, Mathf.Sin(angle)); int nextIndex = (i + 1) % 6, triangle = i * 9; triangles[triangle] = i; triangles[triangle + 1] = i + 6; triangles[triangle + 2] = nextIndex; triangles[triangle + 3] = nextIndex; triangles[triangle + 4] = i + 6; triangles[triangle + 5] = nextIndex + 6; triangles[triangle + 6] = i + 6; triangles[triangle + 7] = 12; triangles[triangle + 8] = nextIndex + 6; }
-            vertices[12] = Vector3.up * 1.2f; Mesh mesh = new Mesh { name = "Cristal de hielo" }; mesh.vertices = vertices; mesh.triangles = triangles; mesh.RecalculateNormals(); ice.AddComponent<MeshFilter>().sharedMesh = mesh; MeshRenderer iceRenderer = ice.AddComponent<MeshRenderer>(); iceMaterial = new Material(GameApp.Instance.catalog.effectMaterial); iceMaterial.color = new Color(.3f, .8f, 1, .3f); iceRenderer.sharedMaterial = iceMaterial;
+            vertices[12] = Vector3.up * 1.2f; Mesh mesh = iceMesh = new Mesh { name = "Cristal de hielo" }; mesh.vertices = vertices; mesh.triangles = triangles; mesh.RecalculateNormals(); ice.AddComponent<MeshFilter>().sharedMesh = mesh; MeshRenderer iceRenderer = ice.AddComponent<MeshRenderer>(); iceMaterial = new Material(GameApp.Instance.catalog.effectMaterial); iceMaterial.color = new Color(.3f, .8f, 1, .3f); iceRenderer.sharedMaterial = iceMaterial;
             // 25 points: each side traces base→top→apex→top, 4·6 = 24, then returns to vertex 0 to
             // close the outline.
             iceEdges = BossBattleEffects.Line(ice.transform, "Aristas de hielo", new Color(.6f, .92f, 1, .9f), .035f, 25); iceEdges.useWorldSpace = false; int edge = 0; for (int i = 0; i < 6; i++) { iceEdges.SetPosition(edge++, vertices[i]); iceEdges.SetPosition(edge++, vertices[i + 6]); iceEdges.SetPosition(edge++, vertices[12]); iceEdges.SetPosition(edge++, vertices[i + 6]); } iceEdges.SetPosition(24, vertices[0]);
@@ -56,6 +56,6 @@ namespace Chronicles
         /// <summary>
         /// Materials were instanced in Start, so they are destroyed here with the component.
         /// </summary>
-        void OnDestroy() { if (iceMaterial != null) Destroy(iceMaterial); if (sleepMaterial != null) Destroy(sleepMaterial); }
+        void OnDestroy() { if (iceMaterial != null) Destroy(iceMaterial); if (sleepMaterial != null) Destroy(sleepMaterial); if (iceMesh != null) Destroy(iceMesh); }
     }
 }

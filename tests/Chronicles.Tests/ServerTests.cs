@@ -79,6 +79,11 @@ namespace Chronicles.Tests
             client.Enter("ana");
             for (int i = 0; i < 40 && status.playersInWorld == 0; i++) { Thread.Sleep(250); status = Json<PublicServerStatus>(server.Http().body); }
             Assert.Equal((1, 1), (status.playersOnline, status.playersInWorld));
+            // The player leaves while the account can't be saved (a folder stands where its temp file goes): it still leaves.
+            Directory.CreateDirectory(Path.Combine(server.DataDir, "accounts", "ana.json.tmp"));
+            client.Dispose();
+            for (int i = 0; i < 40 && status.playersOnline > 0; i++) { Thread.Sleep(250); status = Json<PublicServerStatus>(server.Http().body); }
+            Assert.Equal((0, 0), (status.playersOnline, status.playersInWorld));
         }
 
         [Fact]
@@ -190,6 +195,7 @@ namespace Chronicles.Tests
                 Assert.Equal(0, server.Shutdown());
             }
             Assert.Equal("carla_9", Accounts.Read(dir.Path, "carla_9").username);
+            Assert.Throws<InvalidOperationException>(() => new AccountStore(Path.Combine(dir.Path, "accounts")).Authenticate("carla_9\n", "clave-segura", true));
             using (var server = ServerRun.Start(dir.Path))
             using (var client = ClientRun.Start(server))
             {
