@@ -19,7 +19,7 @@ namespace ChroniclesLauncher
             // Image.FromStream needs its stream open for the image's lifetime, so copying into a
             // new Bitmap lets the stream close here. A missing resource leaves art null.
             using (System.IO.Stream stream = typeof(LauncherHero).Assembly.GetManifestResourceStream("LauncherHero.png"))
-                if (stream != null) art = new Bitmap(Image.FromStream(stream));
+                if (stream != null) using (Image image = Image.FromStream(stream)) art = new Bitmap(image);
         }
 
         protected override void OnPaint(PaintEventArgs e)

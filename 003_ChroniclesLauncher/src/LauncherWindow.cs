@@ -82,6 +82,6 @@ sealed class LauncherWindow : Form
         }
         catch (OperationCanceledException) { status.Text = "Actualización cancelada. La versión instalada se conserva y la descarga podrá reanudarse."; }
         catch (Exception exception) { status.Text = "No se ha podido actualizar: " + exception.Message; }
-        finally { working = false; retry.Enabled = true; play.Enabled = System.IO.File.Exists(System.IO.Path.Combine(core!.ClientDirectory, "PokemonChronicles.exe")); cancel.Text = "Cerrar"; }
+        finally { working = false; retry.Enabled = true; play.Enabled = core != null && System.IO.File.Exists(System.IO.Path.Combine(core.ClientDirectory, "PokemonChronicles.exe")); cancel.Text = "Cerrar"; }
     }
 }

@@ -60,9 +60,10 @@ public sealed class UpdateCore {
  }
  cancellation.ThrowIfCancellationRequested();
  // A bad download is deleted so the next attempt starts fresh instead of resuming corrupt bytes.
- progress("Verificando la descarga",100);if(new FileInfo(archive).Length!=manifest.bytes||await Task.Run(()=>Hash(archive),cancellation)!=manifest.sha256){File.Delete(archive);throw new IOException("La descarga está incompleta o dañada. Vuelve a intentarlo.");}string stageName="stage-"+Guid.NewGuid().ToString("N");stage=Inside(updates,stageName);Directory.CreateDirectory(stage);await Task.Run(()=>Extract(archive,stage,manifest,cancellation),cancellation);PreserveLocalData(stage);AtomicText(Inside(stage,".installed.json"),json.Serialize(manifest));
- // Checked again because extraction can take long enough for the game to be started.
- if(GameRunning())throw new IOException("El juego se ha abierto; ciérralo antes de instalar.");cancellation.ThrowIfCancellationRequested();
+ progress("Verificando la descarga",100);if(new FileInfo(archive).Length!=manifest.bytes||await Task.Run(()=>Hash(archive),cancellation)!=manifest.sha256){File.Delete(archive);throw new IOException("La descarga está incompleta o dañada. Vuelve a intentarlo.");}string stageName="stage-"+Guid.NewGuid().ToString("N");stage=Inside(updates,stageName);Directory.CreateDirectory(stage);try{await Task.Run(()=>Extract(archive,stage,manifest,cancellation),cancellation);PreserveLocalData(stage);AtomicText(Inside(stage,".installed.json"),json.Serialize(manifest));
+ // Checked again because extraction can take long enough for the game to be started. A stage
+ // that is not installed is removed.
+ if(GameRunning())throw new IOException("El juego se ha abierto; ciérralo antes de instalar.");cancellation.ThrowIfCancellationRequested();}catch{Directory.Delete(stage,true);throw;}
  // The marker is written before any folder moves so that Recover can undo a half-finished swap on
  // the next start.
  progress("Instalando la actualización",100);string backupName="previous-"+Guid.NewGuid().ToString("N"),backup=Inside(updates,backupName);var transaction=new InstallTransaction{stage=stageName,backup=backupName,version=manifest.version};string transactionPath=Inside(updates,"transaction.json");AtomicText(transactionPath,json.Serialize(transaction));
@@ -73,8 +74,8 @@ public sealed class UpdateCore {
   Directory.Move(stage,client);File.Delete(transactionPath);
  }catch{Recover();throw;}
  // The archive is kept until the swap succeeds so that a failed install can retry without
- // downloading again.
- File.Delete(archive);
+ // downloading again; the previous client is no longer needed then either.
+ File.Delete(archive);if(Directory.Exists(backup))Directory.Delete(backup,true);
  progress("Actualización instalada",100);
 }
  /// <summary>

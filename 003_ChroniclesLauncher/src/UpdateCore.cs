@@ -24,7 +24,7 @@ namespace ChroniclesLauncher
                 // manifest never get packed into the archive being built. The trailing separator
                 // stops a sibling such as "Client2" from matching "Client".
                 if (pub.StartsWith(client.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar,
-                        StringComparison.OrdinalIgnoreCase) || pub.Equals(client, StringComparison.OrdinalIgnoreCase))
+                        StringComparison.OrdinalIgnoreCase) || pub.TrimEnd(Path.DirectorySeparatorChar).Equals(client.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
                     throw new IOException("La carpeta pública debe estar fuera del cliente.");
                 int version = int.Parse(args[3]), protocol = int.Parse(args[4]);
                 if (version <= 0 || protocol <= 0)

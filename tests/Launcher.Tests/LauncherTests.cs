@@ -57,6 +57,26 @@ public sealed class LauncherTests : IDisposable
                     Assert.False(window.Controls.OfType<Button>().Single(b => b.Text.StartsWith("ENTRAR")).Enabled);
                     window.Close();
                 }
+                // An unreadable leftover install record stops the start; Retry then reports the failure in the window.
+                string record = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".updates", "transaction.json");
+                File.WriteAllText(record, "{}");
+                try
+                {
+                    using (LauncherWindow window = new LauncherWindow())
+                    {
+                        window.Show();
+                        Application.DoEvents();
+                        Assert.Contains(window.Controls.OfType<Label>(), l => l.Text == "Registro de instalación inválido.");
+                        window.Controls.OfType<Button>().Single(b => b.Text == "Comprobar versión").PerformClick();
+                        Application.DoEvents();
+                        Assert.Contains(window.Controls.OfType<Label>(), l => l.Text.StartsWith("No se ha podido actualizar"));
+                        Assert.False(window.Controls.OfType<Button>().Single(b => b.Text.StartsWith("ENTRAR")).Enabled);
+                        // The check ran to its end: Cancel reads Close again.
+                        Assert.Contains(window.Controls.OfType<Button>(), b => b.Text == "Cerrar");
+                        window.Close();
+                    }
+                }
+                finally { File.Delete(record); }
             }
             finally { Environment.SetEnvironmentVariable("CHRONICLES_UPDATE_SERVER", null); }
         }
@@ -105,6 +125,8 @@ public sealed class LauncherTests : IDisposable
             Assert.Equal(2, core.InstalledVersion());
             Assert.Equal("new fixture client", File.ReadAllText(Path.Combine(core.ClientDirectory, "PokemonChronicles.exe")));
             Assert.Equal("keep local data", File.ReadAllText(Path.Combine(core.ClientDirectory, "ServerData", "preserved.txt")));
+            // Neither the previous client nor the stage is left behind.
+            Assert.Empty(Directory.GetDirectories(Path.Combine(dir, "root", ".updates")));
         }
     }
 
