@@ -196,7 +196,7 @@ namespace Chronicles.Tests
         }
     }
 
-    /// <summary>A client driven by scripted input (001_Chronicles/player/ScriptedInput.cs).</summary>
+    /// <summary>A client driven by scripted input (Chronicles/player/ScriptedInput.cs).</summary>
     public sealed class ClientRun : PlayerProcess
     {
         int marks;
