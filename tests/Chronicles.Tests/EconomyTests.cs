@@ -29,7 +29,7 @@ namespace Chronicles.Tests
 
         /// <summary>
         /// The valley's spawn point nearest its refuge and its species, found the way the world builder lays
-        /// them out (GameWorld.2.cs: a 70-unit grid jittered by System.Random(4409 + region), 60 m from the refuge).
+        /// them out (GameWorld.Build.cs: a 70-unit grid jittered by System.Random(4409 + region), 60 m from the refuge).
         /// </summary>
         public static (Vector3 place, int species) NearestSpawn()
         {
