@@ -141,10 +141,10 @@ namespace Chronicles
             effect=data;spell=LegendaryContent.Get((MoveId)data.move);born=Time.time;
             // A warning lasts exactly until its cast deadline, with a floor of 0.05 s so that p =
             // age/duration never divides by zero.
-            duration=data.kind==EffectEvent.LegendaryWarning?Mathf.Max(.05f,(float)(data.until-Rules.Now)):data.kind==EffectEvent.DimensionField?2f:data.kind==EffectEvent.ApexChange?4f:1.8f;
+            duration=data.kind==EffectEvent.LegendaryWarning?Mathf.Max(.05f,(float)(data.until-Rules.Now)):data.kind==EffectEvent.ApexChange?2f:data.kind==EffectEvent.DimensionField?4f:1.8f;
             // For dimension fields without a spell, amount 1..6 picks one of six colours. Values
             // outside that range are clamped to the first or the last.
-            color=spell!=null?spell.color:(data.kind==EffectEvent.DimensionField?new Color[]{new Color(1,.3f,.05f),new Color(.3f,.8f,1),new Color(.1f,.45f,1),new Color(1,.85f,.1f),new Color(.8f,.6f,.25f),new Color(.7f,.25f,1)}[Mathf.Clamp(data.amount-1,0,5)]:new Color(.75f,.15f,1));
+            color=spell!=null?spell.color:(data.kind==EffectEvent.ApexChange?new Color[]{new Color(1,.3f,.05f),new Color(.3f,.8f,1),new Color(.1f,.45f,1),new Color(1,.85f,.1f),new Color(.8f,.6f,.25f),new Color(.7f,.25f,1)}[Mathf.Clamp(data.amount-1,0,5)]:new Color(.75f,.15f,1));
             // The direction is flattened onto the ground plane. A near-zero vector falls back to
             // forward so Normalize and the cross product stay defined. side is the horizontal
             // perpendicular used for widths.
@@ -158,7 +158,7 @@ namespace Chronicles
             if(data.kind==EffectEvent.DimensionField||data.kind==EffectEvent.ApexChange)
             {
                 // 97 points matches the j<97 loop in Update, where j*PI/48 runs from 0 to 2π.
-                for(int i=0;i<5;i++)Line(data.kind==EffectEvent.ApexChange?"Brecha dimensional":"Cambio de tipo",97,.13f+i*.05f);
+                for(int i=0;i<5;i++)Line(data.kind==EffectEvent.DimensionField?"Brecha dimensional":"Cambio de tipo",97,.13f+i*.05f);
                 return;
             }
             // Large-radius spells and Thunder get the particle glow. Large-radius spells then skip
@@ -285,7 +285,7 @@ namespace Chronicles
                 for(int ring=0;ring<lines.Count;ring++)for(int j=0;j<97;j++)
                 {
                     float a=j*Mathf.PI/48+age*(ring%2==0?2:-2),w=Mathf.Sin(p*Mathf.PI);
-                    Vector3 point=effect.kind==EffectEvent.ApexChange?new Vector3(Mathf.Cos(a)*(3+ring*.2f)*w,5+Mathf.Sin(a)*(6+ring*.3f),Mathf.Sin(a*3+age*4)*.25f):new Vector3(Mathf.Cos(a)*(4+ring*.5f)*w,1+ring*1.5f+Mathf.Sin(a*3+age*3),Mathf.Sin(a)*(4+ring*.5f)*w);
+                    Vector3 point=effect.kind==EffectEvent.DimensionField?new Vector3(Mathf.Cos(a)*(3+ring*.2f)*w,5+Mathf.Sin(a)*(6+ring*.3f),Mathf.Sin(a*3+age*4)*.25f):new Vector3(Mathf.Cos(a)*(4+ring*.5f)*w,1+ring*1.5f+Mathf.Sin(a*3+age*3),Mathf.Sin(a)*(4+ring*.5f)*w);
                     lines[ring].SetPosition(j,effect.to+point);
                 }
                 return;

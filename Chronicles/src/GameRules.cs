@@ -124,7 +124,7 @@ namespace Chronicles {
   [Serializable] public class ServerReply { public double serverTime; public string op, message; public CharacterData[] characters; public CharacterData character; public ulong actor; public int merchant; public int maxCharacters=6; public AlchemyQuote alchemy; public VaultData vault; public TradeView trade; public WeatherState[] weather; public StatusRuleInfo statusRules;
   }
   [Serializable] public class EffectEvent { public int kind, move, amount, zone; public bool critical; public float scale; public Vector3 from, to; public ulong source, target; public double until;
-    public const int LegendaryWarning = (int)EffectKind.Telegraph, BossImpact = (int)EffectKind.Impact, DimensionField = (int)EffectKind.ArceusType, ApexChange = (int)EffectKind.DimensionalArena; }
+    public const int LegendaryWarning = (int)EffectKind.Telegraph, BossImpact = (int)EffectKind.Impact, ApexChange = (int)EffectKind.ArceusType, DimensionField = (int)EffectKind.DimensionalArena; }
   public struct ActorState : Unity.Netcode.INetworkSerializable, IEquatable<ActorState> {
     public Vector3 position, attackPoint; public float yaw, hp, maxHp, energy, maxEnergy; public double poisonUntil, confuseUntil, downUntil, castUntil, defeatedAt, spawnedAt, revitaliaUntil; public CombatStatuses statuses; public double returnUntil, attackUntil,speedBuffUntil,megaUntil, formUntil,dimensionUntil;
     public int species, level, zone, flags, animation, actionSequence, rank, bossPhase, castingMove,form,speedBuffTier; public float revitaliaPercent; public FixedString64Bytes label;
