@@ -194,7 +194,7 @@ public static class EnemyMoves
         return new[] { "Hipnosis","Bola Sombra","Oleada Sombría","Puño Sombra","Onda Marchita","Telaraña","Rayo Hielo","Lluvia de Carámbanos","Ventisca","Terremoto","Erupción","Mordisco","Aliento de Dragón","Ondas Psíquicas","Rayo Psíquico","Explosión Psíquica","Puño Meteoro","Grito de Guerra","Cornada","Pulso Umbrío" }[(int)m - 18];
     }
 
-    public static bool Physical(MoveId m) => PartySkills.Get(m)?.physical == true || LegendaryContent.Get(m)?.physical == true || m is MoveId.None or MoveId.Bite or MoveId.ShadowPunch or MoveId.MeteorPunch or MoveId.HornStrike or MoveId.Earthquake;
+    public static bool Physical(MoveId m) => PartySkills.Get(m)?.physical == true || LegendaryContent.Get(m)?.physical == true || m is MoveId.Physical or MoveId.Bite or MoveId.ShadowPunch or MoveId.MeteorPunch or MoveId.HornStrike or MoveId.Earthquake;
 
     public static float Radius(ActorState s, MoveId m)
     {

@@ -98,7 +98,7 @@ namespace Chronicles
 				duration = 2f;
 				// 65 points at a step of PI/32 close a full circle, because point 64 lands on
 				// angle 2π.
-				line = Line(effect.kind == 10 ? (effect.move == (int)MoveId.WideGuard ? new Color(.3f, 1, .5f) : new Color(.75f, 1, 1)) : effect.kind == 4 ? new Color(.6f, 1, 1) : new Color(1, .8f, .3f), .11f, 65);
+				line = Line(effect.kind == 10 ? (effect.move == (int)MoveId.Coraza ? new Color(.3f, 1, .5f) : new Color(.75f, 1, 1)) : effect.kind == 4 ? new Color(.6f, 1, 1) : new Color(1, .8f, .3f), .11f, 65);
 			}
 			else if ((MoveId)effect.move == MoveId.RockRain)
 			{
@@ -119,7 +119,7 @@ namespace Chronicles
 				for (int index = 0; index < pieces.Length; index++) pieces[index] = Piece(move == MoveId.LeafStorm ? PrimitiveType.Cube : PrimitiveType.Sphere,
 					move == MoveId.LeafStorm ? new Vector3(.16f, .04f, .55f) : new Vector3(.25f, .55f, .25f), color);
 			}
-			else if (effect.move == (int)MoveId.Ember)
+			else if (effect.move == (int)MoveId.Physical)
 			{
 				duration = .35f;
 				line = Line(new Color(1, .92f, .77f), .11f, 3);
@@ -193,7 +193,7 @@ namespace Chronicles
 				for (int point = 0; point < 65; point++) { float angle = point * Mathf.PI / 32; line.SetPosition(point, effect.to + new Vector3(Mathf.Sin(angle) * radius, -.75f, Mathf.Cos(angle) * radius)); }
 				for (int index = 0; index < pieces.Length; index++) { float angle = index * Mathf.PI * 2 / pieces.Length + age * 2; pieces[index].position = effect.to + new Vector3(Mathf.Cos(angle) * radius, Mathf.Sin(index + age * 5) * .4f - .2f, Mathf.Sin(angle) * radius); pieces[index].Rotate(new Vector3(60, 240, 30) * Time.deltaTime); }
 			}
-			else if (effect.move == (int)MoveId.Ember)
+			else if (effect.move == (int)MoveId.Physical)
 			{
 				line.SetPosition(0, effect.to + new Vector3(-.7f, .5f, 0)); line.SetPosition(1, effect.to); line.SetPosition(2, effect.to + new Vector3(.7f, -.4f, 0));
 			}

@@ -12,28 +12,28 @@ namespace Chronicles
         public static bool Species(int id) { return id >= 280 && id <= 282; }
         /// <summary>
         /// This relies on the twelve spells sitting next to each other in MoveId, element by
-        /// element and then grade by grade, starting at FireLock and ending at IceHold.
+        /// element and then grade by grade, starting at Pyro and ending at IcePlusPlus.
         /// </summary>
-        public static bool IsMagic(MoveId m) { return m >= MoveId.FireLock && m <= MoveId.IceHold; }
+        public static bool IsMagic(MoveId m) { return m >= MoveId.Pyro && m <= MoveId.IcePlusPlus; }
         /// <summary>
-        /// The offset from FireLock, divided by three, gives the element: 0 Piro, 1 Aqua, 2
+        /// The offset from Pyro, divided by three, gives the element: 0 Piro, 1 Aqua, 2
         /// Electro, 3 Hielo. For a move outside the range this gives an index that can break the
         /// lookups below.
         /// </summary>
-        public static int Element(MoveId m) { return ((int)m - (int)MoveId.FireLock) / 3; }
+        public static int Element(MoveId m) { return ((int)m - (int)MoveId.Pyro) / 3; }
         /// <summary>
         /// The offset modulo three gives the grade, from 0 to 2. For example, offset 7 gives
         /// element 2 and grade 1, which is Electro+.
         /// </summary>
-        public static int Grade(MoveId m) { return ((int)m - (int)MoveId.FireLock) % 3; }
+        public static int Grade(MoveId m) { return ((int)m - (int)MoveId.Pyro) % 3; }
         public static string Name(MoveId m) {
             string[] e = { "Piro", "Aqua", "Electro", "Hielo" }, g = { "", "+", "++" };
             return e[Element(m)] + g[Grade(m)];
         }
         public static int LearnLevel(MoveId m) {
-            // The table is indexed by offset from FireLock, so its order has to match MoveId. Any
+            // The table is indexed by offset from Pyro, so its order has to match MoveId. Any
             // other move returns int.MaxValue, so it can never be learned by level.
-            if (IsMagic(m)) return new[] { 5,20,36, 5,24,40, 10,32,48, 8,28,44 }[(int)m - (int)MoveId.FireLock];
+            if (IsMagic(m)) return new[] { 5,20,36, 5,24,40, 10,32,48, 8,28,44 }[(int)m - (int)MoveId.Pyro];
             return m == MoveId.Revitalia ? 16 : m == MoveId.Cure ? 12 : m == MoveId.Lazarus ? 18 : int.MaxValue;
         }
         /// <summary>

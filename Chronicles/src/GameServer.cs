@@ -1779,7 +1779,7 @@ namespace Chronicles {
                 if(!ConsumableContent.CanApplySpeed(s,item.kind,Now)) { Error(a.session,"El pergamino premium sigue activo; conservas el pergamino normal.");return; }
                 s.speedBuffTier=ConsumableContent.SpeedTier(item.kind);s.speedBuffUntil=Now+1800;moveConsumable=true;
             }
-            if(item.kind == ItemKind.Elixir && s.hp < s.maxHp) { s.hp=Mathf.Min(s.maxHp,s.hp+s.maxHp*.45f);moveConsumable=true;}
+            if(item.kind == ItemKind.Potion && s.hp < s.maxHp) { s.hp=Mathf.Min(s.maxHp,s.hp+s.maxHp*.45f);moveConsumable=true;}
             if(item.kind == ItemKind.Antidote && s.poisonUntil>Now) { s.poisonUntil=0;moveConsumable=true;}
             if(item.kind == ItemKind.Clarity && s.confuseUntil>Now) { s.confuseUntil=0;moveConsumable=true;}
             if(item.kind == ItemKind.Awakening && s.statuses.sleep>Now) { s.statuses.sleep=0;moveConsumable=true;}

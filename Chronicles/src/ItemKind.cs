@@ -29,7 +29,6 @@ namespace Chronicles
         Gardevoirite,
         Banettite,
         Beedrillite,
-        DoorToTomorrow,
-        Elixir = Potion
+        DoorToTomorrow
     }
 }

@@ -31,7 +31,6 @@ namespace Chronicles
         FirePunch, FlareBlitz, DragonDance, CurePlus, Taunt, ArmorBreak,
         AttackBreak, MagicBreak, BreakAll, DreamEater, Harden, TwinNeedle,
         Stealth, Slash, MultiSlash, InfernalSting, ToxicGas, AutoLazarus,
-        RevitaliaPlusPlus, SolarBeam,
-        None = Physical, FireLock = Pyro, IceHold = IcePlusPlus, WideGuard = Coraza, Ember = Physical, QuicksandBurrow = Sleep
+        RevitaliaPlusPlus, SolarBeam
     }
 }
