@@ -24,9 +24,9 @@ namespace Chronicles {
         /// damage would be refused anyway. The duration is 12 s times the upgrade scale.
         /// </summary>
         private void TryBurn(GameActor target,MoveId move,float scale=1) {
-            if(target==null||!target.IsSpawned||target.State.Value.Down||RevivalProtection.Active(target.State.Value,Now)||target.returning||target.State.Value.dimensionUntil>Now||!FireAndDispel.IsFire(move)||UnityEngine.Random.value>=.2f)return;
+            if(target==null||!target.IsSpawned||target.State.Value.Down||RevivalProtection.Active(target.State.Value,Now)||target.returning||target.State.Value.dimensionUntil>Now||!FireAndDispel.IsFire(move)||UnityEngine.Random.value>=FireAndDispel.BurnChance)return;
             var state=target.State.Value;
-            state.statuses.Apply(CombatStatus.Burn,Now,12*scale,0);
+            state.statuses.Apply(CombatStatus.Burn,Now,FireAndDispel.BurnDuration*scale,0);
             target.State.Value=state;
         }
         private void TickBurn(GameActor actor) {
@@ -36,7 +36,7 @@ namespace Chronicles {
             // call, so a long stall cannot chain unbounded damage in one frame. It stops once
             // burnTick passes the burn end.
             while(state.statuses.burn>0&&state.statuses.burnTick>0&&state.statuses.burnTick<=state.statuses.burn&&Now>=state.statuses.burnTick&&executed++<6) {
-                state.statuses.burnTick+=2;
+                state.statuses.burnTick+=FireAndDispel.BurnInterval;
                 // The advanced tick is written back before Damage runs, because Damage reads and
                 // rewrites State.Value. Without this, Damage would overwrite the new tick and the
                 // loop would fire the same tick again.
@@ -55,7 +55,7 @@ namespace Chronicles {
         private void ResolveDispel(GameActor source) {
             var point=source.pendingPoint;
             foreach(var actor in app.actors.Values.ToArray()) {
-                if(!Opponents(source,actor)||Vector3.Distance(actor.transform.position,point)>6*SkillUpgrades.Scale(source.character,MoveId.Dispel)||!Sight(source,actor))continue;
+                if(!Opponents(source,actor)||Vector3.Distance(actor.transform.position,point)>FireAndDispel.DispelRadius*SkillUpgrades.Scale(source.character,MoveId.Dispel)||!Sight(source,actor))continue;
                 var state=actor.State.Value;
                 if(!FireAndDispel.Dispel(ref state))continue;
                 // Resets the regeneration tick because the dispel removes the revitalia effect
@@ -163,7 +163,7 @@ namespace Chronicles {
                 // Transforming bosses switch to form 1 once at 50% health. For 2 s the boss plays
                 // the form animation, and its pending attack is dropped.
                 if(encounter.lowestHealth<=.5f&&encounter.boss.State.Value.form==0&&EnemyForms.TransformingBoss(encounter.boss.State.Value.species)) {
-                    var boss=encounter.boss;var state=boss.State.Value;state.form=1;state.formUntil=Now+2;state.attackUntil=0;state.animation=(int)ActorAnimation.Form;boss.Recalculate(ref state);boss.pendingAt=0;boss.animationUntil=state.formUntil;boss.nextAttack=state.formUntil;boss.State.Value=state;
+                    var boss=encounter.boss;var state=boss.State.Value;state.form=EnemyFormStyle.Transformed;state.formUntil=Now+2;state.attackUntil=0;state.animation=(int)ActorAnimation.Form;boss.Recalculate(ref state);boss.pendingAt=0;boss.animationUntil=state.formUntil;boss.nextAttack=state.formUntil;boss.State.Value=state;
                     app.Effect(new EffectEvent{kind=(int)EffectKind.Evolve,source=boss.NetworkObjectId,target=boss.NetworkObjectId,@from=boss.transform.position,to=boss.transform.position,zone=zone,scale=3});
                 }
                 // Up to 4 waves, one per threshold in PhaseThresholds. They come at least 2 s
@@ -171,7 +171,7 @@ namespace Chronicles {
                 if(encounter.phase<4&&encounter.lowestHealth<=BossContent.PhaseThresholds[encounter.phase]&&Now>=encounter.nextWave) {
                     SpawnWave(zone,encounter.phase);
                     encounter.phase++;encounter.nextWave=Now+2;
-                    var boss=encounter.boss.State.Value;boss.bossPhase=encounter.phase;encounter.boss.State.Value=boss;
+                    var bossState=encounter.boss.State.Value;bossState.bossPhase=encounter.phase;encounter.boss.State.Value=bossState;
                 }
             }
         }
@@ -223,7 +223,7 @@ namespace Chronicles {
                 var add=NewActor(mega,level,zone,p,"Mega "+Rules.Name(mega),summon:true,rank:3);
                 // Health is set to float.MaxValue before Recalculate after the form change, the
                 // same pattern NewActor uses for a fresh actor.
-                var state=add.State.Value;state.form=1;state.hp=float.MaxValue;add.Recalculate(ref state);add.State.Value=state;
+                var state=add.State.Value;state.form=EnemyFormStyle.Transformed;state.hp=float.MaxValue;add.Recalculate(ref state);add.State.Value=state;
                 add.encounterZone=zone;add.nextAttack=Now+2;add.patrolAt=Now+60;encounter.adds.Add(add);
                 app.Effect(new EffectEvent{kind=(int)EffectKind.Evolve,source=add.NetworkObjectId,target=add.NetworkObjectId,from=p,to=p,zone=zone,scale=2});
             }
@@ -284,7 +284,7 @@ namespace Chronicles {
         void ChooseEnemyAttack(GameActor a,GameActor target) {
             if(a.pendingAt>0||Now<a.nextAttack||a.State.Value.statuses.sleep>Now)return;
             var state=a.State.Value;var distance=a.CombatDistance(target);
-            var attacks=state.species==493?LegendaryContent.FormMoves(state.form):BossContent.Moves(state.species);
+            var attacks=state.species==Rules.ArceusId?LegendaryContent.FormMoves(state.form):BossContent.Moves(state.species);
             for(int step=0;step<attacks.Length;step++) {
                 var index=(a.moveCursor+step)%attacks.Length;
                 var move=attacks[index];
@@ -304,10 +304,10 @@ namespace Chronicles {
         /// </summary>
         void UseMegaStone(GameActor actor,ItemData stone) {
             var error=MegaContent.Unavailable(actor.character,stone.kind,Now);
-            if(error!=null){Error(actor.session,error);return;}
+            if(error!=null){Notify(actor.session,error);return;}
             var oldState=actor.State.Value;var oldReady=actor.character.megaReadyAt;var oldItemAt=actor.session.itemAt;
-            var state=oldState;state.form=MegaContent.Form(stone.kind);state.megaUntil=Now+1800;actor.State.Value=state;
-            actor.character.megaReadyAt=Now+3600;actor.session.itemAt=Now+2;
+            var state=oldState;state.form=MegaContent.Form(stone.kind);state.megaUntil=Now+MegaContent.Duration;actor.State.Value=state;
+            actor.character.megaReadyAt=Now+MegaContent.Cooldown;actor.session.itemAt=Now+ConsumableContent.ItemCooldown;
             try{Save(actor.session);}catch{actor.State.Value=oldState;actor.character.megaReadyAt=oldReady;actor.session.itemAt=oldItemAt;SyncCharacter(actor);throw;}
             app.Effect(new EffectEvent{kind=(int)EffectKind.Evolve,from=actor.transform.position,to=actor.transform.position,zone=state.zone,target=actor.NetworkObjectId});
             Profile(actor.session);
@@ -344,7 +344,7 @@ namespace Chronicles {
             var item=ConsumableContent.AutomaticItem(actor.character,actor.State.Value,Now);
             if(item==null)return;
             try{UseItem(actor,item.id,actor.NetworkObjectId);}
-            catch(Exception e){actor.session.itemAt=Now+2;Debug.LogException(e);Error(actor.session,"No se pudo guardar el uso automático; conservas el objeto.");}
+            catch(Exception e){actor.session.itemAt=Now+ConsumableContent.ItemCooldown;Debug.LogException(e);Notify(actor.session,"No se pudo guardar el uso automático; conservas el objeto.");}
         }
         /// <summary>Sincroniza estadísticas derivadas tras un cambio de nivel o evolución.</summary>
         void RefreshLevel(GameActor actor) {
@@ -362,17 +362,17 @@ namespace Chronicles {
             app.Effect(new EffectEvent{kind=previousSpecies!=state.species?(int)EffectKind.Evolve:(int)EffectKind.LevelUp,from=actor.transform.position,to=actor.transform.position,zone=state.zone,target=actor.NetworkObjectId});
             // Scans move ids 1 to 98 for moves learned in the range (previousLevel, newLevel].
             var learned=string.Join(", ",Enumerable.Range(1,98).Where(m=>Rules.LearnLevel(actor.character.starter,(MoveId)m)>previousLevel&&Rules.LearnLevel(actor.character.starter,(MoveId)m)<=state.level).Select(m=>Rules.MoveName((MoveId)m)));
-            Error(actor.session,(previousSpecies!=state.species?"¡Has evolucionado a "+Rules.Name(state.species)+"!":"¡Nivel "+state.level+"!")+(learned.Length>0?" Has aprendido: "+learned+".":""));
+            Notify(actor.session,(previousSpecies!=state.species?"¡Has evolucionado a "+Rules.Name(state.species)+"!":"¡Nivel "+state.level+"!")+(learned.Length>0?" Has aprendido: "+learned+".":""));
         }
         /// <summary>Concede la experiencia de un Caramelo Raro y lo consume; revierte todo si el guardado falla.</summary>
         void UseRareCandy(GameActor actor,ItemData item) {
             var experience=ConsumableContent.RareCandyExperience(actor.character,R.maxLevel);
-            if(experience<=0){Error(actor.session,"Ya has alcanzado el nivel máximo; conservas el Caramelo Raro.");return;}
+            if(experience<=0){Notify(actor.session,"Ya has alcanzado el nivel máximo; conservas el Caramelo Raro.");return;}
             // The character is snapshotted as JSON because GrantXp, RefreshLevel and Consume
             // change many fields. The restore overwrites the same object.
             var beforeCharacter=JsonUtility.ToJson(actor.character);var beforeState=actor.State.Value;var beforeItemAt=actor.session.itemAt;
             try{
-                Rules.GrantXp(actor.character,experience,R.maxLevel);RefreshLevel(actor);Consume(actor.character,item);actor.session.itemAt=Now+2;Save(actor.session);
+                Rules.GrantXp(actor.character,experience,R.maxLevel);RefreshLevel(actor);Consume(actor.character,item);actor.session.itemAt=Now+ConsumableContent.ItemCooldown;Save(actor.session);
             } catch{JsonUtility.FromJsonOverwrite(beforeCharacter,actor.character);var restored=beforeState;actor.Recalculate(ref restored);actor.State.Value=restored;actor.session.itemAt=beforeItemAt;SyncCharacter(actor);throw;}
             NotifyLevelChange(actor,beforeState.level,beforeState.species);
             Profile(actor.session);
@@ -382,7 +382,7 @@ namespace Chronicles {
             // The index is kept so a fully consumed stack can be reinserted at the same inventory
             // position if the save fails.
             var beforeState=actor.State.Value;var index=actor.character.items.IndexOf(item);var oldCount=item.count;var beforeItemAt=actor.session.itemAt;
-            Consume(actor.character,item);actor.State.Value=after;actor.session.itemAt=Now+2;
+            Consume(actor.character,item);actor.State.Value=after;actor.session.itemAt=Now+ConsumableContent.ItemCooldown;
             try{Save(actor.session);}catch{item.count=oldCount;if(!actor.character.items.Contains(item))actor.character.items.Insert(index,item);actor.State.Value=beforeState;actor.session.itemAt=beforeItemAt;SyncCharacter(actor);throw;}
             Profile(actor.session);
         }
@@ -551,7 +551,7 @@ namespace Chronicles {
             actor.Place(BossContent.Center(7)+Vector3.up*2);
             if(actor.State.Value.Player&&!actor.State.Value.Down)
                 Damage(actor,null,actor.State.Value.maxHp*.15f,true,DamageKind.Environment,false);
-            if(actor.session!=null)Error(actor.session,"La grieta te devuelve al centro de la sala (−15 % PS).");
+            if(actor.session!=null)Notify(actor.session,"La grieta te devuelve al centro de la sala (−15 % PS).");
         }
 
         /// <summary>Ten en cuenta solo aliados generados por el mismo jefe, nunca alcance a salvajes.</summary>
@@ -600,12 +600,12 @@ namespace Chronicles {
             }
             if(state.species==487&&state.statuses.specialUp<=Now&&TrySupportAction(MoveId.SpectralCry,actor))return true;
             if(state.species==483) {
-                var target=allies.FirstOrDefault(a=>a.State.Value.species==493&&a.State.Value.statuses.attackUp<=Now);
+                var target=allies.FirstOrDefault(a=>a.State.Value.species==Rules.ArceusId&&a.State.Value.statuses.attackUp<=Now);
                 if(TrySupportAction(MoveId.TemporalMight,target))return true;
             }
             // Species 484 shields itself, 483 and 493 when any of them has less than 5 s of Coraza
             // left.
-            if(state.species==484&&allies.Any(a=>(a==actor||a.State.Value.species==483||a.State.Value.species==493)&&a.State.Value.statuses.coraza<=Now+5)&&TrySupportAction(MoveId.Coraza,actor))return true;
+            if(state.species==484&&allies.Any(a=>(a==actor||a.State.Value.species==483||a.State.Value.species==Rules.ArceusId)&&a.State.Value.statuses.coraza<=Now+5)&&TrySupportAction(MoveId.Coraza,actor))return true;
             return false;
         }
         void ResolveEnemySupport(GameActor caster,MoveId move) {
@@ -616,7 +616,7 @@ namespace Chronicles {
                     if(!EnemyAlly(caster,ally)||Vector3.Distance(caster.transform.position,ally.transform.position)>35)continue;
                     // Species 488 only affects itself, and 484 affects itself plus 483 and 493.
                     if(caster.State.Value.species==488&&ally!=caster)continue;
-                    if(caster.State.Value.species==484&&ally!=caster&&ally.State.Value.species!=483&&ally.State.Value.species!=493)continue;
+                    if(caster.State.Value.species==484&&ally!=caster&&ally.State.Value.species!=483&&ally.State.Value.species!=Rules.ArceusId)continue;
                     var s=ally.State.Value;
                     if(move==MoveId.Revitalia) {
                         Regeneration.Apply(ref s,ref ally.revitaliaTick,Now);
@@ -648,9 +648,9 @@ namespace Chronicles {
             // The caster leaves the dimension and teleports to the stored point, but only when
             // that point lies at least 5 m inside the room.
             if(move==MoveId.PhantomAssault) {
-                var ceto=actor.State.Value;
-                ceto.dimensionUntil=0;
-                actor.State.Value=ceto;
+                var state=actor.State.Value;
+                state.dimensionUntil=0;
+                actor.State.Value=state;
                 var point=actor.pendingPoint;
                 if(BossContent.InRoom(point,actor.encounterZone,-5))actor.Place(point);
             }
@@ -677,7 +677,7 @@ namespace Chronicles {
                 // Range(0, 5) on ints returns 0 to 4. A 4 confuses and 0 to 3 index the status
                 // array.
                 case MoveId.ChaosPsybeam:var effect=UnityEngine.Random.Range(0,5);if(effect==4)state.confuseUntil=Now+R.confusionDuration;else state.statuses.Apply(new[]{CombatStatus.DefenseDown,CombatStatus.AttackDown,CombatStatus.Slow,CombatStatus.SpecialDown}[effect],Now,10,.2f);break;
-                case MoveId.ShadowBall:if(source.State.Value.species==493&&UnityEngine.Random.value<.35f)state.statuses.Apply(CombatStatus.DefenseDown,Now,10,.2f);break;
+                case MoveId.ShadowBall:if(source.State.Value.species==Rules.ArceusId&&UnityEngine.Random.value<.35f)state.statuses.Apply(CombatStatus.DefenseDown,Now,10,.2f);break;
                 case MoveId.MeteorPunch:if(source.State.Value.species==486&&UnityEngine.Random.value<.35f)state.confuseUntil=Now+R.confusionDuration;break;
             }
         }
@@ -727,7 +727,7 @@ namespace Chronicles {
             if(move==MoveId.Stealth&&(InCombat(actor)||actor.State.Value.HasHarmful(Now)))error="Sigilo requiere 8 s fuera de combate, sin perseguidores ni estados perjudiciales.";
             if(move==MoveId.DreamEater&&target.State.Value.statuses.sleep<=Now)error="Comesueños requiere un enemigo dormido.";
             if(move==MoveId.FlareBlitz&&actor.State.Value.statuses.Rooted(Now))error="No puedes embestir mientras estás inmovilizado.";
-            if(error!=null&&actor.session!=null)Error(actor.session,error);
+            if(error!=null&&actor.session!=null)Notify(actor.session,error);
             return error==null;
         }
         void PartyEffect(GameActor actor,GameActor target,MoveId move,Vector3 point,float scale=1,double until=0,int kind=(int)EffectKind.MoveHit) {
@@ -778,9 +778,9 @@ namespace Chronicles {
                 var direction=enemy.transform.position-actor.transform.position;direction.y=0;
                 // The dash stops short by both body radii plus 0.4 m so the caster ends beside the
                 // target rather than inside it.
-                var last=EnemyVariants.Radius(state)+EnemyVariants.Radius(enemy.State.Value)+.4f;
+                var stopShort=EnemyVariants.Radius(state)+EnemyVariants.Radius(enemy.State.Value)+.4f;
                 var range=SkillUpgrades.Range(actor.character,state,move);
-                var destination=actor.transform.position+direction.normalized*Mathf.Clamp(direction.magnitude-last,0,range);destination.y=actor.transform.position.y;
+                var destination=actor.transform.position+direction.normalized*Mathf.Clamp(direction.magnitude-stopShort,0,range);destination.y=actor.transform.position.y;
                 var distance=Vector3.Distance(destination,actor.transform.position);
                 // Dash speed is 12 m/s, but the duration is clamped between 0.2 and 0.85 s. For
                 // example, 6 m takes 0.5 s, 1 m takes 0.2 s, and 15 m takes 0.85 s at about 17.6
@@ -788,7 +788,7 @@ namespace Chronicles {
                 var duration=Mathf.Clamp(distance/12f,.2f,.85f);
                 actor.input=Vector3.zero;actor.Face(destination);actor.animationUntil=Now+duration;
                 state=actor.State.Value;state.animation=(int)ActorAnimation.Dash;actor.State.Value=state;
-                fireDashes.Add(new FireDash{source=actor,target=enemy,destination=destination,until=Now+duration,speed=distance/(float)duration,zone=state.zone});
+                fireDashes.Add(new FireDash{source=actor,target=enemy,destination=destination,until=Now+duration,speed=distance/duration,zone=state.zone});
                 PartyEffect(actor,enemy,move,destination,scale,Now+duration);
                 return true;
             }
@@ -862,7 +862,7 @@ namespace Chronicles {
         void ImproveSkill(Session session,ClientCommand command) {
             if(!Economy.CanTrade(session.actor.State.Value,(int)MerchantKind.Soporte))throw new InvalidOperationException("Acércate a Alakazam para mejorar movimientos.");
             SkillUpgrades.ImproveAndSave(session.actor.character,(MoveId)command.number,command.slot,()=>Save(session));
-            Profile(session);Error(session,"Movimiento mejorado: "+SkillUpgrades.Name(session.actor.character,(MoveId)command.number));
+            Profile(session);Notify(session,"Movimiento mejorado: "+SkillUpgrades.Name(session.actor.character,(MoveId)command.number));
         }
         /// <summary>Procesa aceptación y entrega solo con distancia, NPC correcto y confirmación del comando.</summary>
         void QuestCommand(Session session,ClientCommand command) {
@@ -881,7 +881,7 @@ namespace Chronicles {
                 catch{actor.Recalculate(ref before);actor.State.Value=before;throw;}
                 if(actor.character.level!=before.level)NotifyLevelChange(actor,before.level,before.species);
             }
-            Profile(session);Error(session,command.op=="questAccept"?"Misión aceptada: "+quest.title:"Misión completada: "+quest.title+". Recompensas recibidas.");
+            Profile(session);Notify(session,command.op=="questAccept"?"Misión aceptada: "+quest.title:"Misión completada: "+quest.title+". Recompensas recibidas.");
         }
         /// <summary>Registra el apoyo en los enemigos cercanos con los que el aliado ya está combatiendo.</summary>
         void RegisterQuestSupport(GameActor source,GameActor ally) {
@@ -903,8 +903,8 @@ namespace Chronicles {
             // Both damage dealers and supporters receive credit, each once.
             foreach(var id in enemy.contributions.Keys.Concat(enemy.questParticipants).Distinct().ToArray()) {
                 if(!sessions.TryGetValue(id,out var session)||session.actor==null||session.actor.State.Value.zone!=state.zone||Vector3.Distance(session.actor.transform.position,enemy.transform.position)>=90)continue;
-                bool main=QuestContent.RecordKill(session.actor.character,state.species,WorldContent.ParentRegion(state.zone),state.Boss,false);
-                if(main)Save(session);if(main)Profile(session);
+                bool changed=QuestContent.RecordKill(session.actor.character,state.species,WorldContent.ParentRegion(state.zone),state.Boss,false);
+                if(changed)Save(session);if(changed)Profile(session);
             }
         }
         public static void MigrateWorldPosition(CharacterData character) {
@@ -914,7 +914,7 @@ namespace Chronicles {
             if(!WorldContent.ValidZone(character.zone)||!Finite(character.position)){character.zone=character.refugeRegion;character.position=WorldContent.Refuge(character.zone);}
             // Characters saved before world version 2 are moved to the dungeon start when inside a
             // dungeon.
-            if(character.worldVersion<2) { if(!WorldContent.IsOutdoor(character.zone))character.position=GameWorld.DungeonStart(character.zone);character.worldVersion=2; }
+            if(character.worldVersion<WorldContent.WorldVersion) { if(!WorldContent.IsOutdoor(character.zone))character.position=GameWorld.DungeonStart(character.zone);character.worldVersion=WorldContent.WorldVersion; }
             // Dungeon positions outside the current layout are reset to the dungeon start.
             if(!WorldContent.IsOutdoor(character.zone)&&!DungeonLayout.Get(character.zone).Contains(character.position))character.position=GameWorld.DungeonStart(character.zone);
         }
@@ -925,7 +925,7 @@ namespace Chronicles {
             var old=actor.character.refugeRegion;
             actor.character.refugeRegion=state.zone;
             try{Save(actor.session);}catch{actor.character.refugeRegion=old;throw;}
-            Profile(actor.session);Error(actor.session,"Punto de retorno establecido en el refugio de "+WorldContent.Name(state.zone)+".");
+            Profile(actor.session);Notify(actor.session,"Punto de retorno establecido en el refugio de "+WorldContent.Name(state.zone)+".");
         }
         LootBeneficiary[] CaptureBeneficiaries(Session[] players) {
             return players.Select(s=>new LootBeneficiary{username=s.account.username,characterId=s.actor.character.id}).ToArray();
@@ -959,7 +959,7 @@ namespace Chronicles {
                 // Overflow is checked for every recipient before any gold moves. A single full
                 // wallet leaves the whole pile uncollected.
                 if(ulong.MaxValue-character.gold<delta)throw new InvalidOperationException("Un beneficiario no puede guardar más oro; la pila permanece en el suelo.");
-                targets.Add(new ValueTuple<CharacterData,ulong,ulong>(character,character.gold,delta));
+                targets.Add((character,character.gold,delta));
             }
             // All shares are credited and then saved together. If the save fails, every balance
             // returns to its old value.
@@ -981,12 +981,12 @@ namespace Chronicles {
             state.returnUntil=Now+10;state.animation=(int)ActorAnimation.Form;
             a.animationUntil=state.returnUntil;
             a.State.Value=state;
-            a.input=Vector3.zero;Error(a.session,"Regresando al refugio en 10 s. No te muevas ni ataques.");
+            a.input=Vector3.zero;Notify(a.session,"Regresando al refugio en 10 s. No te muevas ni ataques.");
         }
         void CancelReturn(GameActor a,string message) {
             if(a.returnItem==null)return;
             a.returnItem=null;var state=a.State.Value;state.returnUntil=0;state.animation=(int)ActorAnimation.None;a.animationUntil=0;
-            a.State.Value=state;if(message!=null&&a.session!=null)Error(a.session,message);
+            a.State.Value=state;if(message!=null&&a.session!=null)Notify(a.session,message);
         }
         void TickReturn(GameActor a) {
             var state=a.State.Value;
@@ -1003,9 +1003,9 @@ namespace Chronicles {
             // Setting flags to Player alone clears every other flag.
             state=a.State.Value;state.zone=a.character.refugeRegion;state.flags=(int)ActorFlags.Player;state.animation=(int)ActorAnimation.None;state.attackUntil=0;state.returnUntil=0;a.State.Value=state;
             a.input=Vector3.zero;a.Place(WorldContent.Refuge(a.character.refugeRegion));
-            try{Save(a.session);}catch(Exception e) { item.count=oldCount;if(!a.character.items.Contains(item))a.character.items.Insert(index,item);oldState.returnUntil=0;oldState.animation=(int)ActorAnimation.None;a.State.Value=oldState;a.Place(oldFrom);SyncCharacter(a);Debug.LogException(e);Error(a.session,"No se pudo guardar el regreso; conservas el pergamino.");Profile(a.session);return; }
+            try{Save(a.session);}catch(Exception e) { item.count=oldCount;if(!a.character.items.Contains(item))a.character.items.Insert(index,item);oldState.returnUntil=0;oldState.animation=(int)ActorAnimation.None;a.State.Value=oldState;a.Place(oldFrom);SyncCharacter(a);Debug.LogException(e);Notify(a.session,"No se pudo guardar el regreso; conservas el pergamino.");Profile(a.session);return; }
             // The item cooldown starts only after a successful save.
-            a.session.itemAt=Now+2;Profile(a.session);
+            a.session.itemAt=Now+ConsumableContent.ItemCooldown;Profile(a.session);
             app.Effect(new EffectEvent{kind=(int)EffectKind.Revive,source=a.NetworkObjectId,target=a.NetworkObjectId,to=a.transform.position,zone=a.State.Value.zone});
         }
         void ApplyEnemyStatus(GameActor source,GameActor target,MoveId move) {
@@ -1139,22 +1139,22 @@ namespace Chronicles {
         }
         /// <summary>Añade hasta el límite mientras esté activa su estación; las bases siguen apareciendo por su horario.</summary>
         void SpawnWeatherExtras(GameActor[] players) {
-            var regularEnemies=app.actors.Values.Where(a=>!a.State.Value.Player).ToArray();
-            foreach(var extra in regularEnemies.Where(a=>a.weatherExtra)) {
+            var enemies=app.actors.Values.Where(a=>!a.State.Value.Player).ToArray();
+            foreach(var extra in enemies.Where(a=>a.weatherExtra)) {
                 var active=weather.Any(w=>w.zone==extra.State.Value.zone&&w.Active(Now));
                 // Weather extras despawn once their weather ends, but only when idle: no target,
                 // no pending attack, not down.
                 if(!active&&extra.target==0&&extra.pendingAt==0&&!extra.State.Value.Down)extra.NetworkObject.Despawn();
             }
             // The cap counts every non-player, and is twice maxEnemies.
-            var baseCount=app.actors.Values.Count(a=>!a.State.Value.Player);
+            var enemyCount=app.actors.Values.Count(a=>!a.State.Value.Player);
             var capacity=R.maxEnemies*2;
-            foreach(var regular in regularEnemies.Where(a=>!a.weatherExtra&&a.spawnIndex>=0&&a.encounterZone==0&&!a.State.Value.Down)) {
-                if(baseCount>=capacity)return;
+            foreach(var regular in enemies.Where(a=>!a.weatherExtra&&a.spawnIndex>=0&&a.encounterZone==0&&!a.State.Value.Down)) {
+                if(enemyCount>=capacity)return;
                 if(!weather.Any(w=>w.zone==regular.State.Value.zone&&w.Active(Now)))continue;
                 var index=regular.spawnIndex;
                 // At most one weather extra per base spawn point.
-                if(regularEnemies.Any(a=>a.weatherExtra&&a.weatherSpawnIndex==index))continue;
+                if(enemies.Any(a=>a.weatherExtra&&a.weatherSpawnIndex==index))continue;
                 if(weatherSpawnReady.TryGetValue(index,out var ready)&&Now<ready)continue;
                 if(!players.Any(p=>!p.State.Value.Down&&p.State.Value.zone==regular.State.Value.zone&&Vector3.Distance(p.transform.position,regular.home)<95))continue;
                 var offset=UnityEngine.Random.insideUnitCircle*9;var point=regular.home+new Vector3(offset.x,0,offset.y);
@@ -1164,7 +1164,7 @@ namespace Chronicles {
                 // Points with no navmesh within 5 m are skipped for this pass.
                 if(!UnityEngine.AI.NavMesh.SamplePosition(point,out var hit,5,app.world.NavigationFilter(0)))continue;
                 var extraEnemy=NewActor(regular.State.Value.species,regular.State.Value.level,regular.State.Value.zone,hit.position,Rules.Name(regular.State.Value.species));
-                extraEnemy.weatherExtra=true;extraEnemy.weatherSpawnIndex=index;baseCount++;
+                extraEnemy.weatherExtra=true;extraEnemy.weatherSpawnIndex=index;enemyCount++;
             }
         }
         GameRules R => app.rules;
@@ -1193,7 +1193,7 @@ namespace Chronicles {
             // silently.
             if(Now-s.commandWindow>=1) {s.commandWindow=Now;s.commands=0;} if(++s.commands>80)return;
             if(c.op=="login") { Login(s,c);return; }
-            if(s.account==null) { Error(s,"Identifícate primero.");return; }
+            if(s.account==null) { Notify(s,"Identifícate primero.");return; }
             try {
                 if(c.op=="create"&&s.actor==null) {AccountStore.CreateCharacter(s.account,c.name,c.number,R.maxCharacters);store.Save(s.account);Characters(s);return;}
                 if(c.op=="select"&&s.actor==null) {if(c.number<0||c.number>=s.account.characters.Count)return;SpawnPlayer(s,s.account.characters[c.number]);return;}
@@ -1206,7 +1206,7 @@ namespace Chronicles {
                 switch(c.op) {
                     // Non-finite directions are refused, since they would corrupt the position.
                     case "input":if(!Finite(c.direction))return;actor.input=Vector3.ClampMagnitude(c.direction,1);actor.running=c.run;actor.lastInput=Now;if(actor.input.sqrMagnitude>.01f)CancelReturn(actor,"Regreso interrumpido al moverte.");if(actor.castTarget!=0&&actor.input.sqrMagnitude>.01f)CancelRevive(actor,"Resurrección interrumpida al moverte.");break;
-                    case "attack":if(c.number<0||c.number>3)return;var equippedMove=actor.character.equippedMoves[c.number];if(equippedMove<0) { Error(s,"Equipa un movimiento en esa tecla.");return; }TryAttack(actor,c.target,(MoveId)equippedMove);break;
+                    case "attack":if(c.number<0||c.number>3)return;var equippedMove=actor.character.equippedMoves[c.number];if(equippedMove<0) { Notify(s,"Equipa un movimiento en esa tecla.");return; }TryAttack(actor,c.target,(MoveId)equippedMove);break;
                     // On a failed save the equipped moves are restored, and equippedMove takes
                     // slot 1's old value.
                     case "move":var oldMoves=(int[])actor.character.equippedMoves.Clone();if(!Rules.EquipMove(actor.character,c.slot,c.number))return;try{Save(s);}catch{actor.character.equippedMoves=oldMoves;actor.character.equippedMove=oldMoves[1];throw;}Profile(s);break;
@@ -1222,21 +1222,21 @@ namespace Chronicles {
                     case "skillImprove":ImproveSkill(s,c);break;
                     // Gym merchants act as region guardians (100 and 200) instead of opening a
                     // shop.
-                    case "shop":if(!Economy.CanTrade(actor.State.Value,c.number)) {Error(s,"Acércate al comerciante (4 m).");return;} if(c.number==(int)MerchantKind.GymDowntown||c.number==(int)MerchantKind.GymMountain){int g=c.number==(int)MerchantKind.GymDowntown?100:200;NotifyGuardian(actor,g,WorldContent.CanAccess(g,actor.State.Value.level));return;} app.Reply(s.id,new ServerReply{op="shop",merchant=c.number});Profile(s);break;
-                    case "buy":if(!Economy.CanTrade(actor.State.Value,c.slot)) {Error(s,"Comerciante fuera de alcance.");return;} var product=Economy.Products.FirstOrDefault(p=>p.sku==c.itemId);if(product==null||!Economy.Available(product,actor.State.Value.zone))throw new InvalidOperationException("Ese producto no está disponible en esta región.");var item=Economy.BuyAndSave(actor.character,c.slot,c.itemId,c.number,()=>Save(s));Error(s,"Has comprado: "+item.name+" ×"+c.number);Profile(s);break;
-                    case "sell":if(c.slot!=(int)MerchantKind.Recycling||!Economy.CanTrade(actor.State.Value,c.slot)) {Error(s,"Acércate a Kecleon para vender.");return;} ulong gain=Economy.SellAndSave(actor.character,c.itemId,c.number,()=>Save(s));Error(s,"Venta realizada: +"+gain.ToString("N0")+" pokédólares.");Profile(s);break;
+                    case "shop":if(!Economy.CanTrade(actor.State.Value,c.number)) {Notify(s,"Acércate al comerciante (4 m).");return;} if(c.number==(int)MerchantKind.GymDowntown||c.number==(int)MerchantKind.GymMountain){int region=c.number==(int)MerchantKind.GymDowntown?WorldContent.Karakoram:WorldContent.Taklamakan;NotifyGuardian(actor,region,WorldContent.CanAccess(region,actor.State.Value.level));return;} app.Reply(s.id,new ServerReply{op="shop",merchant=c.number});Profile(s);break;
+                    case "buy":if(!Economy.CanTrade(actor.State.Value,c.slot)) {Notify(s,"Comerciante fuera de alcance.");return;} var product=Economy.Products.FirstOrDefault(p=>p.sku==c.itemId);if(product==null||!Economy.Available(product,actor.State.Value.zone))throw new InvalidOperationException("Ese producto no está disponible en esta región.");var item=Economy.BuyAndSave(actor.character,c.slot,c.itemId,c.number,()=>Save(s));Notify(s,"Has comprado: "+item.name+" ×"+c.number);Profile(s);break;
+                    case "sell":if(c.slot!=(int)MerchantKind.Recycling||!Economy.CanTrade(actor.State.Value,c.slot)) {Notify(s,"Acércate a Kecleon para vender.");return;} ulong gain=Economy.SellAndSave(actor.character,c.itemId,c.number,()=>Save(s));Notify(s,"Venta realizada: +"+gain.ToString("N0")+" pokédólares.");Profile(s);break;
                     case "return":if(actor.State.Value.Down)ReturnToRefuge(actor);break;
                     case "portal":Portal(actor,c.number);break;
                     case "profile":Profile(s);break;
                 }
-            } catch (InvalidOperationException ex) { Error(s,ex.Message); } catch (Exception ex) { Debug.LogException(ex);Error(s,"No se pudo guardar la operación. Consulta el registro del servidor."); }
+            } catch (InvalidOperationException ex) { Notify(s,ex.Message); } catch (Exception ex) { Debug.LogException(ex);Notify(s,"No se pudo guardar la operación. Consulta el registro del servidor."); }
         }
         static bool Finite(Vector3 p)=>!float.IsNaN(p.x)&&!float.IsNaN(p.y)&&!float.IsNaN(p.z)&&!float.IsInfinity(p.x)&&!float.IsInfinity(p.y)&&!float.IsInfinity(p.z);
 
         void Login(Session s,ClientCommand c) {
             // Each session allows one login at a time and one attempt every 2 s. The whole server
             // allows at most 2 concurrent authentications.
-            if(s.account!=null||s.authenticating||Now<s.loginAt||authJobs>=2){Error(s,"Espera un momento antes de identificarte.");return;}
+            if(s.account!=null||s.authenticating||Now<s.loginAt||authJobs>=2){Notify(s,"Espera un momento antes de identificarte.");return;}
             s.loginAt=Now+2;s.authenticating=true;authJobs++;
             var user=c.username;var password=c.password;var register=c.register;
             // Authentication runs off the main thread. Its result is applied through MainActions,
@@ -1250,10 +1250,10 @@ namespace Chronicles {
                     // The result is dropped if the session disconnected or its id was reused
                     // meanwhile.
                     if(!sessions.TryGetValue(s.id,out var current)||current!=s)return;
-                    if(error!=null){Error(s,error);return;}
+                    if(error!=null){Notify(s,error);return;}
                     // An account can only be logged in once.
-                    if(sessions.Values.Any(x=>x!=s&&x.account?.username==account.username)){Error(s,"Esta cuenta ya está conectada.");return;}
-                    if(sessions.Values.Count(x=>x.account!=null)>=R.maxPlayers){Error(s,"Servidor lleno.");return;}
+                    if(sessions.Values.Any(x=>x!=s&&x.account?.username==account.username)){Notify(s,"Esta cuenta ya está conectada.");return;}
+                    if(sessions.Values.Count(x=>x.account!=null)>=R.maxPlayers){Notify(s,"Servidor lleno.");return;}
                     s.account=account;
                     PlayerExchange.Normalize(account);
                     // Actors and chests are hidden from a client until it authenticates. This
@@ -1266,7 +1266,7 @@ namespace Chronicles {
         }
 
         void Characters(Session s) { app.Reply(s.id,new ServerReply{op="characters",characters=s.account.characters.ToArray(),maxCharacters=R.maxCharacters,statusRules=new StatusRuleInfo(R)}); }
-        void Error(Session s,string message) { app.Reply(s.id,new ServerReply{op="message",message=message}); }
+        void Notify(Session s,string message) { app.Reply(s.id,new ServerReply{op="message",message=message}); }
         public void Profile(Session s) {
             if(s.actor==null)return;
             SyncCharacter(s.actor);
@@ -1291,7 +1291,7 @@ namespace Chronicles {
             if(!player&&UnityEngine.AI.NavMesh.SamplePosition(position,out var hit,12,app.world.NavigationFilter(boss?1:rank)))position=hit.position+Vector3.up*.08f;
             var actor=Instantiate(app.catalog.actorPrefab,position,Quaternion.identity).GetComponent<GameActor>();
             // Counts living players within 80 m (6400 = 80²) to set the shiny chance.
-            var partySize=sessions.Values.Count(p=>p.actor!=null&&!p.actor.State.Value.Down&&p.actor.State.Value.zone==zone&&(p.actor.transform.position-position).sqrMagnitude<=6400);
+            var partySize=sessions.Values.Count(p=>p.actor!=null&&!p.actor.State.Value.Down&&p.actor.State.Value.zone==zone&&(p.actor.transform.position-position).sqrMagnitude<=PartyContent.SpawnRadius*PartyContent.SpawnRadius);
             var shiny=!player&&!boss&&UnityEngine.Random.value<PartyContent.Chance(partySize);
             var suffix=boss?"Boss":PartyContent.Suffix(rank,shiny);
             // Health starts at float.MaxValue before Recalculate. Enemies record spawnedAt to
@@ -1372,7 +1372,7 @@ namespace Chronicles {
                     Damage(a,null,Mathf.Max(1,state.maxHp*.02f),true,DamageKind.Periodic);
                     if(a==null||!a.IsSpawned||a.State.Value.Down)continue;
                 }
-                if(a.castTarget!=0)try{UpdateRevive(a);}catch(Exception e){Debug.LogException(e);if(a.session!=null)Error(a.session,"No se pudo guardar la operación. Consulta el registro del servidor.");}
+                if(a.castTarget!=0)try{UpdateRevive(a);}catch(Exception e){Debug.LogException(e);if(a.session!=null)Notify(a.session,"No se pudo guardar la operación. Consulta el registro del servidor.");}
                 if(a.returnItem!=null)TickReturn(a);
                 if(a.pendingAt>0&&Now>=a.pendingAt)ResolvePending(a);
                 if(a==null||!a.IsSpawned||a.State.Value.Down)continue;
@@ -1512,15 +1512,15 @@ namespace Chronicles {
             CancelReturn(a,"Regreso interrumpido al atacar.");
             var state=a.State.Value;
             // Rejects move ids outside 0 to 98.
-            if(state.Down||state.statuses.sleep>Now||a.returning||a.pendingAt>0||a.castTarget!=0||(!state.Player&&Now<a.nextAttack)||move<0||(int)move>=99)return;
+            if(state.Down||state.statuses.sleep>Now||a.returning||a.pendingAt>0||a.castTarget!=0||(!state.Player&&Now<a.nextAttack)||move<0||(int)move>=Rules.MoveCount)return;
             GameActor target;
             // Self-cast moves always target the caster, whatever id the client sent.
             if(PartySkills.Self(move)||SupportExpansion.PartyAura(move)||(state.Player&&move==MoveId.CurePlusPlus)||move==MoveId.BattleCry||move==MoveId.SpectralCry){target=a;targetId=a.NetworkObjectId;}
             else if(!app.actors.TryGetValue(targetId,out target))return;
             if(move==MoveId.Lazarus) { StartRevive(a,target,null);return; }
             if(Rules.IsSupport(move)&&!SupportExpansion.PartyAura(move)&&(!state.Player||move!=MoveId.CurePlusPlus)) {
-                if(!SupportTargetValid(a,target,move)) { if(a.session!=null)Error(a.session,"Selecciona un jugador vivo a 12 m o menos."); return; }
-                if((PartySkills.Healing(move)&&target.State.Value.hp>=target.State.Value.maxHp) || (move==MoveId.Esna&&!target.State.Value.HasHarmful(Now))) { if(a.session!=null)Error(a.session,"El objetivo no necesita ese remedio."); return; }
+                if(!SupportTargetValid(a,target,move)) { if(a.session!=null)Notify(a.session,"Selecciona un jugador vivo a 12 m o menos."); return; }
+                if((PartySkills.Healing(move)&&target.State.Value.hp>=target.State.Value.maxHp) || (move==MoveId.Esna&&!target.State.Value.HasHarmful(Now))) { if(a.session!=null)Notify(a.session,"El objetivo no necesita ese remedio."); return; }
             }
             if(!Rules.IsSupport(move)&&move!=MoveId.BattleCry&&!Opponents(a,target))return;
             if(a.CombatDistance(target)>SkillUpgrades.Range(a.character,state,move)||!Sight(a,target))return;
@@ -1536,7 +1536,7 @@ namespace Chronicles {
             if(LegendaryContent.Offensive(move)){a.lastCombatAt=Now;state.statuses.stealth=0;a.State.Value=state;}
             // Magic cooldowns include the cast time, so the cooldown counts from release.
             double cooldown=Now+SkillUpgrades.Cooldown(a.character,state,move,R)+(MageContent.IsMagic(move)?MageContent.CastTime(move):0);
-            if(!state.Player)a.nextAttack=Now+Rules.AttackWindup(state,move)+UnityEngine.Mathf.Max(.5f,R.enemyAttackRecovery);
+            if(!state.Player)a.nextAttack=Now+Rules.AttackWindup(state,move)+Mathf.Max(.5f,R.enemyAttackRecovery);
             a.Face(target.transform.position);
             state=a.State.Value;
             // Cost and cooldown are charged before the confusion roll, so a self-hit still uses up
@@ -1566,12 +1566,12 @@ namespace Chronicles {
         }
 
         void ResolvePending(GameActor a) {
-            var burnResolved=LegendaryContent.Offensive(a.pendingMove);
+            var offensive=LegendaryContent.Offensive(a.pendingMove);
             // Attack bleeding is decided before resolving and applied even if resolving throws. It
             // needs an offensive move and an awake, living attacker.
-            var weAreCoveringThisHit=burnResolved&&!a.State.Value.Down&&a.State.Value.statuses.sleep<=Now;
+            var applyBleeding=offensive&&!a.State.Value.Down&&a.State.Value.statuses.sleep<=Now;
             try{ResolvePendingAction(a);}
-            finally{if(weAreCoveringThisHit)ApplyAttackBleeding(a);}
+            finally{if(applyBleeding)ApplyAttackBleeding(a);}
         }
         void ApplyAttackBleeding(GameActor a) { if(a==null||!a.IsSpawned||a.State.Value.Down||a.State.Value.statuses.bleed<=Now)return;Damage(a,null,Mathf.Max(1,a.State.Value.maxHp*.02f),true,DamageKind.Periodic); }
         void ResolvePendingAction(GameActor a) {
@@ -1678,12 +1678,12 @@ namespace Chronicles {
                 // The loot owner is the top damage dealer, with ties going to the lowest client
                 // id.
                 var owner=players.OrderByDescending(p=>enemy.contributions.TryGetValue(p.id,out var c)?c:0).ThenBy(p=>p.id).First();
-                var gold=state.Boss?(ulong)(state.species==493?UnityEngine.Random.Range(150000,225001):UnityEngine.Random.Range(state.level*500,state.level*750+1)):checked(Economy.RollGold(state.level)*PartyContent.GoldMultiplier(state));
+                var gold=state.Boss?(ulong)(state.species==Rules.ArceusId?UnityEngine.Random.Range(150000,225001):UnityEngine.Random.Range(state.level*500,state.level*750+1)):checked(Economy.RollGold(state.level)*PartyContent.GoldMultiplier(state));
                 SpawnGold(state,owner,gold,CaptureBeneficiaries(players));
                 if(state.Boss){
                     // Bosses drop 2 rare items and species 493 drops 4, each +2 enhancement and
                     // 25% higher stats.
-                    for(int drop=0; drop<(state.species==493?4:2);drop++){var loot=BossContent.RareLoot(state.level,UnityEngine.Random.value,UnityEngine.Random.Range(0,3));if(state.species==493){loot.enhancement+=2;loot.hp=Mathf.RoundToInt(loot.hp*1.25f);loot.attack=Mathf.RoundToInt(loot.attack*1.25f);loot.special=Mathf.RoundToInt(loot.special*1.25f);loot.defense=Mathf.RoundToInt(loot.defense*1.25f);}SpawnDrop(state,owner,loot,0,new Vector3(-4.5f+drop*3,0,-3f));}
+                    for(int drop=0; drop<(state.species==Rules.ArceusId?4:2);drop++){var loot=BossContent.RareLoot(state.level,UnityEngine.Random.value,UnityEngine.Random.Range(0,3));if(state.species==Rules.ArceusId){loot.enhancement+=2;loot.hp=Mathf.RoundToInt(loot.hp*1.25f);loot.attack=Mathf.RoundToInt(loot.attack*1.25f);loot.special=Mathf.RoundToInt(loot.special*1.25f);loot.defense=Mathf.RoundToInt(loot.defense*1.25f);}SpawnDrop(state,owner,loot,0,new Vector3(-4.5f+drop*3,0,-3f));}
                 } else if(UnityEngine.Random.value<R.dropChance)SpawnDrop(state,owner,RollLoot(state.level,state.rank),0,-.65f);
                 int shards=state.Boss?0:Alchemy.RollShards(state.rank,UnityEngine.Random.value,UnityEngine.Random.value);
                 if(shards>0)SpawnDrop(state,owner,Rules.Consumable(ItemKind.MysticShard,shards),0,1.9f);
@@ -1717,21 +1717,21 @@ namespace Chronicles {
         }
 
         ItemData RollLoot(int level,int rank=0) {
-            float kind=UnityEngine.Random.value;
-            if(kind<.06f)return Rules.Consumable(ItemKind.ReturnScroll,1);
-            if(kind<.12f)return Rules.Consumable(ItemKind.Awakening,1);
+            float roll=UnityEngine.Random.value;
+            if(roll<.06f)return Rules.Consumable(ItemKind.ReturnScroll,1);
+            if(roll<.12f)return Rules.Consumable(ItemKind.Awakening,1);
             float consumableRoll=UnityEngine.Random.value;
-            // Consumable rolls give kind 0 below 0.25, kind 1 below 0.40, kind 2 below 0.55, kind
-            // 3 below 0.65 and kind 4 below 0.75. The rest fall through to an accessory.
-            if(consumableRoll<.75f)return Rules.Consumable((ItemKind)(consumableRoll<.25?0:consumableRoll<.4?1:consumableRoll<.55?2:consumableRoll<.65?3:4),1);
+            // Consumable rolls give Potion below 0.25, Antidote below 0.40, Clarity below 0.55, Phoenix
+            // below 0.65 and Material below 0.75. The rest fall through to an accessory.
+            if(consumableRoll<.75f)return Rules.Consumable(consumableRoll<.25?ItemKind.Potion:consumableRoll<.4?ItemKind.Antidote:consumableRoll<.55?ItemKind.Clarity:consumableRoll<.65?ItemKind.Phoenix:ItemKind.Material,1);
             // The second rarity roll is independent of the first. For example, 12% rarity 2, then
             // 35% of the rest rarity 1.
             int rarity=UnityEngine.Random.value<.12f?2:UnityEngine.Random.value<.35f?1:0;
             // Bonus is (level × 0.5 + 2) × (1 + 0.7 × rarity). For example, level 20 at rarity 1
             // gives 12 × 1.7 = 20.4, so 82 hp, 20 attack and special, and 12 defense.
             float bonus=(level*.5f+2f)*(1f+rarity*.7f);
-            return new ItemData{id=Guid.NewGuid().ToString("N"),name=new[]{"Talismán de musgo","Amuleto del alba","Emblema ancestral"}[rarity],kind=ItemKind.Accessory,enhancement=Alchemy.RollEnhancement(rank,UnityEngine.Random.value),rarity=rarity,requiredLevel=UnityEngine.Mathf.Max(5,level-3),
-                hp=UnityEngine.Mathf.RoundToInt(bonus*4),attack=UnityEngine.Mathf.RoundToInt(bonus),special=UnityEngine.Mathf.RoundToInt(bonus),defense=UnityEngine.Mathf.RoundToInt(bonus*.6f),
+            return new ItemData{id=Guid.NewGuid().ToString("N"),name=new[]{"Talismán de musgo","Amuleto del alba","Emblema ancestral"}[rarity],kind=ItemKind.Accessory,enhancement=Alchemy.RollEnhancement(rank,UnityEngine.Random.value),rarity=rarity,requiredLevel=Mathf.Max(5,level-3),
+                hp=Mathf.RoundToInt(bonus*4),attack=Mathf.RoundToInt(bonus),special=Mathf.RoundToInt(bonus),defense=Mathf.RoundToInt(bonus*.6f),
                 speed=.15f*(rarity+1)};
         }
 
@@ -1742,14 +1742,14 @@ namespace Chronicles {
         public bool CanCollect(GameActor a,LootChest chest) => !chest.collected&&!a.State.Value.Down&&a.State.Value.zone==chest.Zone.Value&&Vector3.Distance(a.transform.position,chest.transform.position)<4&&(Now>=chest.PublicAt.Value||a.character.id==chest.ownerCharacter);
         void Collect(GameActor a,ulong id) {
             if(!app.chests.TryGetValue(id,out var chest)){return;}
-            if(!CanCollect(a,chest)){Error(a.session,"Botín fuera de alcance o reservado para "+chest.OwnerName.Value+".");return;}
+            if(!CanCollect(a,chest)){Notify(a.session,"Botín fuera de alcance o reservado para "+chest.OwnerName.Value+".");return;}
             if(chest.IsGold) { if(!CollectSharedGold(a,chest))return; }
             else {
                 // With 100 items, only a stackable kind already held can be picked up.
-                if(a.character.items.Count>=100&&(chest.item.kind==ItemKind.Accessory||!a.character.items.Any(i=>i.kind==chest.item.kind)))
-                {Error(a.session,"Inventario lleno (100 espacios).");return;}
+                if(a.character.items.Count>=PlayerExchange.InventorySlots&&(chest.item.kind==ItemKind.Accessory||!a.character.items.Any(i=>i.kind==chest.item.kind)))
+                {Notify(a.session,"Inventario lleno (100 espacios).");return;}
                 Rules.AddItemAndSave(a.character,chest.item,()=>Save(a.session));}
-            Error(a.session,chest.IsGold&&chest.beneficiaries!=null?"Oro repartido: "+chest.DisplayName:"Has obtenido: "+chest.DisplayName);chest.collected=true;chest.NetworkObject.Despawn();Profile(a.session);
+            Notify(a.session,chest.IsGold&&chest.beneficiaries!=null?"Oro repartido: "+chest.DisplayName:"Has obtenido: "+chest.DisplayName);chest.collected=true;chest.NetworkObject.Despawn();Profile(a.session);
         }
 
         void Equip(GameActor a,string id,int slot) {
@@ -1765,26 +1765,26 @@ namespace Chronicles {
             // Phoenix feathers use their own cooldown, separate from other items.
             if(Now<(item.kind==ItemKind.Phoenix?a.session.featherAt:a.session.itemAt))return;
             if(item.kind==ItemKind.ReturnScroll) { StartReturn(a,item);return; }
-            if(a.State.Value.statuses.sleep>Now&&item.kind!=ItemKind.Awakening) { Error(a.session,"Usa Despertar o espera a que un aliado lance Esna.");return; }
+            if(a.State.Value.statuses.sleep>Now&&item.kind!=ItemKind.Awakening) { Notify(a.session,"Usa Despertar o espera a que un aliado lance Esna.");return; }
             if(MegaContent.IsStone(item.kind)) { UseMegaStone(a,item);return; }
             if(item.kind==ItemKind.Phoenix) {
                 if(app.actors.TryGetValue(target,out var fallen)) StartRevive(a,fallen,item.id);
-                else Error(a.session,"Selecciona un aliado derrotado.");
+                else Notify(a.session,"Selecciona un aliado derrotado.");
                 return;
             }
             if(item.kind==ItemKind.RareCandy) { UseRareCandy(a,item);return; }
-            var s=a.State.Value;bool moveConsumable=false;
+            var s=a.State.Value;bool consumed=false;
             if(ConsumableContent.SpeedTier(item.kind)>0) {
                 // A normal speed scroll does not replace an active premium one.
-                if(!ConsumableContent.CanApplySpeed(s,item.kind,Now)) { Error(a.session,"El pergamino premium sigue activo; conservas el pergamino normal.");return; }
-                s.speedBuffTier=ConsumableContent.SpeedTier(item.kind);s.speedBuffUntil=Now+1800;moveConsumable=true;
+                if(!ConsumableContent.CanApplySpeed(s,item.kind,Now)) { Notify(a.session,"El pergamino premium sigue activo; conservas el pergamino normal.");return; }
+                s.speedBuffTier=ConsumableContent.SpeedTier(item.kind);s.speedBuffUntil=Now+ConsumableContent.SpeedDuration;consumed=true;
             }
-            if(item.kind == ItemKind.Potion && s.hp < s.maxHp) { s.hp=Mathf.Min(s.maxHp,s.hp+s.maxHp*.45f);moveConsumable=true;}
-            if(item.kind == ItemKind.Antidote && s.poisonUntil>Now) { s.poisonUntil=0;moveConsumable=true;}
-            if(item.kind == ItemKind.Clarity && s.confuseUntil>Now) { s.confuseUntil=0;moveConsumable=true;}
-            if(item.kind == ItemKind.Awakening && s.statuses.sleep>Now) { s.statuses.sleep=0;moveConsumable=true;}
+            if(item.kind == ItemKind.Potion && s.hp < s.maxHp) { s.hp=Mathf.Min(s.maxHp,s.hp+s.maxHp*.45f);consumed=true;}
+            if(item.kind == ItemKind.Antidote && s.poisonUntil>Now) { s.poisonUntil=0;consumed=true;}
+            if(item.kind == ItemKind.Clarity && s.confuseUntil>Now) { s.confuseUntil=0;consumed=true;}
+            if(item.kind == ItemKind.Awakening && s.statuses.sleep>Now) { s.statuses.sleep=0;consumed=true;}
             // Items that would have no effect are not consumed.
-            if(!moveConsumable)return;
+            if(!consumed)return;
             CommitConsumable(a,item,s);
             if(ConsumableContent.SpeedTier(item.kind)==0)app.Effect(new EffectEvent { kind=(int)EffectKind.Item,target=a.NetworkObjectId,from=a.transform.position,to=a.transform.position,zone=s.zone });
         }
@@ -1820,7 +1820,7 @@ namespace Chronicles {
             // consumption, cost and revive.
             bool feather=a.featherId!=null;var oldCaster=a.State.Value;var oldFallen=fallen.State.Value;string oldCasterChar=JsonUtility.ToJson(a.character);string oldFallenChar=JsonUtility.ToJson(fallen.character);double oldFeatherAt=a.session.featherAt;
             try{
-                if(feather) {var bird=a.character.items.Find(i=>i.id==a.featherId&&i.kind==ItemKind.Phoenix&&i.count>0);if(bird==null){CancelRevive(a,"La pluma ya no está disponible.");return;}Consume(a.character,bird);a.session.featherAt=Now+2;}
+                if(feather) {var featherItem=a.character.items.Find(i=>i.id==a.featherId&&i.kind==ItemKind.Phoenix&&i.count>0);if(featherItem==null){CancelRevive(a,"La pluma ya no está disponible.");return;}Consume(a.character,featherItem);a.session.featherAt=Now+2;}
                 else {var s=a.State.Value;if(s.energy<Rules.Cost(MoveId.Lazarus)){CancelRevive(a,"Energía insuficiente.");return;}s.energy-=Rules.Cost(MoveId.Lazarus);a.State.Value=s;a.character.cooldowns[(int)MoveId.Lazarus]=Now+SkillUpgrades.Cooldown(a.character,s,MoveId.Lazarus,R);}
                 // The revived player gets health equal to reviveHealth of max, times the scale for
                 // the move, plus revival protection.
@@ -1829,7 +1829,7 @@ namespace Chronicles {
             }catch{JsonUtility.FromJsonOverwrite(oldCasterChar,a.character);JsonUtility.FromJsonOverwrite(oldFallenChar,fallen.character);a.State.Value=oldCaster;fallen.State.Value=oldFallen;a.session.featherAt=oldFeatherAt;CancelRevive(a,null);throw;}
             app.Effect(new EffectEvent { kind=(int)EffectKind.Revive,from=fallen.transform.position,to=fallen.transform.position,target=fallen.NetworkObjectId,zone=fallen.State.Value.zone });RegisterQuestSupport(a,fallen);Profile(a.session);Profile(fallen.session);
         }
-        void CancelRevive(GameActor a,string reason) { a.castTarget=0;a.featherId=null;var s=a.State.Value;s.castUntil=0;s.animation=(int)ActorAnimation.None;a.State.Value=s;a.animationUntil=0;if(reason!=null&&a.session!=null)Error(a.session,reason); }
+        void CancelRevive(GameActor a,string reason) { a.castTarget=0;a.featherId=null;var s=a.State.Value;s.castUntil=0;s.animation=(int)ActorAnimation.None;a.State.Value=s;a.animationUntil=0;if(reason!=null&&a.session!=null)Notify(a.session,reason); }
         void ReturnToRefuge(GameActor a) {
             WorldContent.NormalizeAccess(a.character);CancelReturn(a,null);CancelRevive(a,null);a.pendingAt=0;a.input=Vector3.zero;
             var s=a.State.Value;s.zone=a.character.refugeRegion;s.hp=s.maxHp;s.energy=s.maxEnergy;s.downUntil=s.poisonUntil=s.confuseUntil=s.defeatedAt=s.revitaliaUntil=0;a.revitaliaTick=0;s.flags=(int)ActorFlags.Player;s.animation=(int)ActorAnimation.None;s.statuses=default;s.returnUntil=s.attackUntil=0;
@@ -1864,7 +1864,7 @@ namespace Chronicles {
         /// <summary>
         /// Weather is tracked for regions 0, 100 and 200.
         /// </summary>
-        private readonly WeatherState[] weather={new WeatherState{zone=0},new WeatherState{zone=100},new WeatherState{zone=200}};
+        private readonly WeatherState[] weather={new WeatherState{zone=WorldContent.Valley},new WeatherState{zone=WorldContent.Karakoram},new WeatherState{zone=WorldContent.Taklamakan}};
         private readonly Dictionary<int,double> weatherSpawnReady=new Dictionary<int,double>();
         public readonly Dictionary<ulong,Session> sessions=new Dictionary<ulong,Session>();
         private readonly Dictionary<int,double> spawnReady=new Dictionary<int,double>();
