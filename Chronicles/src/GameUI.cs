@@ -165,7 +165,7 @@ namespace Chronicles
                 // numbering, which has no entries for 9 or 15. 10–15 shift down by one, 16–20
                 // shift down by two, and 21 reuses icon 18. For example, burn at i = 16 asks for
                 // status icon 14, and coraza at i = 10 asks for 9.
-                Texture2D status = i == 15
+                Texture2D badge = i == 15
                     ? ItemArt.Icon(A.catalog, MegaContent.Key(
                         MegaContent.StoneFor(state.species, state.form)))
                     : i == 9
@@ -174,8 +174,8 @@ namespace Chronicles
                     : AbilityArt.Status(A.catalog,
                     i == 21 ? 18 : i >= 16 ? i - 2
                     : i >= 10 ? i - 1 : i);
-                if (status != null)
-                    GUI.DrawTexture(new(col + 4, row + 3, 40, 40), status,
+                if (badge != null)
+                    GUI.DrawTexture(new(col + 4, row + 3, 40, 40), badge,
                         ScaleMode.ScaleToFit);
                 // Long-lived effects (speed scroll, mega, AutoLázaro) show mm:ss. Everything else
                 // shows whole seconds rounded up, so a badge never reads "0 s" while it is still
@@ -275,7 +275,7 @@ namespace Chronicles
             Label(210, 165, 1220, 45, "Alakazam · Alquimia", heading);
             // Closing also drops any quote, so it cannot reappear the next time the shop opens.
             if (Button(1640, 157, 70, 45, "×")) { C.shop = 0; C.alchemyQuote = null; }
-            if (Button(1420, 162, 195, 43, "Misiones")) OpenQuestJournal(3);
+            if (Button(1420, 162, 195, 43, "Misiones")) OpenQuestJournal((int)MerchantKind.Soporte);
             if (Button(1070, 162, 330, 43, "Mejorar movimientos"))
             {
                 skillUpgradeShop = true;
@@ -433,7 +433,7 @@ namespace Chronicles
         bool selling;
         bool initialized;
         string hoveredHint;
-        Vector2 scroll;
+        Vector2 inventoryScroll;
         Vector2 movesScroll;
         Vector2 shopScroll;
         string compareItemId = "";
@@ -607,8 +607,8 @@ namespace Chronicles
 
         void Balance(float x, float y, CharacterData c)
         {
-            Texture2D gold = ItemArt.Icon(A.catalog, "gold");
-            if (gold != null) GUI.DrawTexture(new(x, y, 38, 38), gold, ScaleMode.ScaleToFit);
+            Texture2D goldIcon = ItemArt.Icon(A.catalog, "gold");
+            if (goldIcon != null) GUI.DrawTexture(new(x, y, 38, 38), goldIcon, ScaleMode.ScaleToFit);
             Label(x + 48, y + 6, 850, 30, $"{c.gold:N0} pokédólares", body);
         }
 
@@ -639,8 +639,8 @@ namespace Chronicles
             }
 
             // 106 per row. The content height and the row pitch must stay equal.
-            scroll = GUI.BeginScrollView(new(210, 395, 975, 433),
-                scroll, new(0, 0, 950, c.items.Count * 106));
+            inventoryScroll = GUI.BeginScrollView(new(210, 395, 975, 433),
+                inventoryScroll, new(0, 0, 950, c.items.Count * 106));
             for (int index = 0; index < c.items.Count; index++)
             {
                 ItemData item = c.items[index];
@@ -701,8 +701,8 @@ namespace Chronicles
                 GUI.enabled = oldState;
             }
             GUI.EndScrollView();
-            ItemData accessory = c.items.Find(i => i.id == compareItemId);
-            Comparison(c, accessory);
+            ItemData candidate = c.items.Find(i => i.id == compareItemId);
+            Comparison(c, candidate);
             Label(210, 847, 980, 29, "Selecciona un objeto para ver sus detalles. Botones 1–3: equipar en ese espacio.", small);
         }
 
@@ -849,7 +849,7 @@ namespace Chronicles
             if (Button(1680, 135, 70, 48, "×")) C.shop = 0;
             Label(175, 195, 1160, 40,
                 $"Compartido entre tus seis personajes · {vault.items.Count} / 200 espacios", muted);
-            if (Button(1450, 194, 280, 43, "Misiones")) OpenQuestJournal(4);
+            if (Button(1450, 194, 280, 43, "Misiones")) OpenQuestJournal((int)MerchantKind.Vault);
             Label(175, 250, 700, 35, "Tu oro: " + c.gold.ToString("N0"), body);
             Label(1000, 250, 700, 35, "Oro guardado: " + vault.gold.ToString("N0"), body);
             vaultGold = GUI.TextField(new(175, 295, 350, 45), vaultGold, 20, field);
@@ -912,17 +912,17 @@ namespace Chronicles
         /// </summary>
         void Shop()
         {
-            if (C.shop == 4) { VaultWindow(); return; }
-            if (C.shop == 3) { AlchemyShop(); return; }
+            if (C.shop == (int)MerchantKind.Vault) { VaultWindow(); return; }
+            if (C.shop == (int)MerchantKind.Soporte) { AlchemyShop(); return; }
             CharacterData c = C.profile;
             if (c == null) return;
             Panel(170, 135, 1580, 760);
             Label(210, 165, 1300, 45, Economy.MerchantName(C.shop, C.Player.State.Value.zone) + " · " +
-                (C.shop == 1 ? "Provisiones" : "Amuletos y talismanes"), heading);
+                (C.shop == (int)MerchantKind.Recycling ? "Provisiones" : "Amuletos y talismanes"), heading);
             if (Button(1640, 157, 70, 45, "×")) C.shop = 0;
             Balance(210, 222, c);
             if (Button(1380, 219, 330, 43, "Misiones")) OpenQuestJournal(C.shop);
-            if (C.shop == 1)
+            if (C.shop == (int)MerchantKind.Recycling)
             {
                 if (Button(210, 282, 215, 47, "Comprar", !selling))
                 { selling = false; shopScroll = Vector2.zero; }
@@ -957,7 +957,7 @@ namespace Chronicles
                 int quantity;
                 ulong total;
                 string label, key;
-                ItemData icon;
+                ItemData preview;
                 if (selling)
                 {
                     ItemData item = inventory[index];
@@ -967,7 +967,7 @@ namespace Chronicles
                     total = checked(Economy.SellPrice(item) * (ulong)quantity);
                     label = item.DisplayName + $" · Tienes {item.count}";
                     key = item.id;
-                    icon = item;
+                    preview = item;
                 }
                 else
                 {
@@ -979,12 +979,12 @@ namespace Chronicles
                     total = checked(product.price * (ulong)quantity);
                     label = product.name;
                     key = product.sku;
-                    icon = product.Preview;
+                    preview = product.Preview;
                 }
 
-                ItemIcon(new(10, y + 17, 72, 72), icon);
+                ItemIcon(new(10, y + 17, 72, 72), preview);
                 Label(100, y + 9, 575, 33, label, body);
-                Label(100, y + 48, 575, 51, icon.Description, muted);
+                Label(100, y + 48, 575, 51, preview.Description, muted);
                 if (key == (selling ? compareItemId : compareSku)) Bar(0, y, 4, 108, 1, accent);
                 if (GUI.Button(new(0, y, 699, 108), GUIContent.none, GUIStyle.none))
                 {
@@ -1002,11 +1002,11 @@ namespace Chronicles
                 {
                     // Megastone sales go through a confirmation dialog first. Every other sale or
                     // purchase is sent immediately.
-                    if (selling && MegaContent.IsStone(icon.kind))
+                    if (selling && MegaContent.IsStone(preview.kind))
                     {
                         pendingSale = new StoneSale
                         {
-                            id = key, name = icon.DisplayName, amount = quantity,
+                            id = key, name = preview.DisplayName, amount = quantity,
                             merchant = C.shop, price = total
                         };
                     }
@@ -1020,10 +1020,10 @@ namespace Chronicles
 
             // Selling compares an owned item by id. Buying compares the catalogue preview of the
             // highlighted SKU.
-            ItemData accessory = selling
+            ItemData candidate = selling
                 ? c.items.Find(i => i.id == compareItemId)
                 : catalog.FirstOrDefault(p => p.sku == compareSku)?.Preview;
-            Comparison(c, accessory);
+            Comparison(c, candidate);
             Label(210, 846, 980, 34, selling
                 ? "Kecleon paga el 25 % del valor. Desequipa los accesorios antes de venderlos."
                 : "Comprar no equipa el objeto. Cambia tu equipo desde el inventario. Escape para cerrar.",
@@ -1361,7 +1361,7 @@ namespace Chronicles
             Label(210, 280, 1450, 44,
                 "Éxito garantizado. Cada grado: +10 % daño, curación, duración y alcance; −5 % de recarga. Máximo +10.", muted);
             // Move ids 0–98 are scanned, keeping only those this character has learned.
-            int[] learned = Enumerable.Range(0, 99).Where(m => Rules.Learned(c, (MoveId)m)).ToArray();
+            int[] learned = Enumerable.Range(0, Rules.MoveCount).Where(m => Rules.Learned(c, (MoveId)m)).ToArray();
             skillUpgradeScroll = GUI.BeginScrollView(new(210, 350, 660, 445), skillUpgradeScroll,
                 new(0, 0, 630, learned.Length * 82));
             foreach (var entry in learned.Select((move, index) => new { move, index }))
@@ -1388,7 +1388,7 @@ namespace Chronicles
             MoveIcon(new(925, 353, 90, 90), skillToImprove);
             Label(1040, 365, 625, 80, SkillUpgrades.Name(c, move), heading);
             Label(925, 451, 745, 128, SkillUpgrades.Description(c, C.Player.State.Value, move, A.rules), small);
-            if (level >= 10)
+            if (level >= SkillUpgrades.Maximum)
             {
                 Label(925, 610, 745, 70, "Este movimiento ya ha alcanzado +10.", heading);
                 return;
@@ -1828,7 +1828,7 @@ namespace Chronicles
                 C.Action("move", -1, null, moveSlot);
             // Lists every move the starter line can learn, ordered by learn level. int.MaxValue
             // marks a move that line never learns.
-            int[] moves = Enumerable.Range(0, 99)
+            int[] moves = Enumerable.Range(0, Rules.MoveCount)
                 .Where(m => Rules.LearnLevel(c.starter, (MoveId)m) != int.MaxValue)
                 .OrderBy(m => Rules.LearnLevel(c.starter, (MoveId)m)).ToArray();
             string[] descriptions = moves
@@ -1972,7 +1972,7 @@ namespace Chronicles
             Panel(rect.x, rect.y, rect.width, rect.height, true);
             WorldMap.DrawRadarMap(A.catalog.Map(state.zone), state.zone, player.transform.position, rect);
             Vector3 center = player.transform.position;
-            Rect area = new(center.x - 40, center.z - 40, 80, 80);
+            Rect area = new(center.x - WorldMap.RadarRange, center.z - WorldMap.RadarRange, WorldMap.RadarRange * 2, WorldMap.RadarRange * 2);
             foreach (GameActor actor in A.actors.Values)
             {
                 if (actor == player) continue;
@@ -2026,7 +2026,7 @@ namespace Chronicles
             ActorState state = boss.State.Value;
             Panel(610, 116, 830, 113);
             Label(632, 126, 600, 37, Rules.Name(state.species)
-                + (state.species == 493 ? " · " + LegendaryContent.FormName(state.form) : "")
+                + (state.species == Rules.ArceusId ? " · " + LegendaryContent.FormName(state.form) : "")
                 + " · Boss · Nv. " + state.level, heading);
             Label(1240, 133, 184, 28, "Fases " + state.bossPhase + " / 4", small);
             Bar(632, 174, 782, 15, state.hp / state.maxHp, new(0.84f, 0.28f, 0.49f));
@@ -2083,11 +2083,11 @@ namespace Chronicles
                 int stock = slot.kind < 0 ? 0 : character.items.Where(item => (int)item.kind == slot.kind).Sum(item => item.count);
                 Label(x + 48, 885, 96, 23, slot.kind < 0 ? "Sin objeto"
                     : !slot.enabled ? "Desactivado" : stock == 0 ? "Agotado"
-                    : $"×{stock}" + (slot.kind == 0 ? " · <" + slot.healthPercent + " %" : " · Estado"), small);
+                    : $"×{stock}" + (slot.kind == (int)ItemKind.Potion ? " · <" + slot.healthPercent + " %" : " · Estado"), small);
                 GUI.color = oldColor;
                 // The bar shows the shared item cooldown over its 2 seconds. For example, 1 s left
                 // gives a half-width bar.
-                if (character.itemReadyAt > Rules.Now) Bar(x + 2, 906, 142, 2, (float)((character.itemReadyAt - Rules.Now)/2), gold);
+                if (character.itemReadyAt > Rules.Now) Bar(x + 2, 906, 142, 2, (float)((character.itemReadyAt - Rules.Now)/ConsumableContent.ItemCooldown), gold);
             }
             if (Button(1056, 862, 151, 45, settings.enabled ? "AUTO: SÍ" : "AUTO: NO", settings.enabled))
                 ToggleAuto(-1, !settings.enabled);
@@ -2150,7 +2150,7 @@ namespace Chronicles
                 }
                 if (Button(1230, y + 10, 226, 36, slot.enabled ? "Ranura activa" : "Ranura desactivada", slot.enabled))
                     ToggleAuto(index, !slot.enabled);
-                if (slot.kind == 0)
+                if (slot.kind == (int)ItemKind.Potion)
                 {
                     Label(545, y + 78, 333, 27, "Usar cuando PS estén por debajo de", small);
                     // The text buffer is only filled when it is null. After that, typing is kept
@@ -2186,9 +2186,9 @@ namespace Chronicles
         {
             switch (kind)
             {
-                case 0: return "Poción";
-                case 1: return "Antídoto";
-                case 2: return "Claridad";
+                case (int)ItemKind.Potion: return "Poción";
+                case (int)ItemKind.Antidote: return "Antídoto";
+                case (int)ItemKind.Clarity: return "Claridad";
                 default: return kind >= 0 ? "Despertar" : "Vacío";
             }
         }
