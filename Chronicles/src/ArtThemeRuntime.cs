@@ -75,14 +75,14 @@ namespace Chronicles
         System.Collections.IEnumerator Start(){
             // Runs only when the folder above the data path is named WindowsClient. That folder's
             // parent is treated as the install root that holds the launcher.
-            string windows=Path.GetFullPath(Path.Combine(Application.dataPath,".."));if(!string.Equals(Path.GetFileName(windows),"WindowsClient",StringComparison.OrdinalIgnoreCase)){Destroy(gameObject);yield break;}
-            string root=Path.GetDirectoryName(windows);string target=Path.Combine(root,"PokemonChroniclesLauncher.exe");string bundle=Path.Combine(windows,"Updater","PokemonChroniclesLauncher.exe");
+            string clientFolder=Path.GetFullPath(Path.Combine(Application.dataPath,".."));if(!string.Equals(Path.GetFileName(clientFolder),"WindowsClient",StringComparison.OrdinalIgnoreCase)){Destroy(gameObject);yield break;}
+            string root=Path.GetDirectoryName(clientFolder);string target=Path.Combine(root,"PokemonChroniclesLauncher.exe");string bundle=Path.Combine(clientFolder,"Updater","PokemonChroniclesLauncher.exe");
             // Does nothing if either executable is missing or the installed launcher already has
             // the target version or a newer one.
-            if(!File.Exists(target)||!File.Exists(bundle)||Version(target)>=2026092101){Destroy(gameObject);yield break;}
+            if(!File.Exists(target)||!File.Exists(bundle)||Version(target)>=LauncherBundleInfo.Version){Destroy(gameObject);yield break;}
             // The bundled file is hashed before any copy is made, so a mismatched bundle never
             // reaches the launcher path.
-            if(Hash(bundle)!="88bab1487898408a135f5f6abb09cc41ba8f8384bc37a167a84f70b8e4bca8ee"){Debug.LogWarning("El launcher incluido no supera la comprobación de integridad.");Destroy(gameObject);yield break;}
+            if(Hash(bundle)!=LauncherBundleInfo.Sha256){Debug.LogWarning("El launcher incluido no supera la comprobación de integridad.");Destroy(gameObject);yield break;}
             // The staged copy and the backup live in a sibling state folder. File.Replace needs
             // both paths, and the backup keeps the previous launcher.
             string state=Path.Combine(root,".updates");string stage=Path.Combine(state,"launcher-migration.exe");string backup=Path.Combine(state,"launcher-before-migration.exe");Directory.CreateDirectory(state);
@@ -90,7 +90,7 @@ namespace Chronicles
             // stall it. Each try first checks the version again and stops if the launcher is
             // already current. An IOException, such as the launcher file being in use, leads to
             // another try. An access-denied error ends the loop, since retrying would not help.
-            bool installed=false;for(int attempt=0;attempt<20&&!installed;attempt++){yield return new WaitForSecondsRealtime(1);try{if(Version(target)>=2026092101)break;File.Copy(bundle,stage,true);if(Hash(stage)!="88bab1487898408a135f5f6abb09cc41ba8f8384bc37a167a84f70b8e4bca8ee")throw new IOException("Launcher copy hash mismatch");File.Replace(stage,target,backup);installed=true;Debug.Log("CHRONICLES LAUNCHER MIGRATION COMPLETE "+2026092101);}catch(IOException){}catch(UnauthorizedAccessException){break;}}
+            bool installed=false;for(int attempt=0;attempt<20&&!installed;attempt++){yield return new WaitForSecondsRealtime(1);try{if(Version(target)>=LauncherBundleInfo.Version)break;File.Copy(bundle,stage,true);if(Hash(stage)!=LauncherBundleInfo.Sha256)throw new IOException("Launcher copy hash mismatch");File.Replace(stage,target,backup);installed=true;Debug.Log("CHRONICLES LAUNCHER MIGRATION COMPLETE "+LauncherBundleInfo.Version);}catch(IOException){}catch(UnauthorizedAccessException){break;}}
             Destroy(gameObject);
         }
         static int Version(string path){try{System.Diagnostics.FileVersionInfo info=System.Diagnostics.FileVersionInfo.GetVersionInfo(path);return checked(info.FileMajorPart*1000000+info.FileMinorPart*10000+info.FileBuildPart*100+info.FilePrivatePart);}catch{return 0;}}
@@ -201,7 +201,7 @@ namespace Chronicles
                     }
                     GameObject shard=new GameObject("Cristal de hielo legendario");shard.transform.SetParent(transform);
                     shard.AddComponent<MeshFilter>().sharedMesh=iceMesh;
-                    MeshRenderer iceRenderer=shard.AddComponent<MeshRenderer>();iceRenderer.sharedMaterial=GameApp.Instance.catalog.effectMaterial;
+                    shard.AddComponent<MeshRenderer>().sharedMaterial=GameApp.Instance.catalog.effectMaterial;
                     shards.Add(shard.transform);
                 }
                 else shards.Add(BossBattleEffects.Piece(transform,spell.id==MoveId.NeedleBarrage?PrimitiveType.Cube:PrimitiveType.Sphere,scale,color));
@@ -274,8 +274,8 @@ namespace Chronicles
                 if(spell.line)
                 {
                     // Line spells show a five-point outline of the affected strip.
-                    Vector3 midpoint=effect.from;midpoint.y=effect.to.y+.12f;Vector3 end=midpoint+direction*spell.range;Vector3 offset=side*spell.radius;
-                    lines[0].SetPositions(new[]{midpoint-offset,midpoint+offset,end+offset,end-offset,midpoint-offset});
+                    Vector3 start=effect.from;start.y=effect.to.y+.12f;Vector3 end=start+direction*spell.range;Vector3 offset=side*spell.radius;
+                    lines[0].SetPositions(new[]{start-offset,start+offset,end+offset,end-offset,start-offset});
                 }
                 else Ring(lines[0],effect.to+Vector3.up*.12f,spell.radius,0);
                 return;

@@ -440,7 +440,7 @@ namespace Chronicles
             var effect = JsonUtility.FromJson<EffectEvent>(json);
             GetComponent<GameAudio>()?.Play(effect);
             // Kinds 6–8 (chest, gold, potion) are audio-only and skip battle visuals.
-            if (effect.kind < 6 || effect.kind >= 9) BattleEffects.Play(effect);
+            if (effect.kind < (int)EffectKind.ChestSpawn || effect.kind > (int)EffectKind.Item) BattleEffects.Play(effect);
         }
 
         void OnApplicationQuit()

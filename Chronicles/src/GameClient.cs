@@ -109,7 +109,7 @@ namespace Chronicles
             if (reply.op == "trade") { trade = reply.trade; inventory = moves = map = characterSheet = autoItems = quests = pauseMenu = settingsMenu = false; shop = 0; }
             if (reply.op == "tradeClosed") trade = null;
             // Merchant id 4 is the vault, matching OpenShop, which sends "vault" for id 4.
-            if (reply.op == "vault") { vault = reply.vault; shop = selectedMerchant = 4; inventory = moves = map = characterSheet = autoItems = quests = false; }
+            if (reply.op == "vault") { vault = reply.vault; shop = selectedMerchant = (int)MerchantKind.Vault; inventory = moves = map = characterSheet = autoItems = quests = false; }
             if (reply.op == "characters") { trade = null; vault = null; guardianMessage = null; }
             if (reply.op == "guardian") guardianMessage = reply.message;
             // The server's character limit is clamped to 1..6. Returning to character select
@@ -119,7 +119,7 @@ namespace Chronicles
             if (reply.op == "shop") { alchemyQuote = null; alchemyPending = false; alchemyResult = ""; shop = reply.merchant; selectedMerchant = shop; inventory = moves = map = characterSheet = autoItems = quests = false; }
             // A quote is kept only while the alchemy shop (3) is still open. A late quote after
             // leaving is dropped.
-            if (reply.op == "alchemyQuote") { alchemyPending = false; if (shop == 3) alchemyQuote = reply.alchemy; }
+            if (reply.op == "alchemyQuote") { alchemyPending = false; if (shop == (int)MerchantKind.Soporte) alchemyQuote = reply.alchemy; }
             if (reply.op == "alchemyResult") { alchemyPending = false; alchemyQuote = null; alchemyResult = reply.message; }
             // Any non-blank message clears the pending alchemy flag and shows the message as a
             // notice for 6 seconds of unscaled time.
@@ -131,7 +131,7 @@ namespace Chronicles
         /// merchant choice, so pressing E no longer reopens that shop.
         /// </summary>
         public void Select(GameActor a) { if (a != null && Player != null && a.State.Value.zone == Player.State.Value.zone) { targetId = a.NetworkObjectId; selectedMerchant = 0; } }
-        public void OpenShop(int id) { selectedMerchant = id; targetId = ulong.MaxValue; Action(id == 4 ? "vault" : "shop", id); }
+        public void OpenShop(int id) { selectedMerchant = id; targetId = ulong.MaxValue; Action(id == (int)MerchantKind.Vault ? "vault" : "shop", id); }
         public void TradeAction(string op, string item = null, int count = 0, string amount = null)
         {
             if (trade == null) return;
@@ -145,10 +145,10 @@ namespace Chronicles
 
         void Update()
         {
-            var player = Player; var key = Keyboard.current; var mouse = Mouse.current;
+            var player = Player; var keyboard = Keyboard.current; var mouse = Mouse.current;
             if (trade != null)
             {
-                if (key != null && key.escapeKey.wasPressedThisFrame) TradeAction("tradeCancel");
+                if (keyboard != null && keyboard.escapeKey.wasPressedThisFrame) TradeAction("tradeCancel");
                 if (Time.unscaledTime >= nextInput)
                 {
                     // During a trade, a zero-direction input is sent every 50 ms so the character
@@ -157,19 +157,19 @@ namespace Chronicles
                 }
                 return;
             }
-            if (key != null && key.tKey.wasPressedThisFrame && !InterfaceOpen && Target != null && Target != player && Target.State.Value.Player)
+            if (keyboard != null && keyboard.tKey.wasPressedThisFrame && !InterfaceOpen && Target != null && Target != player && Target.State.Value.Player)
                 Action("tradeRequest", 0, null, 0, Target.NetworkObjectId);
-            if (key != null && !pauseMenu && player != null && key.jKey.wasPressedThisFrame) { var open = !quests; inventory = moves = map = characterSheet = autoItems = false; shop = 0; quests = open; questMerchant = 0; }
-            if (key != null && !pauseMenu && player != null && key.oKey.wasPressedThisFrame) { autoItems = !autoItems; inventory = moves = map = characterSheet = quests = false; shop = 0; }
-            if (key != null && key.escapeKey.wasPressedThisFrame) TogglePause();
-            if (player == null || key == null || mouse == null) return;
+            if (keyboard != null && !pauseMenu && player != null && keyboard.jKey.wasPressedThisFrame) { var open = !quests; inventory = moves = map = characterSheet = autoItems = false; shop = 0; quests = open; questMerchant = 0; }
+            if (keyboard != null && !pauseMenu && player != null && keyboard.oKey.wasPressedThisFrame) { autoItems = !autoItems; inventory = moves = map = characterSheet = quests = false; shop = 0; }
+            if (keyboard != null && keyboard.escapeKey.wasPressedThisFrame) TogglePause();
+            if (player == null || keyboard == null || mouse == null) return;
             // A shop stays open only while Economy.CanTrade still allows it, for example after
             // walking away or changing zone.
             if (shop > 0 && !Economy.CanTrade(player.State.Value, shop)) shop = 0;
-            if (!pauseMenu && key.iKey.wasPressedThisFrame) { quests = false; inventory = !inventory; moves = map = characterSheet = false; shop = 0; autoItems = false; }
-            if (!pauseMenu && key.kKey.wasPressedThisFrame) { quests = false; moves = !moves; inventory = map = characterSheet = false; shop = 0; autoItems = false; }
-            if (!pauseMenu && key.mKey.wasPressedThisFrame) { quests = false; map = !map; moves = inventory = characterSheet = false; shop = 0; autoItems = false; }
-            if (!pauseMenu && key.cKey.wasPressedThisFrame) { quests = false; characterSheet = !characterSheet; inventory = moves = map = false; shop = 0; autoItems = false; }
+            if (!pauseMenu && keyboard.iKey.wasPressedThisFrame) { quests = false; inventory = !inventory; moves = map = characterSheet = false; shop = 0; autoItems = false; }
+            if (!pauseMenu && keyboard.kKey.wasPressedThisFrame) { quests = false; moves = !moves; inventory = map = characterSheet = false; shop = 0; autoItems = false; }
+            if (!pauseMenu && keyboard.mKey.wasPressedThisFrame) { quests = false; map = !map; moves = inventory = characterSheet = false; shop = 0; autoItems = false; }
+            if (!pauseMenu && keyboard.cKey.wasPressedThisFrame) { quests = false; characterSheet = !characterSheet; inventory = moves = map = false; shop = 0; autoItems = false; }
             hoveredDrop = null;
             if (!InterfaceOpen)
             {
@@ -203,9 +203,9 @@ namespace Chronicles
                         // El clic elige el actor cuyo volumen de selección golpea el rayo. El marcador circular
                         // queda como último margen para apuntar a pocos píxeles sin perder la selección.
                         GameActor selected = null; float nearestHit = float.MaxValue;
-                        var pick = cameraView.ScreenPointToRay(mouse.position.ReadValue());
+                        var ray = cameraView.ScreenPointToRay(mouse.position.ReadValue());
                         foreach (var a in GameApp.Instance.actors.Values)
-                            if (a.State.Value.zone == player.State.Value.zone && a.SelectionBounds.IntersectRay(pick, out float hitDistance) && hitDistance < nearestHit)
+                            if (a.State.Value.zone == player.State.Value.zone && a.SelectionBounds.IntersectRay(ray, out float hitDistance) && hitDistance < nearestHit)
                             { nearestHit = hitDistance; selected = a; }
                         // Fallback radius in screen pixels. It applies only when no selection
                         // volume was hit by the ray.
@@ -222,7 +222,7 @@ namespace Chronicles
                         if (selected != null) Select(selected);
                     }
                 }
-                if (key.tabKey.wasPressedThisFrame)
+                if (keyboard.tabKey.wasPressedThisFrame)
                 {
                     // Tab cycles only living non-player actors in the same zone within 40 units,
                     // ordered from nearest to farthest.
@@ -232,11 +232,11 @@ namespace Chronicles
                     // wraps after the farthest.
                     if (targets.Length > 0) { int current = System.Array.FindIndex(targets, a => a.NetworkObjectId == targetId); targetId = targets[(current + 1) % targets.Length].NetworkObjectId; }
                 }
-                if (key.digit1Key.wasPressedThisFrame) Action("attack", 0);
-                if (key.digit2Key.wasPressedThisFrame) Action("attack", 1);
-                if (key.digit3Key.wasPressedThisFrame) Action("attack", 2);
-                if (key.digit4Key.wasPressedThisFrame) Action("attack", 3);
-                if (key.eKey.wasPressedThisFrame) Interact();
+                if (keyboard.digit1Key.wasPressedThisFrame) Action("attack", 0);
+                if (keyboard.digit2Key.wasPressedThisFrame) Action("attack", 1);
+                if (keyboard.digit3Key.wasPressedThisFrame) Action("attack", 2);
+                if (keyboard.digit4Key.wasPressedThisFrame) Action("attack", 3);
+                if (keyboard.eKey.wasPressedThisFrame) Interact();
             }
             else { Cursor.lockState = CursorLockMode.None; Cursor.visible = true; }
             // Movement input is rate-limited to one command per 50 ms of unscaled time, and one is
@@ -246,15 +246,15 @@ namespace Chronicles
                 nextInput = Time.unscaledTime + .05f; Vector3 direction = Vector3.zero;
                 if (!InterfaceOpen && !player.State.Value.Down)
                 {
-                    float x = (key.dKey.isPressed ? 1 : 0) - (key.aKey.isPressed ? 1 : 0), z = (key.wKey.isPressed ? 1 : 0) - (key.sKey.isPressed ? 1 : 0);
+                    float x = (keyboard.dKey.isPressed ? 1 : 0) - (keyboard.aKey.isPressed ? 1 : 0), z = (keyboard.wKey.isPressed ? 1 : 0) - (keyboard.sKey.isPressed ? 1 : 0);
                     // WASD is rotated by the camera yaw, so W moves the character toward the
                     // direction the camera faces.
                     direction = Quaternion.Euler(0, yaw, 0) * new Vector3(x, 0, z);
                     // Vertical input is sent only for flying species in outdoor zones.
                     if (PlayerClasses.CanFly(player.State.Value.species) && WorldContent.IsOutdoor(player.State.Value.zone))
-                        direction.y = (key.spaceKey.isPressed ? 1 : 0) - (key.leftCtrlKey.isPressed ? 1 : 0);
+                        direction.y = (keyboard.spaceKey.isPressed ? 1 : 0) - (keyboard.leftCtrlKey.isPressed ? 1 : 0);
                 }
-                GameApp.Instance.Send(new ClientCommand { op = "input", direction = direction, run = key.leftShiftKey.isPressed });
+                GameApp.Instance.Send(new ClientCommand { op = "input", direction = direction, run = keyboard.leftShiftKey.isPressed });
             }
             // The profile is requested again every 2 seconds of unscaled time.
             if (Time.unscaledTime >= nextProfile) { nextProfile = Time.unscaledTime + 2f; Action("profile"); }

@@ -55,9 +55,9 @@ namespace Chronicles
         {
             var agent = UnityEngine.AI.NavMesh.GetSettingsByIndex(0);
             agent.agentRadius = .5f; agent.agentHeight = 1.6f; agent.agentClimb = .4f; agent.agentSlope = 50; agent.overrideVoxelSize = true; agent.voxelSize = .4f;
-            var rank = UnityEngine.AI.NavMesh.CreateSettings();
-            largeAgent = rank.agentTypeID;
-            rank.agentRadius = 1.65f; rank.agentHeight = 19.5f; rank.agentClimb = .4f; rank.agentSlope = 50; rank.overrideVoxelSize = true; rank.voxelSize = .5f;
+            var largeSettings = UnityEngine.AI.NavMesh.CreateSettings();
+            largeAgent = largeSettings.agentTypeID;
+            largeSettings.agentRadius = 1.65f; largeSettings.agentHeight = 19.5f; largeSettings.agentClimb = .4f; largeSettings.agentSlope = 50; largeSettings.overrideVoxelSize = true; largeSettings.voxelSize = .5f;
             foreach (int zone in WorldContent.Regions.Select(r => r.id).Concat(WorldContent.Dungeons.Select(d => d.id)))
             {
                 Rect b = WorldMap.ZoneBounds(zone);
@@ -70,8 +70,8 @@ namespace Chronicles
                     sources.Add(new UnityEngine.AI.NavMeshBuildSource { shape = UnityEngine.AI.NavMeshBuildSourceShape.Terrain, sourceObject = terrain.terrainData, transform = terrain.transform.localToWorldMatrix, size = terrain.terrainData.size, area = 0 });
                 var data = UnityEngine.AI.NavMeshBuilder.BuildNavMeshData(agent, sources, bounds, Vector3.zero, Quaternion.identity);
                 if (data != null) navigation.Add(UnityEngine.AI.NavMesh.AddNavMeshData(data));
-                var rankData = UnityEngine.AI.NavMeshBuilder.BuildNavMeshData(rank, sources, bounds, Vector3.zero, Quaternion.identity);
-                if (rankData != null) navigation.Add(UnityEngine.AI.NavMesh.AddNavMeshData(rankData));
+                var largeData = UnityEngine.AI.NavMeshBuilder.BuildNavMeshData(largeSettings, sources, bounds, Vector3.zero, Quaternion.identity);
+                if (largeData != null) navigation.Add(UnityEngine.AI.NavMesh.AddNavMeshData(largeData));
             }
             Debug.Log("Navigation ready: 22 zones, " + navigation.Count + " navigation meshes");
         }
@@ -130,7 +130,7 @@ namespace Chronicles
                 // Floor tiles are rotated by (x+y) mod 4 quarter turns to break up visible
                 // repetition. Ceiling tiles are flipped 180 degrees on X so they face downward.
                 var rotation = ceiling ? Quaternion.Euler(180, 0, 0) : Quaternion.Euler(0, ((cell.x + cell.y) & 3) * 90, 0);
-                renderer.Add(feature ? expansion : basic, d.Point(new Vector2(cell.x * 4, cell.y * 4), height), rotation, Vector3.one);
+                renderer.Add(feature ? expansion : basic, d.Point(new Vector2(cell.x * DungeonLayout.CellSize, cell.y * DungeonLayout.CellSize), height), rotation, Vector3.one);
             }
         }
         void DungeonWallPieces(DungeonDefinition d, DungeonLayout.Wall edge, float height, Transform root)
@@ -181,7 +181,7 @@ namespace Chronicles
                         {
                             var light = torch.GetComponent<Light>(); if (light == null) light = torch.AddComponent<Light>();
                             light.type = LightType.Point; light.range = 24; light.intensity = 1.4f;
-                            light.color = d.region == 100 ? new Color(.48f, .8f, 1f) : new Color(1f, .68f, .32f); light.shadows = LightShadows.None;
+                            light.color = d.region == WorldContent.Karakoram ? new Color(.48f, .8f, 1f) : new Color(1f, .68f, .32f); light.shadows = LightShadows.None;
                         }
                     }
                 }
@@ -231,7 +231,7 @@ namespace Chronicles
                 {
                     Vector3 local = new Vector3(v % 2 == 0 ? -9 : 9, 0, v < 2 ? -8 : 8);
                     Vector3 pillar = roomCenter + local;
-                    Visual(Pick(d.region == 100 ? assets?.rocks : catalog.dungeon, scenery), sector.transform, pillar, d.region == 100 ? .35f : 1.4f + d.style % 3 * .35f, v * 90);
+                    Visual(Pick(d.region == WorldContent.Karakoram ? assets?.rocks : catalog.dungeon, scenery), sector.transform, pillar, d.region == WorldContent.Karakoram ? .35f : 1.4f + d.style % 3 * .35f, v * 90);
                 }
                 if (!dedicated)
                 {
@@ -239,7 +239,7 @@ namespace Chronicles
                     lightObject.transform.position = roomCenter + Vector3.up * 8;
                     var roomLight = lightObject.AddComponent<Light>();
                     roomLight.type = LightType.Point; roomLight.range = 38; roomLight.intensity = 1.5f;
-                    roomLight.color = d.region == 100 ? new Color(.4f, .75f, 1) : d.region == 200 ? new Color(1, .63f, .3f) : ChamberColors[d.style % ChamberColors.Length];
+                    roomLight.color = d.region == WorldContent.Karakoram ? new Color(.4f, .75f, 1) : d.region == WorldContent.Taklamakan ? new Color(1, .63f, .3f) : ChamberColors[d.style % ChamberColors.Length];
                     roomLight.shadows = LightShadows.None;
                 }
                 // Room 0 is the entrance room and gets no spawns.
@@ -251,7 +251,7 @@ namespace Chronicles
                     // Other regions ramp up by about 10 levels from the first room to the last.
                     // For example, level 30 with 6 rooms puts room 3 at 36. The Max(1, …) guards
                     // against division by zero in a one-room dungeon.
-                    int level = d.region == 0 ? Mathf.Clamp(d.level + r, 5, 89) : d.level + Mathf.RoundToInt(10f * r / Mathf.Max(1, d.rooms.Length - 1));
+                    int level = d.region == WorldContent.Valley ? Mathf.Clamp(d.level + r, 5, 89) : d.level + Mathf.RoundToInt(10f * r / Mathf.Max(1, d.rooms.Length - 1));
                     var local = new Vector3(s % 2 == 0 ? -5 : 5, .1f, s < 2 ? -5 : s < 4 ? 5 : 0);
                     AddSpawn(roomCenter + local, species, level, d.id);
                 }
@@ -264,7 +264,7 @@ namespace Chronicles
         }
         static int PlatformIndex(DungeonDefinition d, Vector2Int cell)
         {
-            Vector2 local = new Vector2(cell.x * 4, cell.y * 4) - d.chamber;
+            Vector2 local = new Vector2(cell.x * DungeonLayout.CellSize, cell.y * DungeonLayout.CellSize) - d.chamber;
             // Cells closer than 18 units to the chamber, or within 3 of its rim, return -1 and
             // stay solid ground. All other cells are binned into 45-degree sectors from 0 to 7.
             if (local.magnitude < 18 || local.magnitude > d.chamberRadius - 3) return -1;
@@ -279,7 +279,7 @@ namespace Chronicles
             int[] triangles = new int[cells.Length * 6];
             for (int i = 0; i < cells.Length; i++)
             {
-                float x = cells[i].x * 4, z = cells[i].y * 4; int v = i * 4, t = i * 6;
+                float x = cells[i].x * DungeonLayout.CellSize, z = cells[i].y * DungeonLayout.CellSize; int v = i * 4, t = i * 6;
                 vertices[v] = new Vector3(x - 2, height, z - 2);
                 vertices[v + 1] = new Vector3(x - 2, height, z + 2);
                 vertices[v + 2] = new Vector3(x + 2, height, z + 2);
@@ -324,8 +324,8 @@ namespace Chronicles
                         circle.SetPosition(p, center + new Vector3(Mathf.Cos(angle) * radius, .035f, Mathf.Sin(angle) * radius));
                     }
                 }
-                var light = new GameObject("Luz del santuario"); light.transform.SetParent(root); light.transform.position = center + Vector3.up * 16;
-                var sanctuaryLight = light.AddComponent<Light>(); sanctuaryLight.type = LightType.Point; sanctuaryLight.range = d.chamberRadius * 1.7f; sanctuaryLight.intensity = 3.2f;
+                var lightObject = new GameObject("Luz del santuario"); lightObject.transform.SetParent(root); lightObject.transform.position = center + Vector3.up * 16;
+                var sanctuaryLight = lightObject.AddComponent<Light>(); sanctuaryLight.type = LightType.Point; sanctuaryLight.range = d.chamberRadius * 1.7f; sanctuaryLight.intensity = 3.2f;
                 sanctuaryLight.color = Color.Lerp(color, Color.white, .65f); sanctuaryLight.shadows = LightShadows.None;
             }
             string name = d.boss ? d.id == 7 ? "SANTUARIO DE ARCEUS" : "SANTUARIO DE " + Rules.Name(BossContent.Definitions[d.id - 1].species).ToUpperInvariant() : "SANTUARIO SILENCIOSO";
@@ -359,7 +359,7 @@ namespace Chronicles
                     // The collider is disabled first because Destroy only takes effect at the end
                     // of the frame. Without that, the huge sphere could block physics queries in
                     // the meantime.
-                    Collider noCollider = clouds.GetComponent<Collider>(); noCollider.enabled = false; Destroy(noCollider);
+                    Collider sphereCollider = clouds.GetComponent<Collider>(); sphereCollider.enabled = false; Destroy(sphereCollider);
                     cloudMaterial = new Material(shader);
                     Renderer r = clouds.GetComponent<Renderer>(); r.sharedMaterial = cloudMaterial; r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; r.receiveShadows = false;
                 }
@@ -411,7 +411,7 @@ namespace Chronicles
             Landmark(s.transform, center - along * 74, title, new Color(.55f, .85f, 1));
             if (!dedicated)
             {
-                int merchant = east ? 6 : 5;
+                int merchant = east ? (int)MerchantKind.GymMountain : (int)MerchantKind.GymDowntown;
                 var slowbro = new GameObject("Slowbro · " + title).AddComponent<MerchantNPC>(); slowbro.transform.SetParent(s.transform);
                 slowbro.transform.SetPositionAndRotation(Economy.MerchantPosition(merchant), Quaternion.Euler(0, east ? -90 : 180, 0)); slowbro.Initialize(merchant, catalog.slowbro); merchants.Add(slowbro);
             }
@@ -497,20 +497,20 @@ namespace Chronicles
             if (dedicated || mapCapture || !Built) return;
             var app = GameApp.Instance; var player = app?.client?.Player;
             int zone = player == null ? 0 : player.State.Value.zone;
-            bool raining = player != null && zone == 0 && WeatherState.IsActive(app.client.weather, zone, Rules.Now);
+            bool raining = player != null && zone == WorldContent.Valley && WeatherState.IsActive(app.client.weather, zone, Rules.Now);
             // Eases rain in and out at 0.2 per unscaled second, so a full change takes about 5
             // seconds. Any zone other than 0 snaps the value to 0, so leaving zone 0 drops the
             // rain look at once while coming back ramps it up again.
-            rainIntensity = zone == 0 ? Mathf.MoveTowards(rainIntensity, raining ? 1 : 0, Time.unscaledDeltaTime * .2f) : 0;
+            rainIntensity = zone == WorldContent.Valley ? Mathf.MoveTowards(rainIntensity, raining ? 1 : 0, Time.unscaledDeltaTime * .2f) : 0;
             ApplyAtmosphere(zone, rainIntensity);
         }
         public void ApplyAtmosphere(int zone, float rain)
         {
             // Rain only applies in zone 0, and any other zone forces it to 0.
-            bool outdoor = WorldContent.IsOutdoor(zone); rain = zone == 0 ? Mathf.Clamp01(rain) : 0;
-            if (sun != null) { sun.enabled = outdoor; sun.intensity = zone == 100 ? 1.25f : 1.15f; }
+            bool outdoor = WorldContent.IsOutdoor(zone); rain = zone == WorldContent.Valley ? Mathf.Clamp01(rain) : 0;
+            if (sun != null) { sun.enabled = outdoor; sun.intensity = zone == WorldContent.Karakoram ? 1.25f : 1.15f; }
             if (dungeonFill != null) dungeonFill.enabled = !outdoor;
-            Color fog = outdoor ? zone == 200 ? new Color(.86f, .73f, .52f) : zone == 100 ? new Color(.74f, .84f, .93f) : new Color(.65f, .78f, .8f) : new Color(.055f, .065f, .1f);
+            Color fog = outdoor ? zone == WorldContent.Taklamakan ? new Color(.86f, .73f, .52f) : zone == WorldContent.Karakoram ? new Color(.74f, .84f, .93f) : new Color(.65f, .78f, .8f) : new Color(.055f, .065f, .1f);
             RenderSettings.fogColor = fog; RenderSettings.fogDensity = outdoor ? .0045f : .007f;
             RenderSettings.ambientIntensity = outdoor ? 1 : .6f;
             RenderSettings.ambientSkyColor = outdoor ? new Color(.64f, .75f, .85f) : new Color(.28f, .3f, .38f);

@@ -50,7 +50,7 @@ namespace Chronicles
         /// Maps a MoveId to its row in All by subtracting 78, so All must list skills in the same
         /// order as the MoveId values starting at 78. Any id outside that range returns null.
         /// </summary>
-        public static PartySkill Get(MoveId move) { int i = (int)move - 78; return i < 0 || i >= All.Length ? null : All[i]; }
+        public static PartySkill Get(MoveId move) { int i = (int)move - (int)MoveId.DragonClaw; return i < 0 || i >= All.Length ? null : All[i]; }
         /// <summary>
         /// True only for moves that have a row in All.
         /// </summary>
@@ -165,7 +165,7 @@ namespace Chronicles
         /// </summary>
         public static ulong Amount(string text)
         {
-            if (string.IsNullOrEmpty(text) || text.Length > TradeSlots || !text.All(c => c is >= '0' and <= '9')
+            if (string.IsNullOrEmpty(text) || text.Length > 20 || !text.All(c => c is >= '0' and <= '9')
                 || !ulong.TryParse(text, System.Globalization.NumberStyles.None,
                     System.Globalization.CultureInfo.InvariantCulture, out ulong result))
                 throw new InvalidOperationException("Escribe una cantidad entera de oro válida, sin separadores.");
@@ -204,15 +204,15 @@ namespace Chronicles
         {
             // Throws when the id is missing, the item is equipped, or the amount is outside
             // 1..count. An accessory can only move whole, as a count of 1.
-            var i = items.Find(entry => entry.id == id)
+            var item = items.Find(entry => entry.id == id)
                 ?? throw new InvalidOperationException("El objeto ya no está disponible.");
-            if (i.slot >= 0) throw new InvalidOperationException("Desequipa el objeto antes de transferirlo.");
-            if (amount < 1 || amount > i.count || i.kind == ItemKind.Accessory && amount != 1)
+            if (item.slot >= 0) throw new InvalidOperationException("Desequipa el objeto antes de transferirlo.");
+            if (amount < 1 || amount > item.count || item.kind == ItemKind.Accessory && amount != 1)
                 throw new InvalidOperationException("Cantidad de objetos inválida.");
-            var result = Clone(new[] { i })[0];
+            var result = Clone(new[] { item })[0];
             result.count = amount; result.slot = -1;
-            if (amount == i.count) items.Remove(i);
-            else { i.count -= amount; result.id = Guid.NewGuid().ToString("N"); }
+            if (amount == item.count) items.Remove(item);
+            else { item.count -= amount; result.id = Guid.NewGuid().ToString("N"); }
             return result;
         }
         /// <summary>
@@ -393,8 +393,8 @@ namespace Chronicles
                 // after defeat. Enemies then fade over 1 s, so at fall = 1.0 their opacity is 0.5.
                 float fall = Mathf.Max(0, (float)(now - state.defeatedAt));
                 animator.speed = 0;
-                animator.Play("bd_fall", 0, Mathf.Clamp01(fall / .5f)); animator.Update(0);
-                shown = 6; wasDown = true; opacity = state.Player ? 1 : 1 - Mathf.Clamp01((fall - .5f) / 1);
+                animator.Play("bd_fall", 0, Mathf.Clamp01(fall / Rules.FallSeconds)); animator.Update(0);
+                shown = 6; wasDown = true; opacity = state.Player ? 1 : 1 - Mathf.Clamp01((fall - Rules.FallSeconds) / Rules.EnemyFadeSeconds);
                 return;
             }
             opacity = EnemyVariants.Opacity(state, now) * (state.statuses.stealth > now ? .5f : 1);
@@ -404,18 +404,18 @@ namespace Chronicles
             animator.speed = 1;
             // The 0.33 s hit clip (index 8) only overrides animations below 3. It never interrupts
             // an attack, special or confuse clip.
-            int value = now < hitUntil && state.animation < 3 ? 8
+            int clipIndex = now < hitUntil && state.animation < 3 ? 8
                 : Mathf.Clamp(state.animation, 0, 8);
             // A new actionSequence restarts an attack clip even when the same clip is already
             // playing.
             bool attack = shownSequence != state.actionSequence
-                && (value == 3 || value == 4 || value == 5);
+                && (clipIndex == 3 || clipIndex == 4 || clipIndex == 5);
             shownSequence = state.actionSequence;
-            if (value == shown && !attack) return;
-            shown = value; string clip = Clips[value];
+            if (clipIndex == shown && !attack) return;
+            shown = clipIndex; string clip = Clips[clipIndex];
             // A controller without this state falls back to the idle clip.
             if (!animator.HasState(0, Animator.StringToHash(clip))) clip = "bd_wait00";
-            // Los taques se reinician; Run y Slow Walk permanecen estables.
+            // Los ataques se reinician; Run y Slow Walk permanecen estables.
             if (attack) animator.Play(clip, 0, 0f);
             else animator.CrossFadeInFixedTime(clip, .1f, 0, 0);
         }
