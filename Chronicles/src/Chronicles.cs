@@ -14,31 +14,31 @@ namespace Chronicles
 		EffectEvent effect; float born, duration;
 		LineRenderer line; Transform[] pieces; TextMesh text;
 		/// <summary>
-		/// The dispatch order matters. Kinds 23, 24 and 20 are routed before the legendary check,
+		/// The dispatch order matters. Kinds MoveHit, DeathExplosion and 20 are routed before the legendary check,
 		/// and that check runs before the kind-based handlers, so a legendary effect of kind 25,
-		/// 17, 13, 14 or 16 never reaches them.
+		/// MagicProjectile, Telegraph, Impact or BossWave never reaches them.
 		/// </summary>
 		public static void Play(EffectEvent effect)
 		{
 			if (GameApp.Instance.IsProbe) return;
-			if (effect.kind == 23 || effect.kind == 24) { PartyBattleEffects.Play(effect); return; }
+			if (effect.kind == (int)EffectKind.MoveHit || effect.kind == (int)EffectKind.DeathExplosion) { PartyBattleEffects.Play(effect); return; }
 			if (effect.kind == 20) { DispelEffects.Play(effect); return; }
 			if (LegendaryBattleEffects.Handles(effect)) { LegendaryBattleEffects.Play(effect); return; }
 			if (effect.kind == 25) { SolarBeamEffect.Play(effect); return; }
-			if (effect.kind == 17) { MageBattleEffects.Play(effect); return; }
-			if (effect.kind == 13 || effect.kind == 14 || effect.kind == 16) { BossBattleEffects.Play(effect); return; }
-			if (effect.kind == 12) { MagicAura.Tornado(effect); return; }
-			if (effect.kind == 11) { ExperienceMotes.Play(effect); return; }
+			if (effect.kind == (int)EffectKind.MagicProjectile) { MageBattleEffects.Play(effect); return; }
+			if (effect.kind == (int)EffectKind.Telegraph || effect.kind == (int)EffectKind.Impact || effect.kind == (int)EffectKind.BossWave) { BossBattleEffects.Play(effect); return; }
+			if (effect.kind == (int)EffectKind.Area) { MagicAura.Tornado(effect); return; }
+			if (effect.kind == (int)EffectKind.XP) { ExperienceMotes.Play(effect); return; }
 			// The hurt reaction plays before the zone and distance filter, so a hit creature
 			// flinches even when the local player is too far away to see the number.
-			if (effect.kind == 1 && GameApp.Instance.actors.TryGetValue(effect.target, out var impacted))
+			if (effect.kind == (int)EffectKind.Damage && GameApp.Instance.actors.TryGetValue(effect.target, out var impacted))
 			{
-				var body = impacted.GetComponentInChildren<PokemonPresentation>(); body?.Hurt();
+				impacted.GetComponentInChildren<PokemonPresentation>()?.Hurt();
 			}
-			var probe = GameApp.Instance.client?.Player;
+			var localPlayer = GameApp.Instance.client?.Player;
 			// Effects are skipped if they are in another zone or more than 90 units from the local
 			// player.
-			if (probe == null || effect.zone != probe.State.Value.zone || Vector3.Distance(probe.transform.position, effect.to) > 90) return;
+			if (localPlayer == null || effect.zone != localPlayer.State.Value.zone || Vector3.Distance(localPlayer.transform.position, effect.to) > 90) return;
 			var result = new GameObject("Efecto de combate");
 			var behavior = result.AddComponent<BattleEffects>();
 			behavior.effect = effect;
@@ -74,16 +74,16 @@ namespace Chronicles
 		{
 			// One second is the default for kinds that set no duration of their own.
 			born = Time.time; duration = 1f;
-			if (effect.kind == 1 || effect.kind == 9)
+			if (effect.kind == (int)EffectKind.Damage || effect.kind == (int)EffectKind.Heal)
 			{
 				transform.position = effect.to;
 				text = gameObject.AddComponent<TextMesh>();
-				text.text = (effect.critical ? "¡CRÍTICO! " : effect.kind == 9 ? "+" : "") + effect.amount;
+				text.text = (effect.critical ? "¡CRÍTICO! " : effect.kind == (int)EffectKind.Heal ? "+" : "") + effect.amount;
 				text.fontSize = 42; text.characterSize = .08f; text.anchor = TextAnchor.MiddleCenter;
-				text.color = effect.kind == 9 ? new Color(.35f, 1, .55f) : new Color(1, .85f, .65f);
+				text.color = effect.kind == (int)EffectKind.Heal ? new Color(.35f, 1, .55f) : new Color(1, .85f, .65f);
 				duration = .9f;
 			}
-			else if (effect.kind == 2 || effect.kind == 5)
+			else if (effect.kind == 2 || effect.kind == (int)EffectKind.Revive)
 			{
 				// For a revive, the light lasts as long as the rules' revive channel. Update also
 				// ends it early if the reviver stops casting.
@@ -93,12 +93,12 @@ namespace Chronicles
 				pieces = new Transform[14];
 				for (int index = 0; index < pieces.Length; index++) pieces[index] = Piece(PrimitiveType.Sphere, Vector3.one * .11f, new Color(1, .94f, .63f));
 			}
-			else if (effect.kind == 3 || effect.kind == 4 || effect.kind == 10)
+			else if (effect.kind == (int)EffectKind.LevelUp || effect.kind == (int)EffectKind.Evolve || effect.kind == (int)EffectKind.Status)
 			{
 				duration = 2f;
 				// 65 points at a step of PI/32 close a full circle, because point 64 lands on
 				// angle 2π.
-				line = Line(effect.kind == 10 ? (effect.move == (int)MoveId.Coraza ? new Color(.3f, 1, .5f) : new Color(.75f, 1, 1)) : effect.kind == 4 ? new Color(.6f, 1, 1) : new Color(1, .8f, .3f), .11f, 65);
+				line = Line(effect.kind == (int)EffectKind.Status ? (effect.move == (int)MoveId.Coraza ? new Color(.3f, 1, .5f) : new Color(.75f, 1, 1)) : effect.kind == (int)EffectKind.Evolve ? new Color(.6f, 1, 1) : new Color(1, .8f, .3f), .11f, 65);
 			}
 			else if ((MoveId)effect.move == MoveId.RockRain)
 			{
@@ -144,17 +144,17 @@ namespace Chronicles
 			// Time.time, so pausing time scale freezes effects.
 			float age = Time.time - born, amount = age / duration;
 			if (age >= duration) { Destroy(gameObject); return; }
-			if (effect.kind == 1 || effect.kind == 9)
+			if (effect.kind == (int)EffectKind.Damage || effect.kind == (int)EffectKind.Heal)
 			{
 				// The number rises one unit per second and turns to face the camera.
 				transform.position = effect.to + Vector3.up * age;
 				if (Camera.main != null) transform.rotation = Camera.main.transform.rotation;
 			}
-			else if (effect.kind == 2 || effect.kind == 5)
+			else if (effect.kind == 2 || effect.kind == (int)EffectKind.Revive)
 			{
 				// The revive light ends as soon as the caster is gone or its cast has ended.
 				if (effect.kind == 2 && (!GameApp.Instance.actors.TryGetValue(effect.source, out var resurrector) || resurrector.State.Value.castUntil <= Rules.Now)) { Destroy(gameObject); return; }
-				float width = (effect.kind == 5 ? 1.2f : .3f) * (1 - amount * .7f); line.startWidth = line.endWidth = width;
+				float width = (effect.kind == (int)EffectKind.Revive ? 1.2f : .3f) * (1 - amount * .7f); line.startWidth = line.endWidth = width;
 				for (int index = 0; index < pieces.Length; index++)
 				{
 					float phase = index * .9f + age * 3;
@@ -163,7 +163,7 @@ namespace Chronicles
 					pieces[index].position = effect.to + new Vector3(Mathf.Sin(phase), Mathf.Repeat(index * .3f + age * 2, 3), Mathf.Cos(phase));
 				}
 			}
-			else if (effect.kind == 3 || effect.kind == 4 || effect.kind == 10)
+			else if (effect.kind == (int)EffectKind.LevelUp || effect.kind == (int)EffectKind.Evolve || effect.kind == (int)EffectKind.Status)
 			{
 				for (int point = 0; point < 65; point++)
 				{
@@ -226,13 +226,13 @@ namespace Chronicles
 			if (LegendaryBattleEffects.Handles(effect)) { LegendaryBattleEffects.Play(effect); return; }
 			var game = GameApp.Instance; if (game == null || game.IsProbe) return;
 			// The radius here is 100, wider than the 90 used for ordinary effects.
-			var probe = game.client?.Player; if (probe == null || effect.zone != probe.State.Value.zone || Vector3.Distance(probe.transform.position, effect.to) > 100) return;
-			if (effect.kind == 13)
+			var localPlayer = game.client?.Player; if (localPlayer == null || effect.zone != localPlayer.State.Value.zone || Vector3.Distance(localPlayer.transform.position, effect.to) > 100) return;
+			if (effect.kind == (int)EffectKind.Telegraph)
 			{
 				if (warnings.TryGetValue(effect.source, out var active) && active == effect.until) return;
 				warnings[effect.source] = effect.until;
 			}
-			new GameObject(effect.kind == 13 ? "Aviso de ataque" : "Impacto del boss").AddComponent<BossBattleEffects>().Initialize(effect);
+			new GameObject(effect.kind == (int)EffectKind.Telegraph ? "Aviso de ataque" : "Impacto del boss").AddComponent<BossBattleEffects>().Initialize(effect);
 		}
 		public static LineRenderer Line(Transform parent, string name, Color color, float width, int points) { var holder = new GameObject(name); holder.transform.SetParent(parent, false); var result = holder.AddComponent<LineRenderer>(); result.sharedMaterial = GameApp.Instance.catalog.effectMaterial; result.startColor = result.endColor = color; result.startWidth = result.endWidth = width; result.positionCount = points; result.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; result.receiveShadows = false; return result; }
 		public static Transform Piece(Transform parent, PrimitiveType shape, Vector3 size, Color color) { var result = GameObject.CreatePrimitive(shape); result.transform.SetParent(parent, false); result.transform.localScale = size; Destroy(result.GetComponent<Collider>()); var renderer = result.GetComponent<Renderer>(); renderer.sharedMaterial = GameApp.Instance.catalog.effectMaterial; renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; renderer.receiveShadows = false; var block = new MaterialPropertyBlock(); block.SetColor("_Color", color); renderer.SetPropertyBlock(block); return result.transform; }
@@ -243,16 +243,16 @@ namespace Chronicles
 			effect = data; born = Time.time; var move = (MoveId)data.move; color = EnemyMoves.New(move) ? EnemyMoves.Color(move) : move == MoveId.RockRain ? new Color(1, .6f, .2f) : new Color(1, .3f, .1f); radius = Mathf.Max(.8f, data.amount / 100f);
 			// A warning lasts until the server's end time, with a minimum of 0.05 seconds, so
 			// every client closes it at the same moment.
-			duration = data.kind == 13 ? Mathf.Max(.05f, (float)(data.until - Rules.Now)) : 1.3f;
-			ring = Line(transform, "Radio del ataque", color, data.kind == 13 ? .16f : .22f, 97);
-			if (data.kind == 16)
+			duration = data.kind == (int)EffectKind.Telegraph ? Mathf.Max(.05f, (float)(data.until - Rules.Now)) : 1.3f;
+			ring = Line(transform, "Radio del ataque", color, data.kind == (int)EffectKind.Telegraph ? .16f : .22f, 97);
+			if (data.kind == (int)EffectKind.BossWave)
 			{
 				// A summon always uses a fixed 2.5 second life and a ring of radius 4. The label
 				// shows the summon count against 4.
 				duration = 2.5f; radius = 4; var label = new GameObject("Invocación"); label.transform.SetParent(transform, false);
 				label.transform.position = data.to + Vector3.up * 6; var text = label.AddComponent<TextMesh>(); text.text = "INVOCACIÓN · " + data.amount + " / 4"; text.fontSize = 42; text.characterSize = .12f; text.anchor = TextAnchor.MiddleCenter; text.color = new Color(1, .7f, 1); label.AddComponent<WorldBillboard>();
 			}
-			else if (data.kind == 13) { }
+			else if (data.kind == (int)EffectKind.Telegraph) { }
 			else
 			{
 				beam = Line(transform, "Energía", color, .2f, 25);
@@ -267,19 +267,19 @@ namespace Chronicles
 		void Update()
 		{
 			float age = Time.time - born, amount = age / duration;
-			var game = GameApp.Instance; var probe = game?.client?.Player;
+			var game = GameApp.Instance; var localPlayer = game?.client?.Player;
 			// Leaving the zone removes the effect immediately.
-			if (amount >= 1 || probe == null || probe.State.Value.zone != effect.zone) { Destroy(gameObject); return; }
+			if (amount >= 1 || localPlayer == null || localPlayer.State.Value.zone != effect.zone) { Destroy(gameObject); return; }
 			// El aviso es autosuficiente: si el servidor decide terminarlo antes por
 			// perder al objetivo, el aviso desaparece sin depender de una limpieza posterior.
-			if (effect.kind == 13 && (!game.actors.TryGetValue(effect.source, out var source) || source.State.Value.Down || source.State.Value.attackUntil < effect.until - .01)) { Destroy(gameObject); return; }
+			if (effect.kind == (int)EffectKind.Telegraph && (!game.actors.TryGetValue(effect.source, out var source) || source.State.Value.Down || source.State.Value.attackUntil < effect.until - .01)) { Destroy(gameObject); return; }
 			// A warning ring pulses at full radius. An impact ring reaches full size in the first
 			// third of its life, then fades out.
-			float current = effect.kind == 13 ? radius : radius * Mathf.Clamp01(amount * 3); ring.startColor = ring.endColor = new Color(color.r, color.g, color.b, effect.kind == 13 ? .55f + .4f * Mathf.Sin(age * 14) : 1 - amount);
+			float current = effect.kind == (int)EffectKind.Telegraph ? radius : radius * Mathf.Clamp01(amount * 3); ring.startColor = ring.endColor = new Color(color.r, color.g, color.b, effect.kind == (int)EffectKind.Telegraph ? .55f + .4f * Mathf.Sin(age * 14) : 1 - amount);
 			for (int point = 0; point < 97; point++) { float angle = point * Mathf.PI / 48; ring.SetPosition(point, effect.to + new Vector3(Mathf.Cos(angle) * current, .09f, Mathf.Sin(angle) * current)); }
 			// Warnings and summons have no particles or beam, so the particle and beam updates
 			// below must not run for them.
-			if (effect.kind == 13 || effect.kind == 16) return;
+			if (effect.kind == (int)EffectKind.Telegraph || effect.kind == (int)EffectKind.BossWave) return;
 			var move = (MoveId)effect.move; bool falls = move == MoveId.IcicleRain || move == MoveId.RockRain;
 			for (int index = 0; index < particles.Length; index++)
 			{

@@ -148,8 +148,8 @@ namespace Chronicles
                 for (int i = 0; i < crystals.Length; i++) {
                     var child = new GameObject("Carámbano " + i); child.transform.SetParent(transform);
                     child.AddComponent<MeshFilter>().sharedMesh = crystalMesh;
-                    var rendererRef = child.AddComponent<MeshRenderer>(); rendererRef.sharedMaterial = GameApp.Instance.catalog.effectMaterial;
-                    rendererRef.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                    var meshRenderer = child.AddComponent<MeshRenderer>(); meshRenderer.sharedMaterial = GameApp.Instance.catalog.effectMaterial;
+                    meshRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                     crystals[i] = child.transform;
                 }
             }
@@ -215,7 +215,7 @@ namespace Chronicles
             for (int i = 0; i < rings.Length; i++) {
                 // Each ring starts 0.07 later in expand and finishes 15 % smaller than the ring
                 // before it.
-                float age = Mathf.Clamp01((expand - i * .07f) * 3), radius = waterBurst || element == 0 ? MageContent.Radius(move) * Mathf.Max(1, effect.scale) * age * (1 - i * .15f) : (.6f + grade * .55f) * age;
+                float growth = Mathf.Clamp01((expand - i * .07f) * 3), radius = waterBurst || element == 0 ? MageContent.Radius(move) * Mathf.Max(1, effect.scale) * growth * (1 - i * .15f) : (.6f + grade * .55f) * growth;
                 var line = rings[i]; Tint(line, Color.Lerp(color, Color.white, .35f), (.07f + grade * .045f) * flash, expand > i * .07f ? .65f * flash : 0);
                 for (int j = 0; j < line.positionCount; j++) {
                     float a = j * Mathf.PI * 2 / (line.positionCount - 1);

@@ -78,11 +78,11 @@ namespace Chronicles
             // This factor scales the model so its combined bounds come out 1.3 units tall for id 1
             // and 1.1 units for the others. The floor of .01 keeps a flat model from dividing by
             // zero.
-            float height = (id == 1 ? 1.3f : 1.1f) / Mathf.Max(.01f, compound.size.y);
-            body.transform.localScale *= height;
+            float scale = (id == 1 ? 1.3f : 1.1f) / Mathf.Max(.01f, compound.size.y);
+            body.transform.localScale *= scale;
             // This shifts the scaled body up so that its lowest bound rests on the merchant's
             // origin.
-            body.transform.localPosition = Vector3.up * -(compound.min.y - transform.position.y) * height;
+            body.transform.localPosition = Vector3.up * -(compound.min.y - transform.position.y) * scale;
             foreach (Collider collider in body.GetComponentsInChildren<Collider>()) collider.enabled = false;
             Animator animator = body.GetComponentInChildren<Animator>(); if (animator != null) { animator.applyRootMotion = false; animator.cullingMode = AnimatorCullingMode.AlwaysAnimate; animator.Play("bd_wait00", 0, 0f); }
         }
@@ -117,7 +117,7 @@ namespace Chronicles
         public static void Play(EffectEvent effect)
         {
             // Move 80 is handed entirely to FireDashVisual and never creates this component.
-            if (effect.move == 80) { FireDashVisual.Play(effect); return; }
+            if (effect.move == (int)MoveId.FlareBlitz) { FireDashVisual.Play(effect); return; }
             GameApp app = GameApp.Instance; GameActor local = app.client?.Player;
             // Effects are skipped on probe instances, in other zones, and when the target is more
             // than 100 units away from the local player.
@@ -138,10 +138,10 @@ namespace Chronicles
         {
             // Effects of kind 24 override the per-move duration and tint, and they always get a
             // globe.
-            e=effect; move=(MoveId)e.move; born=Time.time; duration=e.kind==24?2.1f:move==MoveId.FlareBlitz?.8f:move==MoveId.DragonDance?1.8f:move==MoveId.ToxicGas?1.5f:1f;
-            tint = move==MoveId.FirePunch||move==MoveId.FlareBlitz?new Color(1,.35f,.055f,.8f):move==MoveId.DragonDance||move==MoveId.DragonClaw?new Color(.2f,.8f,1,.9f):move==MoveId.Taunt?new Color(.25f,.75f,1,.85f):move==MoveId.TwinNeedle||move==MoveId.InfernalSting?new Color(.8f,1,.2f,.9f):move==MoveId.Harden?new Color(.85f,.8f,.6f,.9f):new Color(.8f,.3f,1,.8f); if(e.kind==24) tint=new Color(.85f,.45f,1,.75f);
+            e=effect; move=(MoveId)e.move; born=Time.time; duration=e.kind==(int)EffectKind.DeathExplosion?2.1f:move==MoveId.FlareBlitz?.8f:move==MoveId.DragonDance?1.8f:move==MoveId.ToxicGas?1.5f:1f;
+            tint = move==MoveId.FirePunch||move==MoveId.FlareBlitz?new Color(1,.35f,.055f,.8f):move==MoveId.DragonDance||move==MoveId.DragonClaw?new Color(.2f,.8f,1,.9f):move==MoveId.Taunt?new Color(.25f,.75f,1,.85f):move==MoveId.TwinNeedle||move==MoveId.InfernalSting?new Color(.8f,1,.2f,.9f):move==MoveId.Harden?new Color(.85f,.8f,.6f,.9f):new Color(.8f,.3f,1,.8f); if(e.kind==(int)EffectKind.DeathExplosion) tint=new Color(.85f,.45f,1,.75f);
             lines=new LineRenderer[move==MoveId.DragonDance?4:3]; foreach(int i in System.Linq.Enumerable.Range(0,lines.Length)) lines[i]=Line(49,.075f); sparks=new Transform[16]; for(int i=0;i<sparks.Length;i++) sparks[i]=Orb(tint,.1f);
-            if(move==MoveId.FlareBlitz||move==MoveId.FirePunch||move==MoveId.ToxicGas||e.kind==24) globe=Orb(new Color(tint.r,tint.g,tint.b,move==MoveId.ToxicGas?.1f:.18f),1f);
+            if(move==MoveId.FlareBlitz||move==MoveId.FirePunch||move==MoveId.ToxicGas||e.kind==(int)EffectKind.DeathExplosion) globe=Orb(new Color(tint.r,tint.g,tint.b,move==MoveId.ToxicGas?.1f:.18f),1f);
         }
         Vector3 Source() { GameActor a; return GameApp.Instance.actors.TryGetValue(e.source,out a)?a.transform.position:e.from; }
         /// <summary>
@@ -156,9 +156,9 @@ namespace Chronicles
             // so that small scales never shrink the shapes.
             float age=Time.time-born,p=age/duration;if(p>=1){Destroy(gameObject);return;}Vector3 source=Source(),target=e.to+Vector3.up*.8f;float scale=Mathf.Max(1,e.scale);
             foreach(LineRenderer line in lines){Color c=tint;c.a*=1-p;line.startColor=line.endColor=c;}
-            // remaining is the clamped time past e.until. While it is 0, the rings and globe fall
+            // elapsed is the clamped time past e.until. While it is 0, the rings and globe fall
             // back to a fixed size or pulse, and the sparks collapse onto the target.
-            if(e.kind==24){float remaining=Mathf.Clamp01((float)(Rules.Now-e.until));for(int i=0;i<3;i++) Ring(lines[i],e.to,scale*(remaining>0?remaining:1),.12f+i*.06f);if(globe!=null){globe.position=target;globe.localScale=Vector3.one*(remaining>0?scale*2*remaining:.8f+Mathf.Sin(age*30)*.15f);}for(int i=0;i<sparks.Length;i++){float at=i*2.4f;sparks[i].position=target+new Vector3(Mathf.Sin(at)*scale*remaining,remaining*3,Mathf.Cos(at)*scale*remaining);}return;}
+            if(e.kind==(int)EffectKind.DeathExplosion){float elapsed=Mathf.Clamp01((float)(Rules.Now-e.until));for(int i=0;i<3;i++) Ring(lines[i],e.to,scale*(elapsed>0?elapsed:1),.12f+i*.06f);if(globe!=null){globe.position=target;globe.localScale=Vector3.one*(elapsed>0?scale*2*elapsed:.8f+Mathf.Sin(age*30)*.15f);}for(int i=0;i<sparks.Length;i++){float at=i*2.4f;sparks[i].position=target+new Vector3(Mathf.Sin(at)*scale*elapsed,elapsed*3,Mathf.Cos(at)*scale*elapsed);}return;}
             if(move==MoveId.FlareBlitz){target=source+Vector3.up*.8f;if(globe!=null){globe.position=target;globe.localScale=Vector3.one*2.1f;}for(int l=0;l<lines.Length;l++)for(int i=0;i<49;i++){float q=i/48f;lines[l].SetPosition(i,Vector3.Lerp(e.from+Vector3.up*.7f,target,q)+new Vector3(Mathf.Sin(q*18+age*25),Mathf.Cos(q*16+age*20),0)*(.2f+l*.14f)*(1-q));}for(int i=0;i<sparks.Length;i++){float q=Mathf.Repeat(i*.13f+age*2,1);sparks[i].position=Vector3.Lerp(target,e.from+Vector3.up*.4f,q)+Vector3.up*Mathf.Sin(q*Mathf.PI);sparks[i].localScale=Vector3.one*(.22f*(1-q));}return;}
             if(move==MoveId.DragonDance||move==MoveId.Harden||move==MoveId.Stealth||move==MoveId.Taunt)
             {

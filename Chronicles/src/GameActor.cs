@@ -18,9 +18,9 @@ namespace Chronicles
         [NonSerialized] public Vector3 input, home;
         [NonSerialized] public int spawnIndex = -1;
         /// <summary>
-        /// Fixed table of 99 cooldown timestamps indexed by move slot.
+        /// Fixed table of 99 cooldown timestamps indexed by move id.
         /// </summary>
-        [NonSerialized] public readonly double[] enemyCooldowns = new double[99];
+        [NonSerialized] public readonly double[] enemyCooldowns = new double[Rules.MoveCount];
         [NonSerialized] public Vector3 castStart;
         [NonSerialized] public bool running, returning, patrolling;
         [NonSerialized] public Vector3 patrolPoint;
@@ -265,14 +265,14 @@ namespace Chronicles
             }
             else verticalSpeed = 0f;
             motor.Move((direction * speed + Vector3.up * verticalSpeed) * dt);
-            Vector3 target = transform.position;
+            Vector3 corrected = transform.position;
             if (WorldContent.IsOutdoor(s.zone))
             {
-                target = WorldContent.ClampOutdoor(target, s.position, s.Player);
-                target.y = Mathf.Clamp(target.y, GameWorld.Height(target.x, target.z), 100f);
+                corrected = WorldContent.ClampOutdoor(corrected, s.position, s.Player);
+                corrected.y = Mathf.Clamp(corrected.y, GameWorld.Height(corrected.x, corrected.z), 100f);
                 if (s.Player)
                 {
-                    int detectedZone = WorldContent.RegionAt(target);
+                    int detectedZone = WorldContent.RegionAt(corrected);
                     // Entering a zone the player's level cannot access sends them back to the last
                     // stored position.
                     if (detectedZone != s.zone)
@@ -280,17 +280,17 @@ namespace Chronicles
                         bool open = WorldContent.CanAccess(detectedZone, s.level);
                         GameApp.Instance.server?.NotifyGuardian(this, detectedZone, open);
                         if (open) s.zone = detectedZone;
-                        else target = s.position;
+                        else corrected = s.position;
                     }
                 }
             }
-            else target = GameWorld.ClampDungeon(target, s.zone);
+            else corrected = GameWorld.ClampDungeon(corrected, s.zone);
             // The corrected position is applied only if it moved more than about 3 cm, with the
             // controller turned off around the teleport.
-            if ((target - transform.position).sqrMagnitude > 0.001f)
+            if ((corrected - transform.position).sqrMagnitude > 0.001f)
             {
                 motor.enabled = false;
-                transform.position = target;
+                transform.position = corrected;
                 motor.enabled = true;
             }
             if (new Vector2(direction.x, direction.z).sqrMagnitude > 0.01f)
@@ -300,7 +300,7 @@ namespace Chronicles
             s.flags = airborne ? (byte)(s.flags | 2) : (byte)(s.flags & ~2);
             // While a one-shot animation is running, movement does not overwrite the animation
             // code.
-            if (Now >= animationUntil) s.animation = (byte)(direction.sqrMagnitude > 0.01f ? (run ? 2 : 1) : 0);
+            if (Now >= animationUntil) s.animation = (direction.sqrMagnitude > 0.01f ? (run ? 2 : 1) : 0);
             State.Value = s;
         }
 

@@ -52,7 +52,7 @@ namespace Chronicles {
    case CombatStatus.Coraza:coraza=now+seconds;break;case CombatStatus.AncientPower:ancientPower=now+seconds;break;case CombatStatus.Bleed:bleed=now+seconds;break;
    // The first burn tick is scheduled 2 s out only when no burn is running or no tick is pending.
    // Reapplying extends burn without moving the next tick.
-   case CombatStatus.Burn:if(burn<=now||burnTick<=0)burnTick=now+2;burn=now+seconds;break;
+   case CombatStatus.Burn:if(burn<=now||burnTick<=0)burnTick=now+FireAndDispel.BurnInterval;burn=now+seconds;break;
   }
  }
  public void Expire(double now){
@@ -107,7 +107,7 @@ public static class ConsumableContent{
  /// Tier 2 gives 3.5x and tier 1 gives 2.25x until the buff expires.
  /// </summary>
  public static float SpeedMultiplier(int tier,double until,double now)=>until<=now?1f:tier==2?3.5f:tier==1?2.25f:1f;
- public static float MovementMultiplier(ActorState state,double now)=>SpeedMultiplier(state.speedBuffTier,state.speedBuffUntil,now)*state.statuses.SpeedMultiplier(now)*(MegaContent.Active(state,now)?1.25f:1f);
+ public static float MovementMultiplier(ActorState state,double now)=>SpeedMultiplier(state.speedBuffTier,state.speedBuffUntil,now)*state.statuses.SpeedMultiplier(now)*(MegaContent.Active(state,now)?MegaContent.SpeedMultiplier:1f);
  /// <summary>
  /// A plain scroll cannot overwrite a premium buff that is still running, though a premium scroll
  /// may replace either.
@@ -172,15 +172,15 @@ public class DimensionalArena:MonoBehaviour{
  /// </summary>
  public void Initialize(GameWorld world,bool server){this.world=world;if(server)return;
   outlines=new LineRenderer[8];for(int i=0;i<8;i++)outlines[i]=BossBattleEffects.Line(transform,"Grieta de plataforma "+i,new Color(.85f,.2f,1),.3f,35);
-  var lg=new GameObject("Luz de la dimensión");lg.transform.SetParent(transform);lg.transform.position=WorldContent.Dungeon(7).Center+Vector3.up*16;
-  arenaLight=lg.AddComponent<Light>();arenaLight.type=LightType.Point;arenaLight.color=new Color(.65f,.15f,1);arenaLight.range=130;arenaLight.intensity=0;arenaLight.shadows=LightShadows.None;}
+  var lightObject=new GameObject("Luz de la dimensión");lightObject.transform.SetParent(transform);lightObject.transform.position=WorldContent.Dungeon(7).Center+Vector3.up*16;
+  arenaLight=lightObject.AddComponent<Light>();arenaLight.type=LightType.Point;arenaLight.color=new Color(.65f,.15f,1);arenaLight.range=130;arenaLight.intensity=0;arenaLight.shadows=LightShadows.None;}
  /// <summary>
  /// Checks run at most once every 0.05 s.
  /// </summary>
  void Update(){var app=GameApp.Instance;if(app==null||world==null||Rules.Now<nextCheck)return;nextCheck=Rules.Now+.05;
   var boss=app.actors.Values.FirstOrDefault(a=>a!=null&&a.IsSpawned&&a.State.Value.species==487&&a.State.Value.zone==7&&!a.State.Value.Down);Active=boss!=null;
   Current=Active?Evaluate(Rules.Now,boss.State.Value.spawnedAt):default;
-  bool dimension=!app.IsDedicated&&app.client?.Player!=null&&app.client.Player.State.Value.zone==7;
+  bool inArena=!app.IsDedicated&&app.client?.Player!=null&&app.client.Player.State.Value.zone==7;
   // Outline points go outer arc 0..16, inner arc 17..33 reversed, then point 34 closes onto point
   // 0, so the line renderer needs 35 positions; each arc spans 16 steps of PI/64, which is PI/4,
   // one eighth of the ring.
@@ -188,13 +188,13 @@ public class DimensionalArena:MonoBehaviour{
   for(int i=0;i<8;i++){bool focus=Active&&(i==Current.first||i==Current.second);
    // A section is hidden only while it is selected and the cycle is in its missing window.
    var platform=world.dimensionalPlatforms[i];if(platform!=null)platform.SetActive(!focus||!Current.missing);
-   if(outlines!=null){var o=outlines[i];o.enabled=dimension&&focus&&(Current.warning||Current.missing);
+   if(outlines!=null){var o=outlines[i];o.enabled=inArena&&focus&&(Current.warning||Current.missing);
     if(o.enabled){o.startColor=o.endColor=Current.missing?new Color(.65f,.2f,1):Color.Lerp(new Color(1,.65f,.1f),Color.white,(Mathf.Sin(Time.time*12)+1)*.4f);float start=i*Mathf.PI/4;
      for(int p=0;p<=16;p++){float a=start+p*Mathf.PI/64;o.SetPosition(p,c+new Vector3(Mathf.Cos(a)*56,.15f,Mathf.Sin(a)*56));}
      for(int p=0;p<=16;p++){float a=start+(16-p)*Mathf.PI/64;o.SetPosition(17+p,c+new Vector3(Mathf.Cos(a)*18,.15f,Mathf.Sin(a)*18));}
      o.SetPosition(34,o.GetPosition(0));}}
   }
-  if(arenaLight!=null)arenaLight.intensity=dimension&&Active?2+Mathf.Sin(Time.time*1.5f)*.4f:0;
+  if(arenaLight!=null)arenaLight.intensity=inArena&&Active?2+Mathf.Sin(Time.time*1.5f)*.4f:0;
  }
  /// <summary>
  /// Outside the active boss room, gravity is the normal -22.
@@ -219,7 +219,7 @@ public sealed class DispelEffects:MonoBehaviour{
   // Rings 0 and 1 are seals that expand to full radius in the first fifth of the effect. The other
   // twelve are short arcs spaced PI/6 apart that rise and fall over the effect while drifting
   // outward.
-  for(int r=0;r<rings.Length;r++){var l=rings[r];var a=r<2?new Color(.8f,.25f,1,1-t):new Color(.35f,1,1,1-t);l.startColor=l.endColor=a;for(int p=0;p<l.positionCount;p++){float f=(float)p/(l.positionCount-1);float angle=r<2?f*Mathf.PI*2:r*Mathf.PI/6+f*.3f;float radius=r<2?(r==0?6:4.7f)*Mathf.Min(1,t*5):1.8f+t*5;
+  for(int r=0;r<rings.Length;r++){var l=rings[r];var color=r<2?new Color(.8f,.25f,1,1-t):new Color(.35f,1,1,1-t);l.startColor=l.endColor=color;for(int p=0;p<l.positionCount;p++){float f=(float)p/(l.positionCount-1);float angle=r<2?f*Mathf.PI*2:r*Mathf.PI/6+f*.3f;float radius=r<2?(r==0?6:4.7f)*Mathf.Min(1,t*5):1.8f+t*5;
     l.SetPosition(p,new Vector3(Mathf.Cos(angle)*radius,r<2?.15f:1.4f+Mathf.Sin(t*Mathf.PI)*2,Mathf.Sin(angle)*radius));}}}
 }
 }

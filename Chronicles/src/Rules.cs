@@ -64,7 +64,7 @@ public static void NormalizeCharacter(CharacterData c){SkillUpgrades.Normalize(c
 if(double.IsNaN(c.speedBuffUntil)||double.IsInfinity(c.speedBuffUntil)||c.speedBuffUntil<=Now||c.speedBuffTier<1||c.speedBuffTier>2){c.speedBuffUntil=0;c.speedBuffTier=0;}
 // Enhancement only applies to accessories and is kept within 0 to 10. Every other kind is forced
 // to 0. The cooldown array is resized to exactly MoveCount so it can be indexed by any move id.
-if(double.IsNaN(c.featherReadyAt)||double.IsInfinity(c.featherReadyAt))c.featherReadyAt=0;if(double.IsNaN(c.itemReadyAt)||double.IsInfinity(c.itemReadyAt))c.itemReadyAt=0;foreach(ItemData gem in c.items){gem.enhancement=gem.kind==ItemKind.Accessory?Mathf.Clamp(gem.enhancement,0,10):0;EnergyContent.UpgradeAccessory(gem);}if(c.cooldowns==null)c.cooldowns=new double[MoveCount];else if(c.cooldowns.Length!=MoveCount)Array.Resize(ref c.cooldowns,MoveCount);
+if(double.IsNaN(c.featherReadyAt)||double.IsInfinity(c.featherReadyAt))c.featherReadyAt=0;if(double.IsNaN(c.itemReadyAt)||double.IsInfinity(c.itemReadyAt))c.itemReadyAt=0;foreach(ItemData item in c.items){item.enhancement=item.kind==ItemKind.Accessory?Mathf.Clamp(item.enhancement,0,10):0;EnergyContent.UpgradeAccessory(item);}if(c.cooldowns==null)c.cooldowns=new double[MoveCount];else if(c.cooldowns.Length!=MoveCount)Array.Resize(ref c.cooldowns,MoveCount);
 // Captured before loadoutVersion is set, so the backfill below runs only on the pass that
 // migrates.
 bool legacy=c.loadoutVersion<1;
@@ -127,7 +127,7 @@ if(c!=null)foreach(var it in c.items)if(it.slot>=0&&it.requiredLevel<=level){hp+
 /// The fallback array is indexed by the raw enum value. Every call gets a fresh id, even for kinds
 /// that stack.
 /// </summary>
-public static ItemData Consumable(ItemKind kind,int count=1){var i=new ItemData{id=Guid.NewGuid().ToString("N"),kind=kind,count=count};i.name=kind==ItemKind.DoorToTomorrow?"Puerta al mañana":MegaContent.IsStone(kind)?MegaContent.Name(kind):kind==ItemKind.PremiumSpeedScroll?"Pergamino de Velocidad Premium":kind==ItemKind.SpeedScroll?"Pergamino de Velocidad":kind==ItemKind.RareCandy?"Caramelo Raro":kind==ItemKind.Awakening?"Despertar":kind==ItemKind.ReturnScroll?"Pergamino de retorno":kind==ItemKind.MysticShard?"Fragmento Místico":new[]{"Poción","Antídoto","Remedio de claridad","Pluma de fénix","Fragmento antiguo"}[(int)kind];return i;}
+public static ItemData Consumable(ItemKind kind,int count=1){var item=new ItemData{id=Guid.NewGuid().ToString("N"),kind=kind,count=count};item.name=kind==ItemKind.DoorToTomorrow?"Puerta al mañana":MegaContent.IsStone(kind)?MegaContent.Name(kind):kind==ItemKind.PremiumSpeedScroll?"Pergamino de Velocidad Premium":kind==ItemKind.SpeedScroll?"Pergamino de Velocidad":kind==ItemKind.RareCandy?"Caramelo Raro":kind==ItemKind.Awakening?"Despertar":kind==ItemKind.ReturnScroll?"Pergamino de retorno":kind==ItemKind.MysticShard?"Fragmento Místico":new[]{"Poción","Antídoto","Remedio de claridad","Pluma de fénix","Fragmento antiguo"}[(int)kind];return item;}
 /// <summary>
 /// Every kind except Accessory stacks onto the first item of the same kind, and the incoming object
 /// is then dropped. The checked sum throws OverflowException instead of wrapping. A null item or a
