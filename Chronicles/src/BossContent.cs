@@ -198,7 +198,7 @@ public static class EnemyMoves
 
     public static float Radius(ActorState s, MoveId m)
     {
-        if (m == MoveId.Dispel) return 6;
+        if (m == MoveId.Dispel) return FireAndDispel.DispelRadius;
         if (LegendaryContent.IsNew(m)) return LegendaryContent.Get(m).radius;
         if (MageContent.IsMagic(m)) return MageContent.Radius(m);
         if (m is MoveId.FireTornado or MoveId.IcicleRain) return 8;

@@ -111,7 +111,7 @@ namespace Chronicles
         /// </summary>
         public static bool Available(Product product, int zone) =>
             product.kind != ItemKind.Accessory || product.level < 100 ||
-            (WorldContent.ParentRegion(zone) == 100 && product.level < 200) || WorldContent.ParentRegion(zone) == 200;
+            (WorldContent.ParentRegion(zone) == WorldContent.Karakoram && product.level < 200) || WorldContent.ParentRegion(zone) == WorldContent.Taklamakan;
 
         public static IEnumerable<ulong> SplitGold(ulong total)
         {
@@ -142,7 +142,7 @@ namespace Chronicles
 
         public static string MerchantName(int id, int zone = 0) => id switch
         {
-            1 => zone == 100 ? "Delibird" : "Kecleon",
+            1 => zone == WorldContent.Karakoram ? "Delibird" : "Kecleon",
             2 => "Sableye",
             3 => "Alakazam",
             4 => "Meowth",
@@ -182,8 +182,8 @@ namespace Chronicles
         {
             // Levels are clamped to 1..300. Level 10 yields between 50 and 100 gold, both
             // included, because int Range excludes its upper bound.
-            var high = Mathf.Clamp(level, 1, 300);
-            return (ulong)UnityEngine.Random.Range(high * 5, high * 10 + 1);
+            var clampedLevel = Mathf.Clamp(level, 1, 300);
+            return (ulong)UnityEngine.Random.Range(clampedLevel * 5, clampedLevel * 10 + 1);
         }
 
         public static ulong SellPrice(ItemData item)
@@ -239,7 +239,7 @@ namespace Chronicles
             // A full inventory, 100 slots, still allows a buy when the item can stack onto a
             // non-accessory of the same kind.
             var stack = product.kind != ItemKind.Accessory && character.items.Any(i => i.kind == product.kind);
-            if (character.items.Count >= 100 && !stack) throw new InvalidOperationException("Inventario lleno (100 espacios).");
+            if (character.items.Count >= PlayerExchange.InventorySlots && !stack) throw new InvalidOperationException("Inventario lleno (100 espacios).");
             var bought = product.Create(quantity);
             var oldGold = character.gold;
             character.gold -= cost;

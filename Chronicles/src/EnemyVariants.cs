@@ -51,7 +51,7 @@ namespace Chronicles
             // default actor gains no reach.
             var radius = .38f;
             if (actor.Boss)
-                radius = actor.species == 144 ? .9f : actor.species == 383 ? FadeSeconds : actor.species == 94 ? .75f : actor.species == 477 ? .7f : actor.species == 248 ? .8f : .5f;
+                radius = actor.species == 144 ? .9f : actor.species == 383 ? 1.1f : actor.species == 94 ? .75f : actor.species == 477 ? .7f : actor.species == 248 ? .8f : .5f;
             else if (actor.rank == 3)
                 radius = actor.species is 473 or 376 ? 1 : actor.species == 306 ? .85f : actor.species == 169 ? .8f : actor.species == 330 ? .55f : .4f;
             // The per-species radius is multiplied by Size. Example: a rank 2 default actor gets
@@ -221,11 +221,11 @@ namespace Chronicles
                 // without clustering.
                 var angle = i * 2.399f;
                 var orbit = new Vector3(Mathf.Cos(angle), .35f + Mathf.Sin(angle) * .25f, Mathf.Sin(angle)) * .7f;
-                var suction = reward.from + orbit;
-                var mid = (suction + target) * .5f + Vector3.up * (1.3f + i * .07f);
+                var start = reward.from + orbit;
+                var mid = (start + target) * .5f + Vector3.up * (1.3f + i * .07f);
                 // This is a quadratic Bezier curve from the orbit point through a raised midpoint
                 // to the target.
-                particles[i].position = Vector3.Lerp(Vector3.Lerp(suction, mid, t), Vector3.Lerp(mid, target, t), t);
+                particles[i].position = Vector3.Lerp(Vector3.Lerp(start, mid, t), Vector3.Lerp(mid, target, t), t);
                 particles[i].startLifetime = 2f;
                 // A lifetime of zero removes a mote once it has arrived.
                 particles[i].remainingLifetime = t < 1 ? 2f : 0f;

@@ -43,11 +43,11 @@ namespace Chronicles
                     // 63.
                     float width = 0.08f + 0.82f * (1f - longitudinal);
                     // Alpha is a Gaussian across the width times a sine along the length, so both
-                    // ends fade to zero; at the centre of row 32 energy is about 1.
-                    float energy = Mathf.Exp(-lateral * lateral / (width * width) * 3f)
+                    // ends fade to zero; at the centre of row 32 alpha is about 1.
+                    float alpha = Mathf.Exp(-lateral * lateral / (width * width) * 3f)
                         * Mathf.Pow(Mathf.Sin(longitudinal * Mathf.PI), 0.7f);
                     texture.SetPixel(x, y, new Color(1f, Mathf.Lerp(0.9f, 0.12f, longitudinal),
-                        Mathf.Lerp(0.25f, 0f, longitudinal), energy));
+                        Mathf.Lerp(0.25f, 0f, longitudinal), alpha));
                 }
             }
             texture.Apply();
@@ -103,11 +103,11 @@ namespace Chronicles
             core.localScale = new Vector3(radius * 1.9f, height * 0.85f, radius * 1.9f);
             var coreRenderer = core.GetComponent<Renderer>();
             coreRenderer.sharedMaterial = GameApp.Instance.catalog.effectMaterial;
-            var coreMaterial = new MaterialPropertyBlock();
+            var coreProperties = new MaterialPropertyBlock();
             // A property block tints this renderer without creating a new copy of the shared
             // effect material.
-            coreMaterial.SetColor("_Color", new Color(1f, 0.4f, 0.03f, 0.085f));
-            coreRenderer.SetPropertyBlock(coreMaterial);
+            coreProperties.SetColor("_Color", new Color(1f, 0.4f, 0.03f, 0.085f));
+            coreRenderer.SetPropertyBlock(coreProperties);
             coreRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             coreRenderer.receiveShadows = false;
 
@@ -214,12 +214,12 @@ namespace Chronicles
                 var flame = flames[f];
                 flame.enabled = sustaining;
                 if (!sustaining) continue;
-                // back points along the dash direction, flattened to the ground plane; if from and
+                // forward points along the dash direction, flattened to the ground plane; if from and
                 // to share x and z it becomes zero and the flames collapse to the centre.
-                Vector3 back = effect.to - effect.from;
-                back.y = 0f;
-                back.Normalize();
-                Vector3 side = Vector3.Cross(Vector3.up, back);
+                Vector3 forward = effect.to - effect.from;
+                forward.y = 0f;
+                forward.Normalize();
+                Vector3 side = Vector3.Cross(Vector3.up, forward);
                 // Flames are spaced evenly around the body by phase and rotate at 3 radians per
                 // second.
                 float phase = f * Mathf.PI * 2f / flames.Length + t * 3f;
@@ -230,7 +230,7 @@ namespace Chronicles
                     float r = radius * (1f + 0.15f * Mathf.Sin(i * 0.7f + t * 23f + f));
                     // Each flame is a half arc from the front of the body to the back, stretched
                     // 1.8 units further back at its tail, with a small flicker in radius.
-                    Vector3 point = back * (Mathf.Cos(arc) * r - unit * 1.8f) +
+                    Vector3 point = forward * (Mathf.Cos(arc) * r - unit * 1.8f) +
                         (side * Mathf.Cos(phase) * r + Vector3.up * Mathf.Sin(phase) * height * 0.52f) * Mathf.Sin(arc);
                     flame.SetPosition(i, transform.position + point);
                 }

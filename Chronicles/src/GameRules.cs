@@ -8,7 +8,7 @@ namespace Chronicles {
     public int maxPlayers = 32; public int maxCharacters = 6; public int maxLevel = 300; public int playerLimitVersion; public int tickRate = 20; public int maxEnemies = 90; public ushort port = 7777; public bool statusApiEnabled = true; public int statusApiPort; public string statusApiBind = ""; public bool upnpEnabled; public int upnpExternalPort;
     public float poisonDuration = 12; public float confusionDuration = 8; public float poisonInterval = 2; public float poisonChance = .25f; public float selfHitChance = .33f; public float defeatedSeconds = 120; public float reviveRange = 8; public float reviveChannel = 3; public float reviveHealth = .35f; public float lazarusCooldown = 60; public float lootReservation = 8; public float lootLifetime = 180; public float enemyRespawn = 35; public float dropChance = .65f; public float championChance = .2f; public float giantChance = .08f; public int expansionBalanceVersion; public int partyExpansionVersion;
   public float waveChampionChance = .30f; public float waveGiantChance = .15f; public int supportBalanceVersion = 1;
-    public BossTuning[] bosses = BossContent.DefaultTuning(); public float bossRespawnSeconds = 900; public float bossResetSeconds = 15; public int giantMinLevel = 5;
+    public BossTuning[] bosses = BossContent.DefaultTuning(); public float bossRespawnSeconds = BossContent.RespawnSeconds; public float bossResetSeconds = BossContent.ResetSeconds; public int giantMinLevel = 5;
     public float walkSpeed = 4; public float runSpeed = 7; public float flightSpeed = 12; public float energyRegen = 7; public float viewDistance = 150; public float enemyPhysicalCooldown = 2f; public float enemySpecialCooldown = 6; public float enemyAttackRecovery = 1.25f;
     public float enemyPatrolRadius = 8; public float enemyAggroRange = 12; public float enemyLeashRange = 42;
     public void Validate() {
@@ -21,7 +21,7 @@ namespace Chronicles {
       if (expansionBalanceVersion < 1) {
         // One-time upgrade for older settings: only a saved list of exactly six bosses is
         // rescaled, e.g. health 1000 becomes 3000 and attack 40 becomes 50.
-        if (bosses != null && bosses.Length == 6) foreach (var hidden in bosses) if (hidden != null) { hidden.health *= 3; hidden.attack*=1.25f; hidden.special*=1.25f; }
+        if (bosses != null && bosses.Length == 6) foreach (var boss in bosses) if (boss != null) { boss.health *= 3; boss.attack*=1.25f; boss.special*=1.25f; }
         if (Mathf.Approximately(championChance, .1f)) championChance = .2f;
         if (Mathf.Approximately(giantChance, .03f)) giantChance = .08f;
         expansionBalanceVersion = 1;
@@ -44,8 +44,8 @@ namespace Chronicles {
       if (waveChampionChance+waveGiantChance>1f) waveChampionChance = 1f-waveGiantChance;
       // NaN would pass through Mathf.Clamp unchanged, so non-finite values fall back to defaults
       // first.
-      if (float.IsNaN(bossRespawnSeconds)||float.IsInfinity(bossRespawnSeconds)) bossRespawnSeconds=900f;
-      if (float.IsNaN(bossResetSeconds)||float.IsInfinity(bossResetSeconds)) bossResetSeconds=15f;
+      if (float.IsNaN(bossRespawnSeconds)||float.IsInfinity(bossRespawnSeconds)) bossRespawnSeconds=BossContent.RespawnSeconds;
+      if (float.IsNaN(bossResetSeconds)||float.IsInfinity(bossResetSeconds)) bossResetSeconds=BossContent.ResetSeconds;
     bossRespawnSeconds=Mathf.Clamp(bossRespawnSeconds, 10, 86400);bossResetSeconds=Mathf.Clamp(bossResetSeconds, 5, 120);
     // Upper and lower bounds clamp hand-edited settings; maxLevel cannot go below 36 even if
     // configured lower.
@@ -101,14 +101,14 @@ namespace Chronicles {
   [Serializable] public class CharacterData {
     /// <summary>
     /// Species comes from the starter and the current level rather than being stored. A health or
-    /// energy of -1 appears to be a not-yet-set marker.
+    /// energy below 0 means not yet set; the actor starts full.
     /// </summary>
     public string id, name; public int starter, xp, zone, equippedMove; public int[] equippedMoves; public int[] skillUpgrades; public int loadoutVersion; public AutoItemSettings autoItems; public List<QuestProgress> quests = new List<QuestProgress>(); public int Species => Rules.Species(starter, level); public int level = 5; public float health = -1, energy = -1; public double speedBuffUntil; public double itemReadyAt, featherReadyAt;
     public int speedBuffTier;
     /// <summary>
-    /// Cooldowns are indexed by slot, with 99 slots allocated up front.
+    /// Cooldowns are indexed by move id, with MoveCount entries allocated up front.
     /// </summary>
-    public double[] cooldowns = new double[99]; public List<ItemData> items = new List<ItemData>(); public ulong gold; public int worldVersion; public int refugeRegion;
+    public double[] cooldowns = new double[Rules.MoveCount]; public List<ItemData> items = new List<ItemData>(); public ulong gold; public int worldVersion; public int refugeRegion;
     public int megaForm; public double megaUntil, megaReadyAt;
     public Vector3 position; public CombatStatuses statuses; public double downUntil, poisonUntil, confuseUntil, revitaliaUntil, revitaliaTick; public float revitaliaPercent;
   }
@@ -132,12 +132,12 @@ namespace Chronicles {
     /// Flag bits: 1 player, 2 flying, 4 boss, 8 summon, 16 encounter active, 32 party. Down depends
     /// only on hp, not on downUntil.
     /// </summary>
-    public bool Player => (flags & 1) != 0; public bool Down => hp<=0; public bool Flying => (flags & 2) != 0;
-    public bool EncounterActive => (flags & 16) != 0; public bool Boss => ((flags & 4) != 0); public bool Summon => ((flags & 8) != 0);
+    public bool Player => (flags & (int)ActorFlags.Player) != 0; public bool Down => hp<=0; public bool Flying => (flags & 2) != 0;
+    public bool EncounterActive => (flags & (int)ActorFlags.Awakened) != 0; public bool Boss => ((flags & (int)ActorFlags.Boss) != 0); public bool Summon => ((flags & (int)ActorFlags.Summon) != 0);
     /// <summary>
     /// A party member is never also a boss or a player, even when bit 32 is set.
     /// </summary>
-    public bool Party => !Boss && !Player && ((flags & 32) != 0);
+    public bool Party => !Boss && !Player && ((flags & PartyContent.Flag) != 0);
     /// <summary>
     /// A status counts as active while its end time is later than now, so clearing one means
     /// setting its time to 0.

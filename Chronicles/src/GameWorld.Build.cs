@@ -100,11 +100,11 @@ namespace Chronicles
             // from the refuge. Levels rise from the region's minimum to its maximum over the 700
             // units beyond that, and the species take turns so every one of the region's species
             // appears (the hunt quests ask for each of them).
-            var spawns = new System.Random(4409 + region.id); int count = 0;
+            var spawnRandom = new System.Random(4409 + region.id); int count = 0;
             for (float z = 90; z < 900; z += 70)
                 for (float x = 90; x < 900; x += 70)
                 {
-                    var local = new Vector2(x + (float)spawns.NextDouble() * 30 - 15, z + (float)spawns.NextDouble() * 30 - 15);
+                    var local = new Vector2(x + (float)spawnRandom.NextDouble() * 30 - 15, z + (float)spawnRandom.NextDouble() * 30 - 15);
                     float distance = Vector2.Distance(local, region.refuge);
                     if (distance < 60) continue;
                     Vector2 p = region.ToWorld(local);

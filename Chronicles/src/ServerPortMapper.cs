@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace Chronicles
 {
-    /// <summary>Bounded standards-only IPv4 UPnP performer owned by the server process.</summary>
+    /// <summary>Forwards the server UDP port via UPnP, renews it and writes its status.</summary>
     public sealed class ServerPortMapper
     {
         [Serializable]

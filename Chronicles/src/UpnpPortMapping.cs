@@ -53,16 +53,16 @@ namespace Chronicles
             {
                 return false;
             }
-            byte[] value = ip.GetAddressBytes();
+            byte[] octets = ip.GetAddressBytes();
             // A first byte of 224 or more covers both multicast and the reserved 240+ space.
-            bool reserved = value[0] == 0 || value[0] == 10 || value[0] == 127 || value[0] >= 224;
-            reserved = reserved || value[0] == 100 && value[1] >= 64 && value[1] <= 127;
-            reserved = reserved || value[0] == 169 && value[1] == 254;
-            reserved = reserved || value[0] == 172 && value[1] >= 16 && value[1] <= 31;
-            reserved = reserved || value[0] == 192 && value[1] == 168;
-            reserved = reserved || value[0] == 192 && value[1] == 0 && (value[2] == 0 || value[2] == 2);
-            reserved = reserved || value[0] == 198 && (value[1] == 18 || value[1] == 19 || value[1] == 51 && value[2] == 100);
-            reserved = reserved || value[0] == 203 && value[1] == 0 && value[2] == 113;
+            bool reserved = octets[0] == 0 || octets[0] == 10 || octets[0] == 127 || octets[0] >= 224;
+            reserved = reserved || octets[0] == 100 && octets[1] >= 64 && octets[1] <= 127;
+            reserved = reserved || octets[0] == 169 && octets[1] == 254;
+            reserved = reserved || octets[0] == 172 && octets[1] >= 16 && octets[1] <= 31;
+            reserved = reserved || octets[0] == 192 && octets[1] == 168;
+            reserved = reserved || octets[0] == 192 && octets[1] == 0 && (octets[2] == 0 || octets[2] == 2);
+            reserved = reserved || octets[0] == 198 && (octets[1] == 18 || octets[1] == 19 || octets[1] == 51 && octets[2] == 100);
+            reserved = reserved || octets[0] == 203 && octets[1] == 0 && octets[2] == 113;
             return !reserved;
         }
 

@@ -26,7 +26,7 @@ namespace Chronicles
         /// </summary>
         static DungeonDefinition D(int id,int region,string name,Vector2 entrance,int level,int style,bool boss,Vector2[] rooms,Vector2 chamber,int[] branches=null)=>new(id,region,name,entrance,region==Taklamakan?(220+(id-14)*12):region==Karakoram?(120+(id-8)*12):level,style,boss,rooms,chamber,branches??new int[0],region==Karakoram?SnowSpecies:region==Taklamakan?DesertSpecies:AuroraSpecies);
         public static readonly RegionDefinition[] Regions={
-            new(0,"Valle Aurora",new Rect(0,0,1000,1000),new Vector2(500,110),5,35,"jangan_field",new[]{23,24,95,167,168}),
+            new(Valley,"Valle Aurora",new Rect(0,0,1000,1000),new Vector2(500,110),5,35,"jangan_field",new[]{23,24,95,167,168}),
             new(Karakoram,"Karakoram",new Rect(0,1100,1000,1000),new Vector2(500,110),100,120,"karakoram_field",new[]{220,221,615}),
             new(Taklamakan,"Taklamakan",new Rect(1100,0,1000,1000),new Vector2(110,500),200,220,"taklamakan_field",new[]{331,332,451,452})};
         static readonly int[] AuroraSpecies={92,93,41,42,95,355,356,304,305};
@@ -37,13 +37,13 @@ namespace Chronicles
         /// Dungeons[id-1].
         /// </summary>
         public static readonly DungeonDefinition[] Dungeons={
-            D(1,0,"Gruta del Rocío",P(170,310),8,0,true,Rooms(0,28,-28,85,22,144,65,200,18,258,-38,312,-64,380,-12,441,24,498),P(0,593),new[]{1,4,4,7}),
-            D(2,0,"Ruinas del Colmillo",P(815,300),15,1,true,Rooms(0,30,0,95,-65,150,-65,235,0,280,68,235,68,350,0,410,-45,465,0,525),P(0,621),new[]{1,5,4,7}),
-            D(3,0,"Cripta del Eco",P(210,610),22,2,true,Rooms(0,26,52,75,52,152,-34,152,-75,225,-24,292,56,300,82,373,20,438,-40,491),P(-40,589),new[]{0,3,4,6,6,8}),
-            D(4,0,"Santuario Umbrío",P(780,610),29,3,true,Rooms(0,28,-58,91,0,151,58,207,0,269,-58,327,0,387,58,447,0,509),P(0,605),new[]{1,5,3,7}),
-            D(5,0,"Abismo de Ónice",P(380,860),36,4,true,Rooms(0,26,0,98,70,154,90,235,25,300,-48,352,-85,435,-20,493,40,555),P(40,651),new[]{1,4,4,7}),
-            D(6,0,"Necrópolis Astral",P(770,890),43,5,true,Rooms(0,30,-62,90,-62,166,0,210,65,165,65,282,0,337,-67,390,0,451,65,511),P(0,607),new[]{0,4,3,6,6,8}),
-            D(7,0,"Templo del Origen",P(110,870),75,6,true,Rooms(0,30,0,111,-75,177,-75,261,0,320,75,261,75,411,0,477,0,550),P(0,676),new[]{1,5,2,4,4,7}),
+            D(1,Valley,"Gruta del Rocío",P(170,310),8,0,true,Rooms(0,28,-28,85,22,144,65,200,18,258,-38,312,-64,380,-12,441,24,498),P(0,593),new[]{1,4,4,7}),
+            D(2,Valley,"Ruinas del Colmillo",P(815,300),15,1,true,Rooms(0,30,0,95,-65,150,-65,235,0,280,68,235,68,350,0,410,-45,465,0,525),P(0,621),new[]{1,5,4,7}),
+            D(3,Valley,"Cripta del Eco",P(210,610),22,2,true,Rooms(0,26,52,75,52,152,-34,152,-75,225,-24,292,56,300,82,373,20,438,-40,491),P(-40,589),new[]{0,3,4,6,6,8}),
+            D(4,Valley,"Santuario Umbrío",P(780,610),29,3,true,Rooms(0,28,-58,91,0,151,58,207,0,269,-58,327,0,387,58,447,0,509),P(0,605),new[]{1,5,3,7}),
+            D(5,Valley,"Abismo de Ónice",P(380,860),36,4,true,Rooms(0,26,0,98,70,154,90,235,25,300,-48,352,-85,435,-20,493,40,555),P(40,651),new[]{1,4,4,7}),
+            D(6,Valley,"Necrópolis Astral",P(770,890),43,5,true,Rooms(0,30,-62,90,-62,166,0,210,65,165,65,282,0,337,-67,390,0,451,65,511),P(0,607),new[]{0,4,3,6,6,8}),
+            D(7,Valley,"Templo del Origen",P(110,870),75,6,true,Rooms(0,30,0,111,-75,177,-75,261,0,320,75,261,75,411,0,477,0,550),P(0,676),new[]{1,5,2,4,4,7}),
             D(8,Karakoram,"Cavernas del Viento Blanco",P(175,320),34,7,false,Rooms(0,26,58,87,95,160,38,225,-32,279,-82,356,-30,425,45,486),P(45,579),new[]{1,3,4,6}),
             D(9,Karakoram,"Galerías de Escarcha",P(820,290),38,8,false,Rooms(0,28,-60,88,0,145,62,201,62,287,-8,342,-72,405,-8,471,58,532),P(58,628),new[]{0,2,2,5,5,7}),
             D(10,Karakoram,"Cripta del Deshielo",P(220,570),42,9,false,Rooms(0,26,-35,82,-90,150,-90,232,-30,293,45,279,100,349,40,410,-30,469),P(-30,565),new[]{1,4,4,7}),
