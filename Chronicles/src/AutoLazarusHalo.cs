@@ -22,11 +22,11 @@ namespace Chronicles
             GameActor local = GameApp.Instance.client?.Player;
             // The halo shows only for a living actor with Auto Lázaro still active, in the local
             // player's zone and within 75 units.
-            bool near = local != null && !s.Down && s.zone == local.State.Value.zone
+            bool visible = local != null && !s.Down && s.zone == local.State.Value.zone
                 && s.statuses.autoLazarus > Rules.Now
                 && Vector3.Distance(transform.position, local.transform.position) < 75f;
-            halo.enabled = glow.enabled = near;
-            if (!near) return;
+            halo.enabled = glow.enabled = visible;
+            if (!visible) return;
             // It floats 0.4 above the body and bobs by ±0.06.
             Vector3 center = transform.position + Vector3.up * (EnemyVariants.BodyHeight(s) + .4f)
                 + Vector3.up * Mathf.Sin(Time.time * 2f) * .06f;

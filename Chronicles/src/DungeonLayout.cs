@@ -40,11 +40,11 @@ namespace Chronicles
                 // definition always yields the same layout. Room 0 is always a 14 by 14
                 // ellipse-sized area.
                 var shape = (i + d.style) % 3;
-                // Example: room 2 with style 1 gives radius 14 + (14 + 3) % 13 = 18 and shape (2 +
+                // Example: room 2 with style 1 gives radiusX 14 + (14 + 3) % 13 = 18 and shape (2 +
                 // 1) % 3 = 2.
-                var radius = i == 0 ? 14f : 14f + (i * 7 + d.style * 3) % 13;
-                var z = i == 0 ? 14f : 13f + (i * 3 + d.style * 5) % 12;
-                Fill(center, radius, z, shape);
+                var radiusX = i == 0 ? 14f : 14f + (i * 7 + d.style * 3) % 13;
+                var radiusZ = i == 0 ? 14f : 13f + (i * 3 + d.style * 5) % 12;
+                Fill(center, radiusX, radiusZ, shape);
                 if (i > 0) Corridor(d.rooms[i - 1], center, 6f);
             }
             // Branches are read as index pairs; an odd trailing entry is ignored.

@@ -57,16 +57,16 @@ namespace Chronicles
                         // The tint is fixed from region at the time the copy is created. Changing
                         // region later does not recolour materials already cached.
                         material = new Material(source) { name = source.name + " · región " + region, enableInstancing = true };
-                        material.color = source.color * (region == 100 ? new Color(.82f, .98f, 1.16f) : region == 200 ? new Color(1.18f, 1.01f, .78f) : new Color(1.04f, 1.04f, 1.09f));
+                        material.color = source.color * (region == WorldContent.Karakoram ? new Color(.82f, .98f, 1.16f) : region == WorldContent.Taklamakan ? new Color(1.18f, 1.01f, .78f) : new Color(1.04f, 1.04f, 1.09f));
                         themed[source] = material;
                     }
                     var key = (mesh, material, submesh, Mathf.FloorToInt(position.x / 24f), Mathf.FloorToInt(position.z / 24f));
                     if (!batches.TryGetValue(key, out var batch))
                         batches[key] = batch = new Batch { mesh = mesh, material = material, submesh = submesh,
                             bounds = new Bounds(matrix.MultiplyPoint3x4(mesh.bounds.center), Vector3.zero) };
-                    var local = mesh.bounds;
+                    var meshBounds = mesh.bounds;
                     for (var corner = 0; corner < 8; corner++)
-                        batch.bounds.Encapsulate(matrix.MultiplyPoint3x4(local.center + Vector3.Scale(local.extents,
+                        batch.bounds.Encapsulate(matrix.MultiplyPoint3x4(meshBounds.center + Vector3.Scale(meshBounds.extents,
                             new Vector3((corner & 1) == 0 ? -1 : 1, (corner & 2) == 0 ? -1 : 1, (corner & 4) == 0 ? -1 : 1))));
                     batch.matrices.Add(matrix);
                 }
@@ -88,14 +88,14 @@ namespace Chronicles
             if (!isActiveAndEnabled || camera == null || camera.cameraType == CameraType.Preview) return;
             if ((camera.cullingMask & (1 << gameObject.layer)) == 0) return;
             GeometryUtility.CalculateFrustumPlanes(camera, planes);
-            var grouping = SystemInfo.supportsInstancing;
+            var instancing = SystemInfo.supportsInstancing;
             foreach (var batch in batches.Values)
             {
                 if (!GeometryUtility.TestPlanesAABB(planes, batch.bounds)) continue;
                 // Perspective cameras skip batches whose nearest point is more than 160 units
                 // away.
                 if (!camera.orthographic && batch.bounds.SqrDistance(camera.transform.position) > 160f * 160f) continue;
-                if (grouping && batch.material.enableInstancing)
+                if (instancing && batch.material.enableInstancing)
                 {
                     // DrawMeshInstanced accepts at most 1023 matrices per call, so the list is
                     // copied into a reused page of that size.

@@ -47,8 +47,8 @@ namespace Chronicles
         {
             switch (zone)
             {
-                case 200: return "Tormenta de arena";
-                case 100: return "Nevada";
+                case WorldContent.Taklamakan: return "Tormenta de arena";
+                case WorldContent.Karakoram: return "Nevada";
                 // Every zone other than 200 and 100 gets rain.
                 default: return "Lluvia";
             }
@@ -129,27 +129,27 @@ namespace Chronicles
                 particles.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
                 shown = zone;
                 ParticleSystem.MainModule main = particles.main;
-                main.startLifetime = zone == 200 ? 5 : zone == 100 ? 8 : 1.2f;
-                main.startSize = zone == 200 ? 0.9f : zone == 100 ? 0.16f : 0.065f;
-                main.startColor = zone == 200 ? new Color(.8f, .6f, .32f, .22f) : zone == 100 ? new Color(.9f, .95f, 1, .8f) : new Color(.65f, .82f, 1, .45f);
+                main.startLifetime = zone == WorldContent.Taklamakan ? 5 : zone == WorldContent.Karakoram ? 8 : 1.2f;
+                main.startSize = zone == WorldContent.Taklamakan ? 0.9f : zone == WorldContent.Karakoram ? 0.16f : 0.065f;
+                main.startColor = zone == WorldContent.Taklamakan ? new Color(.8f, .6f, .32f, .22f) : zone == WorldContent.Karakoram ? new Color(.9f, .95f, 1, .8f) : new Color(.65f, .82f, 1, .45f);
                 ParticleSystem.VelocityOverLifetimeModule velocity = particles.velocityOverLifetime;
                 velocity.enabled = true;
                 velocity.space = ParticleSystemSimulationSpace.World;
-                velocity.x = zone == 200 ? 8 : 1;
-                velocity.y = zone == 200 ? -1 : zone == 100 ? -2 : -27;
-                velocity.z = zone == 200 ? 4 : 0;
+                velocity.x = zone == WorldContent.Taklamakan ? 8 : 1;
+                velocity.y = zone == WorldContent.Taklamakan ? -1 : zone == WorldContent.Karakoram ? -2 : -27;
+                velocity.z = zone == WorldContent.Taklamakan ? 4 : 0;
                 ParticleSystemRenderer renderer = particles.GetComponent<ParticleSystemRenderer>();
                 // Only zone 0 gets stretched streaks; other rain zones use billboards with rain
                 // speed.
-                renderer.renderMode = zone == 0 ? ParticleSystemRenderMode.Stretch : ParticleSystemRenderMode.Billboard;
+                renderer.renderMode = zone == WorldContent.Valley ? ParticleSystemRenderMode.Stretch : ParticleSystemRenderMode.Billboard;
                 renderer.lengthScale = 5;
                 renderer.velocityScale = 0.08f;
             }
             // The emitter follows the player, at 5 above for sandstorms so the drift stays low and
             // 18 above otherwise.
-            particles.transform.position = player != null ? player.transform.position + Vector3.up * (zone == 200 ? 5 : 18) : transform.position;
+            particles.transform.position = player != null ? player.transform.position + Vector3.up * (zone == WorldContent.Taklamakan ? 5 : 18) : transform.position;
             ParticleSystem.EmissionModule emission = particles.emission;
-            emission.rateOverTime = (zone == 100 ? 180 : zone == 0 ? 1100 : 130) * intensity;
+            emission.rateOverTime = (zone == WorldContent.Karakoram ? 180 : zone == WorldContent.Valley ? 1100 : 130) * intensity;
             if (!particles.isPlaying) { particles.Play(); }
         }
 

@@ -93,13 +93,13 @@ namespace Chronicles
                 : app.catalog.Region(zone)?.music ?? app.catalog.outdoorMusic;
             // A boss track falls back to ambient music when no clip is assigned.
             desired = boss == null ? ambient : BossTrack(app.catalog, boss.State.Value, arceusFinale) ?? ambient;
-            bool music = this.music.clip == desired;
-            float target = music && desired != null ? ClientSettings.MusicVolume : 0;
+            bool clipReady = this.music.clip == desired;
+            float target = clipReady && desired != null ? ClientSettings.MusicVolume : 0;
             // Fades at 0.8 volume per second; the clip is swapped only once the volume reaches
             // silence, giving a fade-out then fade-in.
             this.music.volume = Mathf.MoveTowards(this.music.volume, target,
                 Time.unscaledDeltaTime * 0.8f);
-            if (!music && this.music.volume <= 0.001f)
+            if (!clipReady && this.music.volume <= 0.001f)
             {
                 this.music.Stop();
                 this.music.clip = desired;
@@ -129,7 +129,7 @@ namespace Chronicles
         public static AudioClip WeatherClip(GameCatalog catalog, int zone)
         {
             // Zone 200 has a sandstorm and zone 0 has rain; other zones have no weather.
-            return zone == 200 ? catalog.sandStormSound : zone == 0 ? catalog.rainSound : null;
+            return zone == WorldContent.Taklamakan ? catalog.sandStormSound : zone == WorldContent.Valley ? catalog.rainSound : null;
         }
 
         public void Play(EffectEvent effect)
@@ -139,19 +139,19 @@ namespace Chronicles
             if (player == null || effect.zone != player.State.Value.zone) return;
             // Kinds 3, 4 and 8 are personal: only the target hears them, at full volume regardless
             // of distance.
-            bool global = effect.kind == 3 || effect.kind == 4 || effect.kind == 8;
-            if (global && effect.target != player.NetworkObjectId)
+            bool personal = effect.kind == (int)EffectKind.LevelUp || effect.kind == (int)EffectKind.Evolve || effect.kind == PotionDrink;
+            if (personal && effect.target != player.NetworkObjectId)
                 return;
             float distance = Vector3.Distance(player.transform.position, effect.to);
             // Positional sounds are cut beyond 35 units and scaled over 40, so the quietest
             // audible one plays at about 0.125.
-            if (!global && distance > 35f) return;
-            var clip = effect.kind == 6 ? app.catalog.chestDropSound
-                : effect.kind == 7 ? app.catalog.goldDropSound
-                : effect.kind == 8 ? app.catalog.potionDrinkSound
-                : effect.kind == 3 || effect.kind == 4 ? app.catalog.levelUpSound : null;
+            if (!personal && distance > 35f) return;
+            var clip = effect.kind == ChestDrop ? app.catalog.chestDropSound
+                : effect.kind == GoldDrop ? app.catalog.goldDropSound
+                : effect.kind == PotionDrink ? app.catalog.potionDrinkSound
+                : effect.kind == (int)EffectKind.LevelUp || effect.kind == (int)EffectKind.Evolve ? app.catalog.levelUpSound : null;
             if (clip != null)
-                effects.PlayOneShot(clip, global ? 1 : Mathf.Clamp01(1 - distance / 40f));
+                effects.PlayOneShot(clip, personal ? 1 : Mathf.Clamp01(1 - distance / 40f));
         }
     }
 }

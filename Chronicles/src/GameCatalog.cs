@@ -43,7 +43,7 @@ namespace Chronicles
         public GameObject dungeonTorch;
         public Material terrainMaterial, pathMaterial, floorMaterial, wallMaterial, waterMaterial, effectMaterial;
         public TerrainData terrain;
-        public UnityEngine.TextAsset trustedCertificate;
+        public TextAsset trustedCertificate;
         public RuntimeAnimatorController[] animationControllers;
 
         public GameObject DungeonPiece(string name)

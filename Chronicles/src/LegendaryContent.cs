@@ -34,15 +34,15 @@ public static class LegendaryContent {
  /// Covers exactly as many ids from 51 as Spells has entries, so adding a move needs both a MoveId
  /// and an entry in the same order.
  /// </summary>
- public static bool IsNew(MoveId move)=>(int)move>=51&&(int)move<51+Spells.Length;
+ public static bool IsNew(MoveId move)=>(int)move>=(int)MoveId.PyroCataclysm&&(int)move<(int)MoveId.PyroCataclysm+Spells.Length;
  /// <summary>
  /// Returns null for ids outside that range; callers must check.
  /// </summary>
- public static Spell Get(MoveId move)=>IsNew(move)?Spells[(int)move-51]:null; // order matches MoveIds from 51.
+ public static Spell Get(MoveId move)=>IsNew(move)?Spells[(int)move-(int)MoveId.PyroCataclysm]:null; // order matches MoveIds from 51.
  /// <summary>
  /// Species 480 to 488 inclusive, plus 493.
  /// </summary>
- public static bool IsLegendary(int species)=>species>=480&&species<=488||species==493;
+ public static bool IsLegendary(int species)=>species>=480&&species<=488||species==Rules.ArceusId;
  /// <summary>
  /// These three moves deal 80% against defense; everything else deals 100%.
  /// </summary>

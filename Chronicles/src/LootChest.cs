@@ -46,10 +46,10 @@ public partial class LootChest : NetworkBehaviour {
     foreach (var renderer in visual.GetComponentsInChildren<Renderer>()) modelBounds.Encapsulate(renderer.bounds);
     // Scales the pouch to half a unit tall whatever its source size; a model 2 units tall gets
     // 0.25. The 0.01 floor keeps a flat or empty model from dividing by zero.
-    float sourceScale = 0.5f / Mathf.Max(0.01f, modelBounds.size.y);
-    visual.transform.localScale *= sourceScale;
+    float fitScale = 0.5f / Mathf.Max(0.01f, modelBounds.size.y);
+    visual.transform.localScale *= fitScale;
     // Lifts the pouch so its lowest point sits at the chest origin instead of sinking below it.
-    visual.transform.localPosition = Vector3.up * (transform.position.y - modelBounds.min.y) * sourceScale;
+    visual.transform.localPosition = Vector3.up * (transform.position.y - modelBounds.min.y) * fitScale;
    } else visual.transform.localScale = Vector3.one * (IsGold ? 50f : VisualScale);
    if (!IsGold && !isPouch) glints = LootGlints.Create(transform);
   }

@@ -91,13 +91,13 @@ namespace Chronicles
             for (int i = 0; i < motes.Length; i++) {
                 // For the tornado, i / 3 is integer division, so each triple of motes shares a
                 // height and follows one of the three ribbon arms.
-                float z = Mathf.Repeat((tornado ? i / 3 / 60f : (float)i / motes.Length) + Time.time * (tornado ? .44f : .38f), 1), angle = tornado ? z * Mathf.PI * 8 + Time.time * 4 + i % 3 * Mathf.PI * 2 / 3 : i * 2.399f + Time.time * 1.8f + z * 10, r = tornado ? .6f + Mathf.Pow(z, .6f) * 6 : radius * (.8f + Mathf.Sin(z * 6) * .15f);
-                motes[i].position = center + new Vector3(Mathf.Cos(angle) * r, z * height, Mathf.Sin(angle) * r);
-                motes[i].startLifetime = motes[i].remainingLifetime = 1; motes[i].startSize = tornado ? 1.1f + z * 1.4f : .12f + Mathf.Sin(z * Mathf.PI) * .09f;
+                float rise = Mathf.Repeat((tornado ? i / 3 / 60f : (float)i / motes.Length) + Time.time * (tornado ? .44f : .38f), 1), angle = tornado ? rise * Mathf.PI * 8 + Time.time * 4 + i % 3 * Mathf.PI * 2 / 3 : i * 2.399f + Time.time * 1.8f + rise * 10, r = tornado ? .6f + Mathf.Pow(rise, .6f) * 6 : radius * (.8f + Mathf.Sin(rise * 6) * .15f);
+                motes[i].position = center + new Vector3(Mathf.Cos(angle) * r, rise * height, Mathf.Sin(angle) * r);
+                motes[i].startLifetime = motes[i].remainingLifetime = 1; motes[i].startSize = tornado ? 1.1f + rise * 1.4f : .12f + Mathf.Sin(rise * Mathf.PI) * .09f;
                 if (tornado) motes[i].rotation = -angle * Mathf.Rad2Deg - 30;
-                // Alpha follows sin(zπ), so motes fade out at both the bottom and the top of their
+                // Alpha follows sin(riseπ), so motes fade out at both the bottom and the top of their
                 // cycle.
-                var color = tornado ? Color.Lerp(new Color(1, .75f, .4f), Color.white, (i % 3) / 2f) : new Color(.35f, 1, .6f); color.a = Mathf.Sin(z * Mathf.PI) * intensity * (tornado ? .85f : .8f); motes[i].startColor = color;
+                var color = tornado ? Color.Lerp(new Color(1, .75f, .4f), Color.white, (i % 3) / 2f) : new Color(.35f, 1, .6f); color.a = Mathf.Sin(rise * Mathf.PI) * intensity * (tornado ? .85f : .8f); motes[i].startColor = color;
             }
             particles.SetParticles(motes, motes.Length);
         }

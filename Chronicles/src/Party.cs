@@ -46,7 +46,7 @@ namespace Chronicles
         {
             // Bosses get a fixed multiplier, with 1000 for species 493 and 500 for all others, and
             // ignore rank and party.
-            return enemy.Boss ? (enemy.species == 493 ? 1000 : 500) : EnemyVariants.Reward(enemy.rank) * (enemy.Party ? 10 : 1);
+            return enemy.Boss ? (enemy.species == Rules.ArceusId ? 1000 : 500) : EnemyVariants.Reward(enemy.rank) * (enemy.Party ? 10 : 1);
         }
         public static ulong GoldMultiplier(ActorState enemy) { return (ulong)(EnemyVariants.Reward(enemy.rank) * (enemy.Party ? 5 : 1) * (enemy.Summon ? 2 : 1)); }
     }

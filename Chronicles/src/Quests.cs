@@ -13,7 +13,7 @@ namespace Chronicles
         public int xp;
         public ItemData[] rewards;
         /// <summary>
-        /// Level and Fragments quests use amount directly. Defeat and Boss quests name the species,
+        /// Level and Fragments quests use amount directly. Hunt and Boss quests name the species,
         /// and Boss adds a suffix.
         /// </summary>
         public string Objective => kind == QuestKind.Level ? "Alcanza el nivel " + amount

@@ -16,7 +16,7 @@ namespace Chronicles
         /// <summary>
         /// A request head must fit in 4096 bytes including the blank line, or the reply is 431.
         /// </summary>
-        private const int MaxHeaders = 4096;
+        private const int MaxHeadBytes = 4096;
         private const int MaxClients = 8;
         /// <summary>
         /// Fixed one-second window shared by all connections; rejected connections are closed
@@ -113,7 +113,7 @@ namespace Chronicles
                 client.NoDelay = true; client.ReceiveTimeout = 2000; client.SendTimeout = 2000;
                 using (NetworkStream stream = client.GetStream())
                 {
-                    var raw = new byte[MaxHeaders];
+                    var raw = new byte[MaxHeadBytes];
                     int length = 0, end = -1;
                     while (length < raw.Length && end < 0)
                     {
@@ -130,24 +130,24 @@ namespace Chronicles
                     // Only 7-bit ASCII without NUL is accepted before the head is decoded.
                     for (int i = 0; i < end; i++) if (raw[i] == 0 || raw[i] > 127) { Respond(stream, 400, "Bad Request", "{\"error\":\"invalid_request\"}"); return; }
                     string head = Encoding.ASCII.GetString(raw, 0, end);
-                    var line = head.Substring(0, head.IndexOf("\r\n", StringComparison.Ordinal)).Split(' ');
-                    if (line.Length != 3 || (line[2] != "HTTP/1.0" && line[2] != "HTTP/1.1"))
+                    var requestLine = head.Substring(0, head.IndexOf("\r\n", StringComparison.Ordinal)).Split(' ');
+                    if (requestLine.Length != 3 || (requestLine[2] != "HTTP/1.0" && requestLine[2] != "HTTP/1.1"))
                     {
                         Respond(stream, 400, "Bad Request", "{\"error\":\"invalid_request\"}"); return;
                     }
-                    bool headMethod = line[0] == "HEAD";
+                    bool headMethod = requestLine[0] == "HEAD";
                     // The query string is ignored; only the path must match.
-                    if (line[1].Split('?')[0] != "/api/status")
+                    if (requestLine[1].Split('?')[0] != "/api/status")
                     {
                         Respond(stream, 404, "Not Found", "{\"error\":\"not_found\"}", headMethod); return;
                     }
                     // Preflight answers 204 before the method check so browsers can call the
                     // endpoint cross-origin.
-                    if (line[0] == "OPTIONS")
+                    if (requestLine[0] == "OPTIONS")
                     {
                         Respond(stream, 204, "No Content", "", false, "Allow: GET, HEAD, OPTIONS\r\n"); return;
                     }
-                    if (line[0] != "GET" && !headMethod)
+                    if (requestLine[0] != "GET" && !headMethod)
                     {
                         Respond(stream, 405, "Method Not Allowed", "{\"error\":\"method_not_allowed\"}", false,
                                 "Allow: GET, HEAD, OPTIONS\r\n"); return;

@@ -12,9 +12,9 @@ namespace Chronicles
         public static void Normalize(CharacterData c)
         {
             // Resizing keeps existing levels and pads with zero, or drops entries past 99.
-            if (c.skillUpgrades == null) c.skillUpgrades = new int[99];
-            else if (c.skillUpgrades.Length != 99)
-                Array.Resize(ref c.skillUpgrades, 99);
+            if (c.skillUpgrades == null) c.skillUpgrades = new int[Rules.MoveCount];
+            else if (c.skillUpgrades.Length != Rules.MoveCount)
+                Array.Resize(ref c.skillUpgrades, Rules.MoveCount);
             for (int i = 0; i < c.skillUpgrades.Length; i++)
                 c.skillUpgrades[i] = Mathf.Clamp(c.skillUpgrades[i], 0, Maximum);
         }
@@ -53,7 +53,7 @@ namespace Chronicles
                 text += string.Format(" Alcance: {0:0.#} m.", Range(c, state, move));
             if (FireAndDispel.IsFire(move))
                 text += string.Format(" Quemadura: {0:0.#} % por impacto, {1:0.#} s; 2 % PS cada 2 s (boss: 0,2 %).",
-                                                   20f, 12f * Scale(c,move));
+                                                   20f, FireAndDispel.BurnDuration * Scale(c,move));
             if (state.species == 354)
             {
                 if(move==MoveId.ArmorBreak||move==MoveId.AttackBreak||move==MoveId.MagicBreak)

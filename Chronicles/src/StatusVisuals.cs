@@ -51,7 +51,7 @@ namespace Chronicles
             if (recall.activeSelf) for (int i = 0; i < 65; i++) { float angle = i * Mathf.PI / 32 + Time.time; returnRing.SetPosition(i, transform.position + new Vector3(Mathf.Cos(angle) * 1.1f, .15f + Mathf.Sin(angle * 3 + Time.time) * .12f, Mathf.Sin(angle) * 1.1f)); }
             // Re-sent every frame while the cast lasts; radius is sent as hundredths in an int
             // field.
-            if (visible && !state.Player && state.attackUntil > Rules.Now && (Rules.IsArea((MoveId)state.castingMove) || state.castingMove == (int)MoveId.Sleep)) BossBattleEffects.Play(new EffectEvent { kind = 13, move = state.castingMove, source = actor.NetworkObjectId, zone = state.zone, from = actor.transform.position, to = state.attackPoint, until = state.attackUntil, amount = Mathf.RoundToInt(EnemyMoves.Radius(state, (MoveId)state.castingMove) * 100) });
+            if (visible && !state.Player && state.attackUntil > Rules.Now && (Rules.IsArea((MoveId)state.castingMove) || state.castingMove == (int)MoveId.Sleep)) BossBattleEffects.Play(new EffectEvent { kind = (int)EffectKind.Telegraph, move = state.castingMove, source = actor.NetworkObjectId, zone = state.zone, from = actor.transform.position, to = state.attackPoint, until = state.attackUntil, amount = Mathf.RoundToInt(EnemyMoves.Radius(state, (MoveId)state.castingMove) * 100) });
         }
         /// <summary>
         /// Materials were instanced in Start, so they are destroyed here with the component.

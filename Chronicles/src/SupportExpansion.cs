@@ -15,11 +15,11 @@ namespace Chronicles
             new PartySkill("Rayo Solar", "solar_beam", 2.5f, 6, 30, 24, "Haz solar penetrante de 24 m y 3 m de ancho. Daño de 250 % del Especial; ignora 20 % de Defensa. Preparación: 0,5 s.", false, false)
         };
 
-        public static bool New(MoveId move) { return (int)move >= 96 && (int)move < 99; }
+        public static bool New(MoveId move) { return (int)move >= (int)MoveId.AutoLazarus && (int)move < Rules.MoveCount; }
         /// <summary>
         /// Valid only when New(move) is true; any other id indexes outside the array.
         /// </summary>
-        public static PartySkill Get(MoveId move) { return Skills[(int)move - 96]; }
+        public static PartySkill Get(MoveId move) { return Skills[(int)move - (int)MoveId.AutoLazarus]; }
         public static int LearnLevel(int starter, MoveId move)
         {
             // Only starter 1 can learn these; int.MaxValue means the skill can never be learned.
