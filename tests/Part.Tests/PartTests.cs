@@ -1,4 +1,4 @@
-// The scene scripts of 002_part, each driven by the engine stand-in's frame loop (EngineLoop.Run).
+// The scene scripts in Part/, each driven by the engine stand-in's frame loop (EngineLoop.Run).
 using System;
 using System.Collections.Generic;
 using System.Linq;

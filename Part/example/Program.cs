@@ -1,4 +1,4 @@
-// The host's part for the scene scripts of 002_part: builds a small scene (camera, clouds, sun, fire light,
+// The host's part for the scene scripts in Part/: builds a small scene (camera, clouds, sun, fire light,
 // billboard binding), runs a few seconds of frames through the engine stand-in's frame loop and prints where
 // each object ended. Usage: PartExample [seconds]   (default 3)
 using System;
