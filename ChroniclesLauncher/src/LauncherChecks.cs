@@ -14,7 +14,7 @@ namespace ChroniclesLauncher
     internal static class LauncherChecks
     {
         /// <summary>
-        /// End-to-end check against a live server: fetch and verify the signed notice, download and
+        /// End-to-end check against a live server: fetch and verify the signed manifest, download and
         /// install into directory, then inspect the result.
         /// </summary>
         public static int Install(Uri server, string directory, string report)
@@ -22,13 +22,13 @@ namespace ChroniclesLauncher
             try
             {
                 UpdateCore core = new UpdateCore(directory);
-                Manifest manifest = core.Check(server, "<RSAKeyValue><Modulus>yLWL6Gq5a4QZzuNWXilI6gMZ0u9jTX8iFDG+n+d82uNAhqEBbclTu9JASslMp0oehIZZz3DieSJf27K12VF5mulUw1/TRKyIMHYw75j7zG4hxZN/alu9a0226JaR5eDlR7odKk2k9a481LpgTkXDP0FZlbGrOyZj6mU31Lqp3GZ1z0r24NR4T9pU6sBgkptMIDVn8ttEfGrBrHx1um0XcTnpsTekytkwQW11McgHeylIKjhQvT8JjDH5Sn5NwIw08JNpJQ4RcfYmhmFFXXM8Y+tY/RgRNG44leURiEKN+31vPw7gVnbSmwqg6JDsMq9rUgtfyCEAPARJgEhEdHMQB4c6oEwuSiWOhe/avR8y9mQsv0HxTqj+8vP2Rhe7ZWKgeF2LicYbq8z0xsgaLTxAi2jGr5RtFib6lEmfAaJ7Q5jd4Gprmh6xMei8xXq8awHu524VRGa0k97uTb9LkkYS6YY1Vcm6OYOcwSxWYvmwi2/FS5FEpPpaoD91IvnxP8PV</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>", System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+                Manifest manifest = core.Check(server, SigningKey.PublicXml, System.Threading.CancellationToken.None).GetAwaiter().GetResult();
                 core.DownloadAndInstall(
                     server, manifest, delegate(string status, int percentage) { }, System.Threading.CancellationToken.None)
                     .GetAwaiter().GetResult();
 
                 Require(core.InstalledVersion() == manifest.version, "installed version");
-                byte[] executable = File.ReadAllBytes(Path.Combine(core.ClientDirectory, "PokemonChronicles.exe"));
+                byte[] executable = File.ReadAllBytes(Path.Combine(core.ClientDirectory, UpdateCore.GameExe));
                 // The client passes if it is the fixture text or starts with the "MZ" bytes of a
                 // Windows executable.
                 Require(Encoding.UTF8.GetString(executable) == "new fixture client" || (executable.Length > 2 && executable[0] == 0x4D && executable[1] == 0x5A), "installed client executable");
@@ -103,10 +103,10 @@ namespace ChroniclesLauncher
                 string stage = Path.Combine(directory, "stage");
                 Directory.CreateDirectory(stage);
                 using (ZipArchive archive = ZipFile.Open(valid, ZipArchiveMode.Create))
-                using (StreamWriter writer = new StreamWriter(archive.CreateEntry("PokemonChronicles.exe").Open(), new UTF8Encoding(false)))
+                using (StreamWriter writer = new StreamWriter(archive.CreateEntry(UpdateCore.GameExe).Open(), new UTF8Encoding(false)))
                     writer.Write("ok");
                 UpdateCore.Extract(valid, stage, manifest, System.Threading.CancellationToken.None);
-                Require(File.ReadAllText(Path.Combine(stage, "PokemonChronicles.exe")) == "ok", "valid extraction");
+                Require(File.ReadAllText(Path.Combine(stage, UpdateCore.GameExe)) == "ok", "valid extraction");
 
                 string attack = Path.Combine(directory, "traversal.zip");
                 string attackDestination = Path.Combine(directory, "fresh");
@@ -122,12 +122,12 @@ namespace ChroniclesLauncher
                 string previous = "previous-" + new string('a', 32);
                 string previousPath = Path.Combine(directory, ".updates", previous);
                 Directory.CreateDirectory(previousPath);
-                File.WriteAllText(Path.Combine(previousPath, "PokemonChronicles.exe"), "old version");
+                File.WriteAllText(Path.Combine(previousPath, UpdateCore.GameExe), "old version");
                 // This transaction file looks like an install stopped midway. Constructing
                 // UpdateCore must restore the backup into the client directory.
                 File.WriteAllText(Path.Combine(directory, ".updates", "transaction.json"), json.Serialize(new InstallTransaction { backup = previous, stage = "stage-" + new string('b', 32), version = 2 }));
                 UpdateCore recovered = new UpdateCore(directory);
-                Require(File.ReadAllText(Path.Combine(recovered.ClientDirectory, "PokemonChronicles.exe")) == "old version", "interrupted installation rollback");
+                Require(File.ReadAllText(Path.Combine(recovered.ClientDirectory, UpdateCore.GameExe)) == "old version", "interrupted installation rollback");
                 File.WriteAllText(report, "PASS: signature, modified payload rejection, extraction, traversal rejection, interrupted installation recovery.");
                 return 0;
             }

@@ -107,7 +107,7 @@ namespace ChroniclesLauncher
             string updates = UpdateCore.Inside(root, ".updates");
             string envelopePath = UpdateCore.Inside(updates, "launcher-manifest.json");
             UpdateCore core = new UpdateCore(root);
-            LauncherRelease release = core.Verify(File.ReadAllText(envelopePath), "<RSAKeyValue><Modulus>yLWL6Gq5a4QZzuNWXilI6gMZ0u9jTX8iFDG+n+d82uNAhqEBbclTu9JASslMp0oehIZZz3DieSJf27K12VF5mulUw1/TRKyIMHYw75j7zG4hxZN/alu9a0226JaR5eDlR7odKk2k9a481LpgTkXDP0FZlbGrOyZj6mU31Lqp3GZ1z0r24NR4T9pU6sBgkptMIDVn8ttEfGrBrHx1um0XcTnpsTekytkwQW11McgHeylIKjhQvT8JjDH5Sn5NwIw08JNpJQ4RcfYmhmFFXXM8Y+tY/RgRNG44leURiEKN+31vPw7gVnbSmwqg6JDsMq9rUgtfyCEAPARJgEhEdHMQB4c6oEwuSiWOhe/avR8y9mQsv0HxTqj+8vP2Rhe7ZWKgeF2LicYbq8z0xsgaLTxAi2jGr5RtFib6lEmfAaJ7Q5jd4Gprmh6xMei8xXq8awHu524VRGa0k97uTb9LkkYS6YY1Vcm6OYOcwSxWYvmwi2/FS5FEpPpaoD91IvnxP8PV</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>").launcher;
+            LauncherRelease release = core.Verify(File.ReadAllText(envelopePath), SigningKey.PublicXml).launcher;
             if (release == null || release.version <= Version) throw new IOException("El launcher ofrecido no es más reciente.");
             string stage = UpdateCore.Inside(updates, "launcher-" + release.sha256 + ".exe");
             string destination = UpdateCore.Inside(root, Exe);

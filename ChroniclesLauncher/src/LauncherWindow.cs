@@ -65,8 +65,8 @@ sealed class LauncherWindow : Form
         working = true; retry.Enabled = play.Enabled = false; status.Text = "Comprobando actualizaciones…"; cancel.Text = "Cancelar";
         try
         {
-            Manifest manifest = await core!.Check(server, "<RSAKeyValue><Modulus>yLWL6Gq5a4QZzuNWXilI6gMZ0u9jTX8iFDG+n+d82uNAhqEBbclTu9JASslMp0oehIZZz3DieSJf27K12VF5mulUw1/TRKyIMHYw75j7zG4hxZN/alu9a0226JaR5eDlR7odKk2k9a481LpgTkXDP0FZlbGrOyZj6mU31Lqp3GZ1z0r24NR4T9pU6sBgkptMIDVn8ttEfGrBrHx1um0XcTnpsTekytkwQW11McgHeylIKjhQvT8JjDH5Sn5NwIw08JNpJQ4RcfYmhmFFXXM8Y+tY/RgRNG44leURiEKN+31vPw7gVnbSmwqg6JDsMq9rUgtfyCEAPARJgEhEdHMQB4c6oEwuSiWOhe/avR8y9mQsv0HxTqj+8vP2Rhe7ZWKgeF2LicYbq8z0xsgaLTxAi2jGr5RtFib6lEmfAaJ7Q5jd4Gprmh6xMei8xXq8awHu524VRGa0k97uTb9LkkYS6YY1Vcm6OYOcwSxWYvmwi2/FS5FEpPpaoD91IvnxP8PV</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>", cancellation.Token);
-            if (manifest.launcher != null && manifest.launcher.version > 2026092101)
+            Manifest manifest = await core!.Check(server, SigningKey.PublicXml, cancellation.Token);
+            if (manifest.launcher != null && manifest.launcher.version > LauncherUpdate.Version)
             {
                 status.Text = "Actualizando el launcher…";
                 // Close only once the helper has started. If Prepare returns false, the game
@@ -82,6 +82,6 @@ sealed class LauncherWindow : Form
         }
         catch (OperationCanceledException) { status.Text = "Actualización cancelada. La versión instalada se conserva y la descarga podrá reanudarse."; }
         catch (Exception exception) { status.Text = "No se ha podido actualizar: " + exception.Message; }
-        finally { working = false; retry.Enabled = true; play.Enabled = core != null && System.IO.File.Exists(System.IO.Path.Combine(core.ClientDirectory, "PokemonChronicles.exe")); cancel.Text = "Cerrar"; }
+        finally { working = false; retry.Enabled = true; play.Enabled = core != null && System.IO.File.Exists(System.IO.Path.Combine(core.ClientDirectory, UpdateCore.GameExe)); cancel.Text = "Cerrar"; }
     }
 }

@@ -29,7 +29,7 @@ namespace ChroniclesLauncher
                 int version = int.Parse(args[3]), protocol = int.Parse(args[4]);
                 if (version <= 0 || protocol <= 0)
                     throw new ArgumentException("Versiones inválidas.");
-                if (!File.Exists(UpdateCore.Inside(client, "PokemonChronicles.exe")))
+                if (!File.Exists(UpdateCore.Inside(client, UpdateCore.GameExe)))
                     throw new IOException("Falta el ejecutable del cliente.");
 
                 string releases = UpdateCore.Inside(pub, "releases");
@@ -78,14 +78,14 @@ namespace ChroniclesLauncher
 
                 string launcherPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
                 string launcherHash = UpdateCore.Hash(launcherPath);
-                string launcherName = "launcher-" + (2026092101) + "-" + launcherHash.Substring(0, 16) + ".exe";
+                string launcherName = "launcher-" + LauncherUpdate.Version + "-" + launcherHash.Substring(0, 16) + ".exe";
                 string launcherDest = UpdateCore.Inside(releases, launcherName);
                 // The launcher name comes from its hash, so an existing file is reused rather than
                 // copied again.
                 if (!File.Exists(launcherDest)) File.Copy(launcherPath, launcherDest);
                 manifest.launcher = new LauncherRelease
                 {
-                    version = 2026092101,
+                    version = LauncherUpdate.Version,
                     file = "releases/" + launcherName,
                     sha256 = launcherHash,
                     bytes = new FileInfo(launcherPath).Length
@@ -113,7 +113,7 @@ namespace ChroniclesLauncher
                 using (var self = new RSACryptoServiceProvider())
                 {
                     self.PersistKeyInCsp = false;
-                    self.FromXmlString("<RSAKeyValue><Modulus>yLWL6Gq5a4QZzuNWXilI6gMZ0u9jTX8iFDG+n+d82uNAhqEBbclTu9JASslMp0oehIZZz3DieSJf27K12VF5mulUw1/TRKyIMHYw75j7zG4hxZN/alu9a0226JaR5eDlR7odKk2k9a481LpgTkXDP0FZlbGrOyZj6mU31Lqp3GZ1z0r24NR4T9pU6sBgkptMIDVn8ttEfGrBrHx1um0XcTnpsTekytkwQW11McgHeylIKjhQvT8JjDH5Sn5NwIw08JNpJQ4RcfYmhmFFXXM8Y+tY/RgRNG44leURiEKN+31vPw7gVnbSmwqg6JDsMq9rUgtfyCEAPARJgEhEdHMQB4c6oEwuSiWOhe/avR8y9mQsv0HxTqj+8vP2Rhe7ZWKgeF2LicYbq8z0xsgaLTxAi2jGr5RtFib6lEmfAaJ7Q5jd4Gprmh6xMei8xXq8awHu524VRGa0k97uTb9LkkYS6YY1Vcm6OYOcwSxWYvmwi2/FS5FEpPpaoD91IvnxP8PV</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+                    self.FromXmlString(SigningKey.PublicXml);
                     if (!self.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), signature))
                         throw new IOException("La clave de publicación no corresponde a este launcher.");
                 }
